@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+#pragma warning disable
+namespace PrileLia.Core.Dwf
+{
+    /// <summary>
+    /// Describes the result of converting a drawing to PDF.
+    /// </summary>
+    public sealed record DwfConversion(byte[] Pdf, int Sheets, IReadOnlyList<string> Warnings, string Kind);
+}
