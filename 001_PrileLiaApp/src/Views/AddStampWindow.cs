@@ -28,6 +28,48 @@ public sealed class AddStampWindow : NorneriaDialog
 
     public StampAsset? Result { get; private set; }
 
+    private AddStampWindow(BgraImage original, string name) : base(Loc.T("Right.AddStamp"), 600, 680)
+    {
+        _original = _result = original;
+        var panel = new StackPanel();
+        _preview = new Image { Stretch = System.Windows.Media.Stretch.Uniform };
+        panel.Children.Add(new Border { Background = (System.Windows.Media.Brush)FindResource("Checker"), CornerRadius = new CornerRadius(6), Height = 220, Padding = new Thickness(8), Child = _preview });
+
+        _clean = new CheckBox { Content = Loc.T("AddStamp.Clean"), IsChecked = true, Margin = new Thickness(0, 12, 0, 4) };
+        _clean.Checked += OnCleanChecked;
+        _clean.Unchecked += OnCleanUnchecked;
+        panel.Children.Add(_clean);
+        panel.Children.Add(Label(Loc.T("AddStamp.Strength")));
+        _strength = new Slider { Minimum = 0, Maximum = 1, Value = 0.5, Margin = new Thickness(0, 4, 0, 8) };
+        _strength.ValueChanged += OnStrengthChanged;
+        panel.Children.Add(_strength);
+        panel.Children.Add(Label(Loc.T("Props.Color")));
+        _ink = new ComboBox { Height = 34, Margin = new Thickness(0, 4, 0, 8) };
+        foreach (var ink in Enum.GetValues<InkColor>())
+            _ink.Items.Add(new ComboBoxItem { Content = Loc.T("Color." + ink), Tag = ink, IsSelected = ink == InkColor.Original });
+        _ink.SelectionChanged += OnInkChanged;
+        panel.Children.Add(_ink);
+
+        panel.Children.Add(Label(Loc.T("Common.Name")));
+        _name = new TextBox { Text = name, Height = 32, Margin = new Thickness(0, 4, 0, 8) };
+        panel.Children.Add(_name);
+        panel.Children.Add(Label(Loc.T("Stamp.WidthMm")));
+        _width = new Wpf.Ui.Controls.NumberBox { Value = 40, Minimum = 5, Maximum = 400, MaxDecimalPlaces = 1, Height = 34, Margin = new Thickness(0, 4, 0, 8) };
+        panel.Children.Add(_width);
+        panel.Children.Add(Label(Loc.T("AddStamp.Kind")));
+        _kind = new ComboBox { Height = 34, Margin = new Thickness(0, 4, 0, 8) };
+        foreach (var kind in Enum.GetValues<StampKind>())
+            _kind.Items.Add(new ComboBoxItem { Content = Loc.T("Kind." + kind), Tag = kind, IsSelected = kind == StampKind.Stamp });
+        _kind.SelectionChanged += OnKindChanged;
+        panel.Children.Add(_kind);
+
+        Body = panel;
+        PrimaryButton.Content = Loc.T("Common.Save");
+        _debounce = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _debounce.Tick += OnDebounceTick;
+        Loaded += OnLoaded;
+    }
+
     /// <summary>
     /// A null path opens the image picker. Cancelling it, or an image that fails to load, returns
     /// null; a load failure first shows the error with the exception message.
@@ -67,7 +109,7 @@ public sealed class AddStampWindow : NorneriaDialog
         var options = new CleanupOptions
         {
             Strength = _strength.Value,
-            Ink = (_ink.SelectedItem as ComboBoxItem)?.Tag is InkColor ic ? ic : InkColor.Keep,
+            Ink = (_ink.SelectedItem as ComboBoxItem)?.Tag is InkColor ic ? ic : InkColor.Original,
         };
         var clean = _clean.IsChecked == true;
         // Strength and ink only affect the cleaned result, so they are disabled while cleaning is

@@ -7,6 +7,7 @@ using PrileLia.Core.Text;
 using PrileLia.App.Services;
 using Media = System.Windows.Media;
 using WpfNumBox = Wpf.Ui.Controls.NumberBox;
+using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace PrileLia.App.Views;
 
@@ -30,6 +31,97 @@ public sealed class ApplyPagesWindow : NorneriaDialog
     public IReadOnlyList<PlannedCopy>? Plan { get; private set; }
     public ApplyOptions? Options { get; private set; }
     public string? SaveAsProfileName { get; private set; }
+
+    public ApplyPagesWindow(DocumentSession session, StampPlacement source) : base(Loc.T("Stamp.ApplyToPages"), 1000, 720)
+    {
+        _session = session;
+        _source = source;
+        var options = new StackPanel { Margin = new Thickness(0, 0, 20, 0) };
+
+        options.Children.Add(Label(Loc.T("Common.Pages"), true, 14));
+        RadioButton Rule(PageRule rule, bool isChecked = false)
+        {
+            var radio = Radio(Loc.T("Rule." + rule), "rule", isChecked);
+            radio.Checked += PageParticipationChanged;
+            options.Children.Add(radio);
+            return radio;
+        }
+        _allExcept = Rule(PageRule.AllExceptCurrent, true);
+        _all = Rule(PageRule.All);
+        _odd = Rule(PageRule.Odd);
+        _even = Rule(PageRule.Even);
+        _first = Rule(PageRule.First);
+        _last = Rule(PageRule.Last);
+        _range = Rule(PageRule.Range);
+        // Ranges are typed left to right even when the interface flows right to left.
+        _rangeBox = new TextBox { Height = 32, Margin = new Thickness(28, 2, 0, 8), FlowDirection = FlowDirection.LeftToRight, ToolTip = Loc.T("Merge.RangeTip") };
+        _rangeBox.TextChanged += RangeChanged;
+        _rangeBox.GotFocus += RangeFocused;
+        options.Children.Add(_rangeBox);
+
+        options.Children.Add(Label(Loc.T("Apply.Position"), true, 14));
+        _corner = PositionCard(PositionMode.SameCorner, "Apply.SameCorner", CornerText(), true);
+        _exact = PositionCard(PositionMode.ExactCoordinates, "Apply.Exact", Loc.T("Apply.ExactHint"));
+        _proportional = PositionCard(PositionMode.Proportional, "Apply.Proportional", Loc.T("Apply.ProportionalHint"));
+        foreach (var card in new[] { _corner, _exact, _proportional })
+        {
+            card.Checked += PositionChanged;
+            options.Children.Add(card);
+        }
+
+        options.Children.Add(Label(Loc.T("Apply.Size"), true, 14));
+        _fixed = Radio(Loc.T("Apply.Fixed"), "size", true);
+        _scale = Radio(Loc.T("Apply.Scale"), "size");
+        foreach (var radio in new[] { _fixed, _scale })
+        {
+            radio.Checked += SizeModeChanged;
+            options.Children.Add(radio);
+        }
+
+        _avoid = new CheckBox { Content = Loc.T("Apply.AvoidText"), IsChecked = AppServices.Settings.AvoidTextByDefault, Margin = new Thickness(0, 14, 0, 4) };
+        _skipBlank = new CheckBox { Content = Loc.T("Apply.SkipBlank"), Margin = new Thickness(0, 4, 0, 4) };
+        foreach (var box in new[] { _avoid, _skipBlank })
+        {
+            box.Checked += BehaviorChanged;
+            box.Unchecked += BehaviorChanged;
+            options.Children.Add(box);
+        }
+        _saveProfile = new CheckBox { Content = Loc.T("Apply.SaveProfile"), Margin = new Thickness(0, 10, 0, 4) };
+        _saveProfile.Checked += SaveToggled;
+        _saveProfile.Unchecked += SaveUntoggled;
+        options.Children.Add(_saveProfile);
+        _profileName = new TextBox { Height = 32, Margin = new Thickness(28, 2, 0, 0), IsEnabled = false };
+        options.Children.Add(_profileName);
+
+        var right = new DockPanel();
+        _summary = new TextBlock { FontSize = 13.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
+        DockPanel.SetDock(_summary, Dock.Top);
+        right.Children.Add(_summary);
+        // The border colours of the preview pages.
+        var legend = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
+        foreach (var (brush, key) in new[] { ("NorneriaAccentBrush", "Apply.LegendCopy"), ("NorneriaWarningBrush", "Apply.LegendMoved"), ("NorneriaDangerBrush", "Apply.LegendCovers") })
+        {
+            legend.Children.Add(Dot(brush));
+            legend.Children.Add(Small(Loc.T(key)));
+        }
+        DockPanel.SetDock(legend, Dock.Top);
+        right.Children.Add(legend);
+        _preview = new WrapPanel();
+        right.Children.Add(new ScrollViewer { Content = _preview, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+
+        var grid = new Grid();
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(360) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition());
+        grid.Children.Add(new ScrollViewer { Content = options, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        Grid.SetColumn(right, 1);
+        grid.Children.Add(right);
+        Body = grid;
+
+        PrimaryButton.Content = Loc.T("Apply.Do");
+        _debounce = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _debounce.Tick += Ticked;
+        Loaded += ApplyStarts;
+    }
 
     // ---------------------------------------------------------------- cards
 
@@ -72,9 +164,10 @@ public sealed class ApplyPagesWindow : NorneriaDialog
         // The second page is the source page turned on its side and enlarged, so the mode's effect on a
         // differently shaped page can be seen.
         var sizes = new List<(double w, double h)> {(source.Width, source.Height), (source.Height * 1.41, source.Width * 1.41)};
+        // The planner never copies onto the source page 0, so All gives the one copy on page 1.
         PlannedCopy? moved = PlacementPlanner.Plan(_source.Rect, 0, sizes, new ApplyOptions
         {
-            Rule = PageRule.CurrentOnly, Position = mode, Size = SizeMode.Actual, AvoidText = false,
+            Rule = PageRule.All, Position = mode, Size = SizeMode.Fixed, AvoidText = false,
         }).FirstOrDefault();
 
         const double cellW = 30, cellH = 46;
@@ -160,17 +253,17 @@ public sealed class ApplyPagesWindow : NorneriaDialog
     {
         Rule = _allExcept.IsChecked == true ? PageRule.AllExceptCurrent
             : _all.IsChecked == true ? PageRule.All
-            : _odd.IsChecked == true ? PageRule.OddPages
-            : _even.IsChecked == true ? PageRule.EvenPages
-            : _first.IsChecked == true ? PageRule.FirstPage
-            : _last.IsChecked == true ? PageRule.LastPage
-            : _range.IsChecked == true ? PageRule.CustomRange
-            : PageRule.CurrentOnly,
+            : _odd.IsChecked == true ? PageRule.Odd
+            : _even.IsChecked == true ? PageRule.Even
+            : _first.IsChecked == true ? PageRule.First
+            : _last.IsChecked == true ? PageRule.Last
+            : _range.IsChecked == true ? PageRule.Range
+            : PageRule.AllExceptCurrent,
         Range = _rangeBox.Text,
-        Position = _exact.IsChecked == true ? PositionMode.SameLocation
-            : _proportional.IsChecked == true ? PositionMode.RelativeLocation
-            : PositionMode.ActualLocation,
-        Size = _scale.IsChecked == true ? SizeMode.ProportionalScale : SizeMode.Actual,
+        Position = _exact.IsChecked == true ? PositionMode.ExactCoordinates
+            : _proportional.IsChecked == true ? PositionMode.Proportional
+            : PositionMode.SameCorner,
+        Size = _scale.IsChecked == true ? SizeMode.ScaleWithPage : SizeMode.Fixed,
         AvoidText = _avoid.IsChecked == true,
         SkipBlankPages = _skipBlank.IsChecked == true,
     };
@@ -183,7 +276,7 @@ public sealed class ApplyPagesWindow : NorneriaDialog
         ApplyOptions options = CurrentOptions();
         // An unparseable range disables the primary button and clears the preview. Bumping
         // _version above still makes any run in flight discard its result.
-        if (options.Rule == PageRule.CustomRange && PageSelector.ParseRange(options.Range ?? "", _session.PageCount) is null)
+        if (options.Rule == PageRule.Range && PageSelector.ParseRange(options.Range ?? "", _session.PageCount) is null)
         {
             _summary.Text = Loc.F("Apply.BadRange", _session.PageCount);
             PrimaryButton.IsEnabled = false;
@@ -346,6 +439,7 @@ public sealed class ApplyPagesWindow : NorneriaDialog
         SaveAsProfileName = _saveProfile.IsChecked == true ? _profileName.Text.Trim() : null;
         // The text-avoid choice is kept as the default only when the dialog is confirmed.
         AppServices.Settings.AvoidTextByDefault = _avoid.IsChecked == true;
+        AppServices.Settings.Save();
         return Task.FromResult(true);
     }
 

@@ -40,8 +40,8 @@ public sealed class MergeWindow : NorneriaDialog
             // current last page.
             var at = current.PageCount;
             current.Mutate(Loc.T("Merge.Title"), d => d.ImportPages(add, null, at), null, true, null);
-            add.Dispose();
             main.ShowToast(Loc.F("Merge.Added", add.PageCount), 3.2);
+            add.Dispose();
         }
         else
         {
@@ -245,6 +245,28 @@ public sealed class SplitWindow : NorneriaDialog
         new SplitWindow(session).ShowDialog();
     }
 
+    private SplitWindow(DocumentSession session) : base(Loc.T("Split.Title"), 520, 440)
+    {
+        _session = session;
+        var panel = new StackPanel();
+        panel.Children.Add(Hint(Loc.F("Pages.Count", session.PageCount)));
+        _every = Radio(Loc.T("Split.Every"), "split", true);
+        panel.Children.Add(_every);
+        // Minimum 1 keeps OnPrimary's step positive.
+        _n = new Wpf.Ui.Controls.NumberBox { Value = 1, Minimum = 1, Maximum = Math.Max(1, session.PageCount), MaxDecimalPlaces = 0, Width = 140, Height = 34, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(28, 4, 0, 8) };
+        panel.Children.Add(_n);
+        _ranges = Radio(Loc.T("Split.Ranges"), "split");
+        panel.Children.Add(_ranges);
+        // Ranges are typed left to right even when the interface flows right to left.
+        _rangeBox = new TextBox { Height = 32, Margin = new Thickness(28, 4, 0, 8), FlowDirection = FlowDirection.LeftToRight, ToolTip = Loc.T("Merge.RangeTip") };
+        _rangeBox.GotFocus += Custom;
+        panel.Children.Add(_rangeBox);
+        _single = Radio(Loc.T("Split.Single"), "split");
+        panel.Children.Add(_single);
+        Body = panel;
+        PrimaryButton.Content = Loc.T("Split.Do");
+    }
+
     protected override async Task<bool> OnPrimary()
     {
         var pageCount = _session.PageCount;
@@ -367,6 +389,35 @@ public sealed class ProtectWindow : NorneriaDialog
     private readonly PasswordBox _open, _confirm, _owner;
     private readonly CheckBox _print, _copy, _edit, _forms;
     public PrileLia.Core.Tools.ProtectOptions Options { get; private set; } = new();
+
+    public ProtectWindow() : base(Loc.T("Protect.Title"), 520, 620)
+    {
+        var panel = new StackPanel();
+        PasswordBox Password(string key)
+        {
+            panel.Children.Add(Label(Loc.T(key), true, 14));
+            var box = new PasswordBox { Height = 32, Margin = new Thickness(0, 4, 0, 10), FlowDirection = FlowDirection.LeftToRight };
+            panel.Children.Add(box);
+            return box;
+        }
+        CheckBox Allow(string key)
+        {
+            var box = new CheckBox { Content = Loc.T(key), IsChecked = true, Margin = new Thickness(0, 4, 0, 4) };
+            panel.Children.Add(box);
+            return box;
+        }
+        _open = Password("Protect.OpenPassword");
+        _confirm = Password("Protect.Confirm");
+        _owner = Password("Protect.OwnerPassword");
+        panel.Children.Add(Hint(Loc.T("Protect.OwnerHint")));
+        panel.Children.Add(Label(Loc.T("Protect.Allow"), true, 14));
+        _print = Allow("Protect.Print");
+        _copy = Allow("Protect.Copy");
+        _edit = Allow("Protect.Edit");
+        _forms = Allow("Protect.Forms");
+        Body = panel;
+        PrimaryButton.Content = Loc.T("Protect.Do");
+    }
 
     protected override Task<bool> OnPrimary()
     {

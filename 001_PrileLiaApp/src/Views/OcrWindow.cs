@@ -12,7 +12,7 @@ public sealed class OcrWindow : NorneriaDialog
 {
     private readonly DocumentSession _session;
     private readonly RadioButton _missing, _all, _current;
-    private readonly ProgressBar _bar = new() { Height = 8, Margin = new(0, 10, 0, 0), Visibility = Visibility.Collapsed };
+    private readonly ProgressBar _bar = new() { Height = 8, Maximum = 1, Margin = new(0, 10, 0, 0), Visibility = Visibility.Collapsed };
     private readonly TextBlock _progress = new() { Opacity = 0.8, Margin = new(0, 6, 0, 0) };
     private readonly int _currentPage;
     private readonly Action _done;
@@ -21,6 +21,26 @@ public sealed class OcrWindow : NorneriaDialog
     /// <summary>現在の文書に対してOCRを実行し、完了後に<paramref name="done"/>を呼ぶ。</summary>
     public static void Run(DocumentSession session, Action done, int currentPage = 0)
         => new OcrWindow(session, done, currentPage).ShowDialog();
+
+    private OcrWindow(DocumentSession session, Action done, int currentPage) : base(Loc.T("Ocr.Title"), 500, 420)
+    {
+        _session = session;
+        _done = done;
+        _currentPage = currentPage;
+        var panel = new StackPanel();
+        _missing = Radio(Loc.T("Ocr.OnlyMissing"), "ocr", true);
+        _all = Radio(Loc.T("Rule.All"), "ocr");
+        _current = Radio(Loc.T("Common.CurrentPage"), "ocr");
+        panel.Children.Add(_missing);
+        panel.Children.Add(_all);
+        panel.Children.Add(_current);
+        panel.Children.Add(_bar);
+        panel.Children.Add(_progress);
+        Body = panel;
+        PrimaryButton.Content = Loc.T("Ocr.Do");
+        // Cancel also stops a run in progress.
+        CancelButton.Click += Cancel;
+    }
 
     /// <summary>
     /// Disables the button until the run ends, so a second run cannot start; the finally block
@@ -38,12 +58,7 @@ public sealed class OcrWindow : NorneriaDialog
         };
         // Created on the UI thread, so reports raised inside Task.Run are posted back to it and
         // can touch the controls.
-        var progress = new Progress<(int Done, int Total)>(p =>
-        {
-            // A total of zero shows a full bar and avoids dividing by zero.
-            _bar.Value = p.Total == 0 ? 1 : p.Done / (double)p.Total;
-            _progress.Text = Loc.F("Ocr.Progress", p.Done, p.Total);
-        });
+        var progress = new Progress<(int Done, int Total)>(ShowProgress);
         // 重い処理はUIスレッド外で走らせる。ページビューや編集面に触れず、
         // パスワードと原本のバイト列を受け取って新しい文書を1つ返す。
         try
@@ -85,6 +100,7 @@ public sealed class OcrWindow : NorneriaDialog
 
     private void ShowProgress((int Done, int Total) p)
     {
+        // A total of zero shows a full bar and avoids dividing by zero.
         _bar.Value = p.Total == 0 ? 1 : p.Done / (double)p.Total;
         _progress.Text = Loc.F("Ocr.Progress", p.Done, p.Total);
     }

@@ -44,6 +44,109 @@ public sealed partial class PrintWindow : NorneriaDialog
     [DllImport("gdi32.dll")]
     private static extern int GetDeviceCaps(nint hdc, int index);
 
+    private PrintWindow(DocumentSession session, int currentPage) : base(Loc.T("Print.Title"), 1000, 720)
+    {
+        _session = session;
+        _currentPage = currentPage;
+        // Created first: the handlers wired below schedule through it.
+        _debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+        _debounce.Tick += Printer_Changed;
+        var options = new StackPanel { Margin = new Thickness(0, 0, 20, 0) };
+
+        ComboBox Combo(string label, params string[] keys)
+        {
+            options.Children.Add(Label(Loc.T(label)));
+            var box = new ComboBox { Height = 34, Margin = new Thickness(0, 4, 0, 10) };
+            foreach (var key in keys) box.Items.Add(new ComboBoxItem { Content = Loc.T(key) });
+            if (keys.Length > 0) box.SelectedIndex = 0;
+            options.Children.Add(box);
+            return box;
+        }
+        System.Windows.Controls.CheckBox Check(string key, bool isChecked = false)
+        {
+            var box = new System.Windows.Controls.CheckBox { Content = Loc.T(key), IsChecked = isChecked, Margin = new Thickness(0, 4, 0, 4) };
+            box.Checked += Printer_Checked;
+            box.Unchecked += Printer_Unchecked;
+            options.Children.Add(box);
+            return box;
+        }
+        System.Windows.Controls.RadioButton Pages(string key, bool isChecked = false)
+        {
+            var radio = Radio(Loc.T(key), "pages", isChecked);
+            radio.Checked += Printer_Checked;
+            options.Children.Add(radio);
+            return radio;
+        }
+
+        _printer = Combo("Print.Printer");
+        foreach (string name in PrinterSettings.InstalledPrinters) _printer.Items.Add(name);
+        _printer.SelectedItem = new PrinterSettings().PrinterName;
+        _printer.SelectionChanged += Printer_SelectionChanged;
+        options.Children.Add(Label(Loc.T("Print.Copies")));
+        _copies = new NumberBox { Value = 1, Minimum = 1, Maximum = 999, MaxDecimalPlaces = 0, Height = 34, Margin = new Thickness(0, 4, 0, 4) };
+        options.Children.Add(_copies);
+        _collate = Check("Print.Collate", true);
+
+        options.Children.Add(Label(Loc.T("Common.Pages"), true, 14));
+        _all = Pages("Rule.All", true);
+        _current = Pages("Common.CurrentPage");
+        _range = Pages("Rule.Range");
+        // Ranges are typed left to right even when the interface flows right to left.
+        _rangeBox = new System.Windows.Controls.TextBox { Height = 32, Margin = new Thickness(28, 2, 0, 10), FlowDirection = FlowDirection.LeftToRight, ToolTip = Loc.T("Merge.RangeTip") };
+        _rangeBox.TextChanged += Printer_TextChanged;
+        _rangeBox.GotFocus += _range_Checked;
+        options.Children.Add(_rangeBox);
+
+        _paper = Combo("Print.Paper");
+        _paper.SelectionChanged += Printer_Sel;
+        _orientation = Combo("Print.Orientation", "Print.Auto", "Print.Portrait", "Print.Landscape");
+        _orientation.SelectionChanged += Printer_Sel;
+        _scaling = Combo("Print.Scaling", "Print.Fit", "Print.ActualSize", "Print.Shrink", "Print.Custom");
+        _scaling.SelectionChanged += Printer_PercentChanged;
+        _scaling.SelectionChanged += Printer_Sel;
+        _percent = new NumberBox { Value = 100, Minimum = 10, Maximum = 400, MaxDecimalPlaces = 0, Height = 34, Margin = new Thickness(0, 0, 0, 10), Visibility = Visibility.Collapsed };
+        _percent.ValueChanged += Printer_ValueChanged;
+        _percent.LostFocus += Printer_Percent;
+        options.Children.Add(_percent);
+        _perSheet = Combo("Print.PerSheet");
+        foreach (var n in new[] { "1", "2", "4", "6", "9", "16" }) _perSheet.Items.Add(n);
+        _perSheet.SelectedIndex = 0;
+        _perSheet.SelectionChanged += Printer_Sel;
+        _booklet = Check("Print.Booklet");
+        _rtl = Check("Print.RightToLeft");
+        _gray = Check("Print.Gray");
+        _duplex = Combo("Print.Duplex", "Print.Simplex", "Print.LongEdge", "Print.ShortEdge");
+
+        _sheet = new Canvas { Background = Brushes.White };
+        _sheetInfo = new System.Windows.Controls.TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 10, 0) };
+        var nav = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 0) };
+        nav.Children.Add(NavButton(SymbolRegular.ArrowUp24, -1));
+        nav.Children.Add(_sheetInfo);
+        nav.Children.Add(NavButton(SymbolRegular.ArrowDown24, 1));
+        var right = new DockPanel();
+        DockPanel.SetDock(nav, Dock.Bottom);
+        right.Children.Add(nav);
+        // The sheet is laid out in points; the Viewbox fits it to the pane. The sheet keeps the
+        // paper's own direction.
+        var paper = new System.Windows.Controls.Border { Child = _sheet, BorderThickness = new Thickness(1), BorderBrush = Brushes.Gray, FlowDirection = FlowDirection.LeftToRight };
+        right.Children.Add(new Viewbox { Child = paper, Stretch = Stretch.Uniform, Margin = new Thickness(12) });
+
+        var grid = new Grid();
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(330) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition());
+        grid.Children.Add(new ScrollViewer { Content = options, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        Grid.SetColumn(right, 1);
+        grid.Children.Add(right);
+        Body = grid;
+
+        PrimaryButton.Content = Loc.T("Print.Do");
+        // Enabled once the print copy of the document is built on load.
+        PrimaryButton.IsEnabled = false;
+        LoadPapers();
+        Loaded += PrintWindow_Loaded;
+        Closed += PrintWindow_Closed;
+    }
+
     public static void Run(DocumentSession session, int currentPage)
     {
         // Without any installed printer, an error is shown and the dialog is never opened.
@@ -157,7 +260,7 @@ public sealed partial class PrintWindow : NorneriaDialog
     private PrintOptions Options(IReadOnlyList<int> pages) => new()
     {
         Pages = pages,
-        Scaling = _scaling.SelectedIndex switch { 1 => PrintScaling.TrueSize, 2 => PrintScaling.Shrink, 3 => PrintScaling.Custom, _ => PrintScaling.Fit },
+        Scaling = _scaling.SelectedIndex switch { 1 => PrintScaling.ActualSize, 2 => PrintScaling.ShrinkOversized, 3 => PrintScaling.Custom, _ => PrintScaling.Fit },
         CustomPercent = _percent.Value ?? 100,
         PagesPerSheet = int.Parse((string)_perSheet.SelectedItem!),
         Booklet = _booklet.IsChecked == true,

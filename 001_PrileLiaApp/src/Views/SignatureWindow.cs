@@ -6,6 +6,7 @@ using PrileLia.App.Services;
 using PrileLia.Core.Imaging;
 using PrileLia.Core.Stamps;
 using PrileLia.Core.Text;
+using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace PrileLia.App.Views;
 
@@ -34,6 +35,55 @@ public sealed class SignatureWindow : NorneriaDialog
         "Aldhabi", "Diwani Letter", "DecoType Thuluth", "Arabic Typesetting",
         "Andalus", "Traditional Arabic",
     ];
+
+    private SignatureWindow() : base(Loc.T("Right.AddSignature"), 640, 640)
+    {
+        var panel = new StackPanel();
+        var tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+        _drawTab = Radio(Loc.T("Sign.Draw"), "tab", true);
+        _typeTab = Radio(Loc.T("Sign.Type"), "tab");
+        _drawTab.Margin = _typeTab.Margin = new Thickness(0, 0, 16, 0);
+        tabs.Children.Add(_drawTab);
+        tabs.Children.Add(_typeTab);
+        panel.Children.Add(tabs);
+
+        _drawPanel = new Grid();
+        _drawPanel.RowDefinitions.Add(new RowDefinition());
+        _drawPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        _ink = new InkCanvas { Height = 220, Background = Brushes.White };
+        _ink.DefaultDrawingAttributes = new DrawingAttributes { Color = _color, Width = 2.5, Height = 2.5, FitToCurve = true };
+        _drawPanel.Children.Add(new Border { Child = _ink, BorderThickness = new Thickness(1), BorderBrush = Brushes.LightGray, CornerRadius = new CornerRadius(6) });
+        var clear = new Button { Content = Loc.T("Sign.Clear"), Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        clear.Click += OnClear;
+        Grid.SetRow(clear, 1);
+        _drawPanel.Children.Add(clear);
+        panel.Children.Add(_drawPanel);
+
+        _typePanel = new Grid { Visibility = Visibility.Collapsed };
+        _typePanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        _typePanel.RowDefinitions.Add(new RowDefinition());
+        _typed = new TextBox { Height = 34, Margin = new Thickness(0, 0, 0, 8) };
+        _typed.TextChanged += OnTypedChanged;
+        _typePanel.Children.Add(_typed);
+        _fonts = new ListBox { Height = 220 };
+        Grid.SetRow(_fonts, 1);
+        _typePanel.Children.Add(_fonts);
+        panel.Children.Add(_typePanel);
+
+        panel.Children.Add(Label(Loc.T("Common.Name")));
+        _name = new TextBox { Height = 32, Margin = new Thickness(0, 4, 0, 8) };
+        panel.Children.Add(_name);
+        panel.Children.Add(Label(Loc.T("AddStamp.Kind")));
+        _kind = new ComboBox { Height = 34, Margin = new Thickness(0, 4, 0, 8) };
+        foreach (var kind in new[] { StampKind.Signature, StampKind.Initials })
+            _kind.Items.Add(new ComboBoxItem { Content = Loc.T("Kind." + kind), Tag = kind, IsSelected = kind == StampKind.Signature });
+        panel.Children.Add(_kind);
+
+        Body = panel;
+        PrimaryButton.Content = Loc.T("Common.Save");
+        _drawTab.Checked += OnDrawTab;
+        _typeTab.Checked += OnTypeTab;
+    }
 
     public static StampAsset? Create()
     {
@@ -90,7 +140,7 @@ public sealed class SignatureWindow : NorneriaDialog
 
         // Importing here means the signature immediately becomes a placeable
         // asset rather than a throwaway.
-        Result = AppServices.Library.Add(img, name, kind, kind == StampKind.Annotation ? 20 : 45);
+        Result = AppServices.Library.Add(img, name, kind, kind == StampKind.Initials ? 20 : 45);
         return Task.FromResult(true);
     }
 

@@ -242,7 +242,14 @@ public static class DwfConverter
             double width = Math.Max(0.24, p.Weight * map.S);
             vectors.Add(new VectorPath(ops, p.Stroke is { } s ? Ink(s) : null, width, p.Fill is { } f ? Ink(f) : null, p.EvenOdd));
         }
-        foreach (var t in r.Texts)
+        // Text outlines need WPF's PresentationCore; kept in a local function, it is loaded only
+        // for a sheet that has text.
+        foreach (var t in r.Texts) AddText(t);
+        // Each AddPaths call takes at most 4000 paths.
+        for (int i = 0; i < vectors.Count; i += 4000)
+            doc.AddPaths(page, vectors.Skip(i).Take(4000));
+
+        void AddText(LogicalText t)
         {
             // The brush here does not matter: only the outline is kept, and it is filled with
             // Ink(t.Color) below. The size floor of 0.5 keeps tiny text buildable.
@@ -268,9 +275,6 @@ public static class DwfConverter
             });
             if (ops.Count > 0) vectors.Add(new VectorPath(ops, null, 0, Ink(t.Color), false));
         }
-        // Each AddPaths call takes at most 4000 paths.
-        for (int i = 0; i < vectors.Count; i += 4000)
-            doc.AddPaths(page, vectors.Skip(i).Take(4000));
     }
 
     /// <summary>Maps a cubic path op through the sheet mapping.</summary>

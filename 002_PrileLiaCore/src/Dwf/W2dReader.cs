@@ -38,7 +38,7 @@ public sealed class W2dReader
         var r = new W2dReader(data);
         try { r.Run(); }
         catch (Exception e) when (e is IndexOutOfRangeException or
-            ArgumentOutOfRangeException or FormatException or
+            ArgumentException or FormatException or
             EndOfStreamException)
         {
             r._r.Warnings.Add("The drawing stream ended unexpectedly at byte " +
@@ -165,6 +165,7 @@ public sealed class W2dReader
                     var c = AsciiPoint();
                     SkipComma();
                     double r = AsciiInt();
+                    SkipComma();
                     long start = AsciiInt();
                     SkipComma();
                     long end = AsciiInt();
@@ -745,7 +746,7 @@ public sealed class W2dReader
             }
         }
         catch (Exception e) when (e is IndexOutOfRangeException or ArgumentException
-            or NotSupportedException or IOException)
+            or NotSupportedException or IOException or FormatException)
         {
             _r.Warnings.Add("An embedded picture could not be read (" + e.Message + ").");
         }

@@ -101,7 +101,7 @@ public static class Exporter
             d *= Math.Sqrt(40_000_000d / peak);
         int pxW = Math.Max(1, (int)Math.Round(geo.Width * d / 72)),
             pxH = Math.Max(1, (int)Math.Round(geo.Height * d / 72));
-        var r = doc.Render(page, pxW, pxH, annotations: true, forExport: true, lcd: false);
+        var r = doc.Render(page, pxW, pxH, annotations: true, printing: true);
         var bgra = BitmapSource.Create(r.Width, r.Height, d, d, PixelFormats.Bgra32, null, r.Pixels, r.Stride);
         // JPEG has no alpha channel, so every encoder downstream receives the same alpha-free
         // 24-bit source.

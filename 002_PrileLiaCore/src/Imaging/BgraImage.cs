@@ -192,9 +192,10 @@ public sealed class BgraImage
         if (a < 0.01) return this;
         double rad = a * Math.PI / 180, cos = Math.Cos(rad), sin = Math.Sin(rad);
         // The canvas is the bounding box of the rotated rectangle. For example, 100x50 at 45
-        // degrees gives ceil(70.71 + 35.36) = 107 on both sides.
-        int nw = (int)Math.Ceiling(Math.Abs(Width * cos) + Math.Abs(Height * sin));
-        int nh = (int)Math.Ceiling(Math.Abs(Width * sin) + Math.Abs(Height * cos));
+        // degrees gives ceil(70.71 + 35.36) = 107 on both sides. Rounding first drops the float
+        // residue of cos 90°, which would otherwise grow a 40x20 image to 21x41.
+        int nw = (int)Math.Ceiling(Math.Round(Math.Abs(Width * cos) + Math.Abs(Height * sin), 6));
+        int nh = (int)Math.Ceiling(Math.Round(Math.Abs(Width * sin) + Math.Abs(Height * cos), 6));
         var dst = new byte[nw * nh * 4];
         double cx = Width / 2.0, cy = Height / 2.0, ncx = nw / 2.0, ncy = nh / 2.0;
         for (int dy = 0; dy < nh; dy++)

@@ -69,7 +69,7 @@ internal static class Native
     public const int FPDF_TEXTRENDERMODE_INVISIBLE = 3;
 
     // Annotation subtypes
-    public const int ANNOT_TEXT = 1;
+    public const int FPDF_ANNOT_TEXT = 1;
     public const int ANNOT_LINK = 2;
     public const int ANNOT_FREETEXT = 3;
     public const int ANNOT_LINE = 4;
@@ -79,10 +79,10 @@ internal static class Native
     public const int ANNOT_UNDERLINE = 10;
     public const int ANNOT_SQUIGGLY = 11;
     public const int ANNOT_STRIKEOUT = 12;
-    public const int ANNOT_STAMP = 13;
-    public const int ANNOT_INK = 15;
+    public const int FPDF_ANNOT_STAMP = 13;
+    public const int FPDF_ANNOT_INK = 15;
     public const int ANNOT_POPUP = 16;
-    public const int ANNOT_WIDGET = 20;
+    public const int FPDF_ANNOT_WIDGET = 20;
 
     // Annotation color types
     public const int FPDFANNOT_COLORTYPE_Color = 0;
@@ -93,9 +93,34 @@ internal static class Native
 
     // Annotation flags
     public const int FPDF_ANNOT_FLAG_PRINT = 1 << 2;
+    public const int FPDF_ANNOT_FLAG_NOZOOM = 1 << 3;
+    public const int FPDF_ANNOT_FLAG_NOROTATE = 1 << 4;
 
     // Annotation appearance modes
     public const int FPDF_ANNOT_APPEARANCEMODE_NORMAL = 0;
+
+    // FPDF_GetLastError codes
+    public const uint FPDF_ERR_FILE = 2;
+    public const uint FPDF_ERR_FORMAT = 3;
+    public const uint FPDF_ERR_PASSWORD = 4;
+    public const uint FPDF_ERR_SECURITY = 5;
+
+    // FPDFText_FindStart flags
+    public const uint FPDF_MATCHCASE = 1;
+    public const uint FPDF_MATCHWHOLEWORD = 2;
+
+    // Action types
+    public const uint PDFACTION_GOTO = 1;
+    public const uint PDFACTION_URI = 3;
+
+    // Path segment types (FPDFPathSegment_GetType)
+    public const int FPDF_PATHSEGMENT_LINETO = 0;
+    public const int FPDF_PATHSEGMENT_BEZIERTO = 1;
+    public const int FPDF_PATHSEGMENT_MOVETO = 2;
+
+    // Line join and cap styles
+    public const int FPDF_LINEJOIN_ROUND = 1;
+    public const int FPDF_LINECAP_ROUND = 1;
 
     // Form field types (FPDFAnnot_GetFormFieldType / FPDF_GetFormType)
     public const int FPDF_FORMFIELD_UNKNOWN = 0;

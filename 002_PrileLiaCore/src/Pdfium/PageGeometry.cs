@@ -58,7 +58,7 @@ public readonly record struct PageGeometry(float Left, float Bottom, float Right
     /// displayed height, so an upright item placed with it reads upright on
     /// screen whatever the page's rotation.
     /// </summary>
-    public (double A, double B, double C, double D, double E, double F) UprightMatrix(DisplayRect r)
+    public (double a, double b, double c, double d, double e, double f) UprightMatrix(DisplayRect r)
     {
         // Displayed y grows downward, so r.Y + r.H is the bottom edge. At Rotation 0 on a 612x792
         // box, r=(100,100,50,20) yields (50,0,0,20,100,672).

@@ -8,10 +8,10 @@ public sealed record VectorPath(IReadOnlyList<PathOp> Ops, Rgba? Stroke, double 
     Rgba? Fill, bool EvenOdd = false, float[]? Dash = null);
 
 /// <summary>One decoded image in display space.</summary>
-public sealed record PageImageItem(byte[] Bgra, int PixelWidth, int PixelHeight, DisplayRect Rect);
+public sealed record PageImageItem(byte[] Bgra, int Width, int Height, DisplayRect Rect);
 
 /// <summary>Vector paths and decoded images extracted from a page, in display space.</summary>
-public sealed record PageDrawing(double PageWidth, double PageHeight,
+public sealed record PageDrawing(double Width, double Height,
     IReadOnlyList<VectorPath> Paths, IReadOnlyList<PageImageItem> Images, bool HasText);
 
 public sealed partial class PdfDocument

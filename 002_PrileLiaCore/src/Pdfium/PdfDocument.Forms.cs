@@ -12,7 +12,7 @@ public enum AnnotType { Unknown = 0, Text = 1, Link = 2, FreeText = 3, Line = 4,
     StrikeOut = 12, Stamp = 13, Ink = 15, Popup = 16, Widget = 20 }
 
 /// <summary>One annotation/form widget on a page. <paramref name="Rect"/> is in display space.</summary>
-public sealed record AnnotInfo(int Index, int Subtype, DisplayRect Rect, string? Contents, string? Tag);
+public sealed record AnnotInfo(int Index, int Subtype, DisplayRect Rect, string? Contents, string? NorneriaTag);
 
 public sealed partial class PdfDocument
 {
@@ -305,7 +305,7 @@ public sealed partial class PdfDocument
                     throw new PdfException("The stamp could not be added.");
                 }
                 Native.FPDFAnnot_SetFlags(a, Native.FPDF_ANNOT_FLAG_PRINT);
-                // GetAnnotations reports this key as Tag.
+                // GetAnnotations reports this key as NorneriaTag.
                 Native.FPDFAnnot_SetStringValue(a, "NorneriaTag", tag);
                 if (name != null) Native.FPDFAnnot_SetStringValue(a, "Contents", name);
             }
@@ -313,8 +313,8 @@ public sealed partial class PdfDocument
         });
 
     /// <summary>Returns the BGRA pixels behind a stamp annotation, or null if not one.</summary>
-    public (byte[] Bgra, int W, int H)? GetStampImage(int pageIndex, int annotIndex) =>
-        WithPage<(byte[] Bgra, int W, int H)?>(pageIndex, page =>
+    public (byte[] Pixels, int Width, int Height)? GetStampImage(int pageIndex, int annotIndex) =>
+        WithPage<(byte[] Pixels, int Width, int Height)?>(pageIndex, page =>
         {
             IntPtr a = Native.FPDFPage_GetAnnot(page, annotIndex);
             if (a == IntPtr.Zero) return null;

@@ -24,7 +24,7 @@ public readonly record struct Anchor(HAnchor H, VAnchor V, double Dx, double Dy,
         var vc = r.Y + r.H / 2 - pageH / 2;
         var h = Math.Abs(hc) < pageW * 0.06 ? HAnchor.Center
               : left <= right ? HAnchor.Left : HAnchor.Right;
-        var v = Math.Abs(vc) < pageH * 0.06 ? VAnchor.Center
+        var v = Math.Abs(vc) < pageH * 0.06 ? VAnchor.Middle
               : top <= bottom ? VAnchor.Top : VAnchor.Bottom;
         var dx = h == HAnchor.Left ? left : h == HAnchor.Right ? right : hc;
         var dy = v == VAnchor.Top ? top : v == VAnchor.Bottom ? bottom : vc;
@@ -56,8 +56,8 @@ public sealed record ApplyOptions
 {
     public PageRule Rule { get; init; } = PageRule.AllExceptCurrent;
     public string Range { get; init; } = "";
-    public PositionMode Position { get; init; } = PositionMode.SamePosition;
-    public SizeMode Size { get; init; } = SizeMode.KeepSize;
+    public PositionMode Position { get; init; } = PositionMode.SameCorner;
+    public SizeMode Size { get; init; } = SizeMode.Fixed;
     public bool AvoidText { get; init; } = true;
     public bool SkipBlankPages { get; init; }
 }

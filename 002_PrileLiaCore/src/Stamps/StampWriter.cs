@@ -41,7 +41,7 @@ public static class StampWriter
     /// in TakeEditable. A missing group is written empty, fails Guid.TryParse and reads back as
     /// null.
     /// </summary>
-    private static string Tag(StampPlacement p) => FormattableString.Invariant(
+    private static string Tag(StampPlacement p) => string.Create(CultureInfo.InvariantCulture,
         $"{TagPrefix}asset={p.AssetId};group={p.Group?.ToString("N") ?? ""};" +
         $"rot={p.Rotation:0.###};op={p.Opacity:0.###};x={p.Rect.X:0.###};y={p.Rect.Y:0.###};" +
         $"w={p.Rect.W:0.###};h={p.Rect.H:0.###}");

@@ -257,7 +257,7 @@ public static class PageObjects
         // baseline offset.
         double y0 = block.FirstBaseline - block.Box.Y + box.Y - res.Baseline;
         var page = new PdfTextWriter(doc, block.Page);
-        page.Add(res, x0, y0, 1, false, boxId: boxId);
+        page.Add(res, x0, y0, 1, false, id: boxId);
         page.Commit();
     }
 

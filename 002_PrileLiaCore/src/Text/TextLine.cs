@@ -23,7 +23,7 @@ public sealed class TextLine
     /// <summary>Visual indices in logical reading order (reversed where RTL).</summary>
     public required System.Collections.Generic.IReadOnlyList<int> Logical { get; init; }
     public required string Text { get; init; }
-    /// <summary>Visual char offset -> Pdfium text-page char index.</summary>
+    /// <summary>Per logical index: where that unit's text starts in <see cref="Text"/>.</summary>
     public required System.Collections.Generic.IReadOnlyList<int> Offsets { get; init; }
     /// <summary>Baseline y in display coordinates (down positive).</summary>
     public required double Baseline { get; init; }

@@ -19,7 +19,7 @@ public sealed record TextSpec
     /// <summary>Wrap width in PDF points; null for no wrapping.</summary>
     public double? MaxWidth { get; init; }
 
-    public TextAlign Align { get; init; } = TextAlign.Left;
+    public TextAlign Align { get; init; } = TextAlign.Start;
 
     /// <summary>Script direction; null = follow the content.</summary>
     public bool? RightToLeft { get; init; }
