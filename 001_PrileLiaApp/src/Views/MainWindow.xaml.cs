@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using PrileLia.App.Documents;
-using PrileLia.App.Iso;
 using PrileLia.App.Services;
 using PrileLia.Core;
 using PrileLia.Core.Dwf;
@@ -274,7 +273,7 @@ public partial class MainWindow
         {
             // Bring the dirty tab forward so the save question visibly refers to it.
             Activate(tab);
-            var answer = await Dialogs.AskSave(tab.Session.Title);
+            var answer = await Dialogs.AskSaveChanges(tab.Session.Title);
             if (answer is null) return false;
             // A failed save leaves the tab open with its changes.
             if (answer.Value && !await tab.View.Save(false)) return false; // keep open on failed save
