@@ -3,6 +3,7 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Documents;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -113,8 +114,7 @@ public class Button : System.Windows.Controls.Button
 public class TextBox : System.Windows.Controls.TextBox
 {
     public static readonly DependencyProperty PlaceholderTextProperty = DependencyProperty.Register(
-        nameof(PlaceholderText), typeof(string), typeof(TextBox),
-        new PropertyMetadata("", (d, e) => ((TextBox)d)._placeholder.InvalidateVisual()));
+        nameof(PlaceholderText), typeof(string), typeof(TextBox), new PropertyMetadata(""));
 
     private readonly Placeholder _placeholder;
     private AdornerLayer? _layer;
@@ -134,30 +134,43 @@ public class TextBox : System.Windows.Controls.TextBox
     protected override void OnTextChanged(System.Windows.Controls.TextChangedEventArgs e)
     {
         base.OnTextChanged(e);
-        _placeholder.InvalidateVisual();
+        _placeholder.Visibility = Text.Length == 0 ? Visibility.Visible : Visibility.Hidden;
     }
 
-    /// <summary>Draws the placeholder over the empty box; clicks pass through to it.</summary>
+    /// <summary>Shows the placeholder over the empty box; clicks pass through to it.</summary>
     private sealed class Placeholder : Adorner
     {
-        private readonly TextBox _box;
+        private readonly System.Windows.Controls.TextBlock _text = new() { Foreground = Brushes.Gray };
 
         public Placeholder(TextBox box) : base(box)
         {
-            _box = box;
             IsHitTestVisible = false;
+            _text.SetBinding(System.Windows.Controls.TextBlock.TextProperty, new Binding(nameof(PlaceholderText)) { Source = box });
+            _text.SetBinding(System.Windows.Controls.TextBlock.FontSizeProperty, new Binding(nameof(FontSize)) { Source = box });
+            _text.SetBinding(System.Windows.Controls.TextBlock.FontFamilyProperty, new Binding(nameof(FontFamily)) { Source = box });
+            AddVisualChild(_text);
         }
 
-        protected override void OnRender(DrawingContext dc)
+        protected override int VisualChildrenCount => 1;
+        protected override Visual GetVisualChild(int index) => _text;
+
+        protected override Size MeasureOverride(Size constraint)
         {
-            if (_box.Text.Length > 0 || string.IsNullOrEmpty(_box.PlaceholderText)) return;
-            var text = new FormattedText(_box.PlaceholderText, CultureInfo.CurrentUICulture, _box.FlowDirection,
-                new Typeface(_box.FontFamily, _box.FontStyle, _box.FontWeight, _box.FontStretch), _box.FontSize,
-                Brushes.Gray, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-            dc.DrawText(text, new Point(_box.Padding.Left + 4, (_box.ActualHeight - text.Height) / 2));
+            _text.Measure(constraint);
+            return AdornedElement.RenderSize;
+        }
+
+        protected override Size ArrangeOverride(Size size)
+        {
+            var pad = ((TextBox)AdornedElement).Padding;
+            _text.Arrange(new Rect(pad.Left + 4, (size.Height - _text.DesiredSize.Height) / 2,
+                Math.Max(0, size.Width - pad.Left - pad.Right - 8), _text.DesiredSize.Height));
+            return size;
         }
     }
 }
+
+public delegate void NumberBoxValueChangedEvent(object sender, NumberBoxValueChangedEventArgs args);
 
 public class NumberBoxValueChangedEventArgs(double? oldValue, double? newValue) : RoutedEventArgs
 {
@@ -173,7 +186,7 @@ public class NumberBox : TextBox
 {
     private double? _value;
 
-    public event EventHandler<NumberBoxValueChangedEventArgs>? ValueChanged;
+    public event NumberBoxValueChangedEvent? ValueChanged;
 
     public double Minimum { get; set; } = double.MinValue;
     public double Maximum { get; set; } = double.MaxValue;

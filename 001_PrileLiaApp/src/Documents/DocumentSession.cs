@@ -1,5 +1,6 @@
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
+using PrileLia.App.Services;
 using PrileLia.Core;
 using PrileLia.Core.Dwf;
 using PrileLia.Core.Imaging;
@@ -46,6 +47,9 @@ public sealed partial class DocumentSession : ObservableObject, IDisposable
     /// in <see cref="DocumentChange.Pages"/>; null means "re-render everything visible".</summary>
     public event Action<DocumentChange>? Changed;
 
+    /// <summary>Form filling in this document.</summary>
+    public DocumentForms Forms { get; }
+
     /// <summary>Per-page geometry snapshot. Refreshed when the page layout changes.</summary>
     public IReadOnlyList<PageGeometry> Pages { get; private set; } = Array.Empty<PageGeometry>();
 
@@ -57,6 +61,7 @@ public sealed partial class DocumentSession : ObservableObject, IDisposable
     {
         Doc = doc;
         Password = password;
+        Forms = new DocumentForms(this);
         FilePath = path;
         Title = path is null ? "" : Path.GetFileName(path);
         RefreshPages();

@@ -25,6 +25,8 @@ public sealed class AppSettings
     public string Language { get; set; } = "system";
     public AppTheme Theme { get; set; } = AppTheme.System;
     public bool AutoCheckUpdates { get; set; } = true;
+    /// <summary>Where the signed release manifest is fetched from; a try can point it at this machine.</summary>
+    public string UpdateFeed { get; set; } = "https://pdfmaker.example/releases/manifest-v1.txt";
 
     /// <summary>The saved settings; defaults when there is no file or it cannot be read.</summary>
     public static AppSettings Load()

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using PrileLia.App.Services;
-using PrileLia.Core.Editing;
 using PrileLia.Core.Imaging;
 using PrileLia.Core.Pdfium;
 using PrileLia.Core.Stamps;
@@ -103,10 +102,13 @@ public sealed partial class PdfViewer
         if (_editor is not null
             && (e.OriginalSource is not DependencyObject o2 || !IsInside(o2, _editor)))
         {
+            // The tool is read before committing, because committing new text switches it to
+            // EditObjects.
+            bool adding = Tool == ViewerTool.AddText;
             CommitEditor();
             // With AddText, a click while an editor is open only closes it. The next click opens a
             // new editor.
-            if (Tool == ViewerTool.AddText)
+            if (adding)
                 return; // the first click only commits
         }
 
@@ -368,13 +370,13 @@ public sealed partial class PdfViewer
                         break;
                     }
                     var updated = StampFromDrag(ToPagePoint(_dragPage, surface), done);
-                    // An undo step is recorded only when the stamp actually changed. Coalescing
-                    // lets repeated adjustments merge.
+                    // An undo step is recorded only when the stamp actually changed. A move
+                    // takes the stamp's group along.
                     if (updated != _dragOriginal)
                         UpdateStamp(_dragOriginal, updated,
                                     Loc.T(done == Drag.RotateStamp ? "Undo.RotateStamp"
                                         : done == Drag.MoveStamp ? "Undo.MoveStamp" : "Undo.ResizeStamp"),
-                                    coalesce: true);
+                                    onlyThis: done != Drag.MoveStamp);
                     _dragOriginal = null;
                 }
                 break;
@@ -389,7 +391,7 @@ public sealed partial class PdfViewer
                     var color = InkColor;
                     var width = InkWidth;
                     Session!.Mutate(Loc.T("Undo.Draw"),
-                        d => d.AddInk(page, [pts], color, width), [page], dirty: false);
+                        d => d.AddInk(page, [pts], color, width), [page]);
                 }
                 _preview = null;
                 break;
@@ -518,7 +520,7 @@ public sealed partial class PdfViewer
                                                      Math.Max(160, TextSize * 14), TextSize * 1.6), null);
                 }, SymbolRegular.TextNumberFormat24),
                 Services.Menus.Item(Loc.T("Menu.AddNoteHere"), () => AddNote(page, pt),
-                                    SymbolRegular.StickyNote24),
+                                    SymbolRegular.CommentNote24),
                 Services.Menus.Item(Loc.T("Menu.AddImage"), BeginAddImage, SymbolRegular.ImageAdd24),
                 new Separator(),
                 Services.Menus.Item(Loc.T("Menu.SelectAll"), () => SelectAllText(page),

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using PrileLia.App.Services;
 using PrileLia.Core.Imaging;
 using PrileLia.Core.Pdfium;
 using PrileLia.Core.Stamps;
@@ -120,7 +121,7 @@ public sealed partial class PdfViewer : Grid
         }
     }
 
-    private void AddSelectionChrome(Canvas o, DisplayRect r, double rotation, bool rotatable, bool linked = false)
+    private void AddSelectionChrome(Canvas o, DisplayRect r, double rotation, bool rotatable = false, bool linked = false)
     {
         double hair = 1.0 / Scale;
         double handle = 9.0 / Scale;
@@ -205,15 +206,51 @@ public sealed partial class PdfViewer : Grid
     public void UpdateStamp(StampPlacement before, StampPlacement after, string label, bool onlyThis = true)
     {
         if (Session is null) return;
+        var pages = Session.Pages;
         Session.EditStamps(label, list =>
         {
             // The entry is matched by before.Id. If no match is found, the list is left unchanged.
             int i = list.FindIndex(x => x.Id == before.Id);
             if (i >= 0) list[i] = after;
+            if (onlyThis || before.Group is null) return;
+            // The rest of the group moves by the same offset, each kept on its own page.
+            double dx = after.Rect.X - before.Rect.X, dy = after.Rect.Y - before.Rect.Y;
+            for (int k = 0; k < list.Count; k++)
+                if (k != i && list[k].Group == before.Group)
+                    list[k] = list[k] with { Rect = PlacementPlanner.Clamp(list[k].Rect with
+                        { X = list[k].Rect.X + dx, Y = list[k].Rect.Y + dy },
+                        pages[list[k].Page].Width, pages[list[k].Page].Height) };
         });
         // This is re-read from the list, so it becomes null if after.Id is not stored.
         SelectedStamp = Session.Stamps.FirstOrDefault(x => x.Id == after.Id);
         SelectionChanged?.Invoke();
+    }
+
+    /// <summary>Sets the selected stamp's width in millimetres; the height keeps its aspect.</summary>
+    public void ResizeSelected(double widthMm)
+    {
+        if (SelectedStamp is not { } s || Session is null) return;
+        double w = Core.Stamps.Units.MmToPt(widthMm);
+        if (Math.Abs(w - s.Rect.W) < 0.01) return;
+        var geo = Session.Pages[s.Page];
+        var r = PlacementPlanner.Clamp(s.Rect with { W = w, H = w * s.Rect.H / Math.Max(0.01, s.Rect.W) }, geo.Width, geo.Height);
+        UpdateStamp(s, s with { Rect = r }, Services.Loc.T("Undo.ResizeStamp"));
+    }
+
+    /// <summary>Turns the selected stamp to an angle in degrees, stored as 0..360.</summary>
+    public void RotateSelectedTo(double degrees)
+    {
+        if (SelectedStamp is not { } s) return;
+        double a = (degrees % 360 + 360) % 360;
+        if (Math.Abs(a - s.Rotation) < 0.01) return;
+        UpdateStamp(s, s with { Rotation = a }, Services.Loc.T("Undo.RotateStamp"));
+    }
+
+    /// <summary>Sets the selected stamp's opacity.</summary>
+    public void SetOpacity(double value)
+    {
+        if (SelectedStamp is not { } s || Math.Abs(value - s.Opacity) < 0.001) return;
+        UpdateStamp(s, s with { Opacity = value }, Services.Loc.T("Props.Opacity"));
     }
 
     public void DeleteStamp(StampPlacement s, bool wholeGroup)
@@ -254,12 +291,8 @@ public sealed partial class PdfViewer : Grid
     private ContextMenu StampMenu(StampPlacement s)
     {
         var cm = new ContextMenu { FlowDirection = Services.Loc.Flow };
-        var apply = Item("Stamp.ApplyToPages", () =>
-        {
-            var keep = s with { Id = Guid.NewGuid(), Group = null,
-                Rect = s.Rect with { X = s.Rect.X + 14 } };
-            Session?.EditStamps(Services.Loc.T("Undo.PlaceStamp"), list => list.Add(keep));
-        }, "DocumentCopy24");
+        // The host's dialog picks the target pages.
+        var apply = Item("Stamp.ApplyToPages", () => ApplyToPagesRequested?.Invoke(s), "DocumentCopy24");
         apply.FontWeight = FontWeights.SemiBold;
         cm.Items.Add(apply);
         cm.Items.Add(new Separator());
@@ -295,12 +328,16 @@ public sealed partial class PdfViewer : Grid
         return cm;
     }
 
+    /// <summary>A menu entry: a string key, its action and the name of its SymbolRegular icon.</summary>
+    private static MenuItem Item(string key, Action onClick, string symbolName)
+        => Services.Menus.Item(Services.Loc.T(key), onClick, Enum.Parse<Wpf.Ui.Controls.SymbolRegular>(symbolName));
+
     // ---------- AcroForm ----------
 
     private IReadOnlyList<Core.Forms.FormField> Fields(int page)
     {
         // Documents without a form return empty before the cache is touched.
-        if (Session is null || Session.Doc.FormType == Core.Forms.FormType.None) return [];
+        if (Session is null || Session.Doc.FormType == 0) return [];
         if (!_fieldsCache.TryGetValue(page, out var v))
         {
             // A failed read is cached as empty, so it is not retried on every refresh.
@@ -355,7 +392,7 @@ public sealed partial class PdfViewer : Grid
                     Add(o, tb, r.X, r.Y);
                     break;
 
-                case Core.Forms.FieldKind.Check:
+                case Core.Forms.FieldKind.CheckBox:
                 case Core.Forms.FieldKind.Radio:
                     var check = new Border
                     {
@@ -365,9 +402,9 @@ public sealed partial class PdfViewer : Grid
                     };
                     check.MouseLeftButtonUp += (_, e) =>
                     {
-                        if (Session!.Edit.CurrentTool != ViewerTool.Select) return;
+                        if (Tool != ViewerTool.Select) return;
                         Activate(page);
-                        Session!.Forms.Toggle(f.Name);
+                        Session!.Forms.Toggle(f.Name, f.ExportValue);
                         e.Handled = true;
                     };
                     // Handling the press stops it from reaching handlers further up, which would
@@ -376,8 +413,8 @@ public sealed partial class PdfViewer : Grid
                     Add(o, check, r.X, r.Y);
                     break;
 
-                case Core.Forms.FieldKind.Combo:
-                case Core.Forms.FieldKind.List:
+                case Core.Forms.FieldKind.ComboBox:
+                case Core.Forms.FieldKind.ListBox:
                     var cb = new ComboBox
                     {
                         Width = r.W, Height = Math.Max(r.H, 14),
@@ -399,5 +436,22 @@ public sealed partial class PdfViewer : Grid
                     break;
             }
         }
+    }
+
+    /// <summary>Makes the page of the form field being worked in the current page, without scrolling.</summary>
+    private void Activate(int page)
+    {
+        if (page == CurrentPage) return;
+        CurrentPage = page;
+        CurrentPageChanged?.Invoke();
+    }
+
+    /// <summary>Rebuilds every page view over a document the session has just swapped in.</summary>
+    private void ReloadPages(PdfDocument fresh)
+    {
+        if (Session?.Doc != fresh) return;
+        InvalidateCaches();
+        ClearViews();
+        Relayout(true);
     }
 }

@@ -35,6 +35,8 @@ public sealed partial class PdfViewer : Grid
     /// position, not the stored one.
     /// </summary>
     private PrileLia.Core.Pdfium.AnnotInfo? _selectedNote;
+    /// <summary>The page of <see cref="_selectedNote"/>; later clicks move _dragPage elsewhere.</summary>
+    private int _selectedNotePage;
     private PrileLia.Core.Pdfium.DisplayRect _noteBoxBefore;
     private Border? _notePopup;
     /// <summary>
@@ -87,10 +89,10 @@ public sealed partial class PdfViewer : Grid
             try
             {
                 a = Session.Doc.GetAnnotations(page)
-                    .Where(x => x.NorneriaTag == null && x.Subtype is (int)AnnotSubtype.Text or (int)AnnotSubtype.FreeText or (int)AnnotSubtype.Line
-                                or (int)AnnotSubtype.Square or (int)AnnotSubtype.Circle or (int)AnnotSubtype.Highlight
-                                or (int)AnnotSubtype.Underline or (int)AnnotSubtype.Squiggly or (int)AnnotSubtype.StrikeOut
-                                or (int)AnnotSubtype.Ink)
+                    .Where(x => x.NorneriaTag == null && x.Subtype is (int)AnnotType.Text or (int)AnnotType.FreeText or (int)AnnotType.Line
+                                or (int)AnnotType.Square or (int)AnnotType.Circle or (int)AnnotType.Highlight
+                                or (int)AnnotType.Underline or (int)AnnotType.Squiggly or (int)AnnotType.StrikeOut
+                                or (int)AnnotType.Ink)
                     .ToList();
             }
             catch { a = Array.Empty<AnnotInfo>(); }
@@ -105,19 +107,19 @@ public sealed partial class PdfViewer : Grid
     /// </summary>
     private AnnotInfo? CommentAt(int page, Point pt) =>
         CommentsOf(page).Where(a => a.Rect.Inflate(2).Contains(pt.X, pt.Y))
-            .OrderBy(a => a.Subtype is (int)AnnotSubtype.Text ? 0 : 1)
+            .OrderBy(a => a.Subtype is (int)AnnotType.Text ? 0 : 1)
             .ThenBy(a => a.Rect.W * a.Rect.H).FirstOrDefault();
 
     private void AddAnnotOverlay(Canvas o, int page)
     {
-        if (Tool is not (ViewerTool.Comment or ViewerTool.Highlight or ViewerTool.Note))
+        if (Tool is not (ViewerTool.Select or ViewerTool.Note))
         {
             // The card can stay open after switching to another tool, so it is re-parented even
             // when no icons are drawn.
             if (_notePopupFor is { } npp && npp.Item1 == page) ReattachPopup(o);
             return;
         }
-        foreach (var a in CommentsOf(page).Where(a => a.Subtype == (int)AnnotSubtype.Text))
+        foreach (var a in CommentsOf(page).Where(a => a.Subtype == (int)AnnotType.Text))
         {
             // While this note is being dragged, its live rect is drawn instead of the stored one,
             // so the icon follows the mouse before anything is saved.
@@ -151,8 +153,9 @@ public sealed partial class PdfViewer : Grid
     private bool NoteDown(int page, MouseButtonEventArgs e)
     {
         var a = (e.OriginalSource as FrameworkElement)?.Tag as AnnotInfo;
-        if (a == null || a.Subtype != (int)AnnotSubtype.Text) return false;
+        if (a == null || a.Subtype != (int)AnnotType.Text) return false;
         _selectedNote = a;
+        _selectedNotePage = page;
         _noteBoxBefore = a.Rect;
         _dragPage = page;
         _drag = Drag.MoveNote;
@@ -197,8 +200,9 @@ public sealed partial class PdfViewer : Grid
         CloseNotePopup();
         if (Session == null) return;
         _selectedNote = note;
+        _selectedNotePage = page;
         var det = Session.Doc.GetAnnotationDetails(page, note.Index);
-        var author = det.author; var modified = det.modified;
+        var author = det.Author; var modified = det.Modified;
         var card = new StackPanel { Width = 260 };
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
         var close = new Wpf.Ui.Controls.Button
@@ -241,8 +245,9 @@ public sealed partial class PdfViewer : Grid
         var act = new DockPanel { Margin = new Thickness(0, 8, 0, 0), LastChildFill = false };
         var del = new Wpf.Ui.Controls.Button { Content = Loc.T("Note.Delete"), Appearance = Wpf.Ui.Controls.ControlAppearance.Secondary, Padding = new Thickness(10, 4, 10, 4) };
         // The card is closed before deleting, so the card's own state is gone before the
-        // annotation is removed.
-        del.Click += (_, _) => { CloseNotePopup(); DeleteComment(page, note); };
+        // annotation is removed. The new-note marker is dropped first, so closing does not
+        // delete a new empty note that DeleteComment then removes again.
+        del.Click += (_, _) => { _newNote = null; CloseNotePopup(); DeleteComment(page, note); };
         var save = new Wpf.Ui.Controls.Button { Content = Loc.T("Common.Save"), Appearance = Wpf.Ui.Controls.ControlAppearance.Primary, Padding = new Thickness(12, 4, 12, 4) };
         save.Click += (_, _) => CommitNotePopup();
         DockPanel.SetDock(save, Dock.Right);
@@ -312,9 +317,9 @@ public sealed partial class PdfViewer : Grid
 
     private bool DeleteSelectedNote()
     {
-        // Does nothing while a card is open. _dragPage is taken as the page of the selected note.
+        // Does nothing while a card is open.
         if (_selectedNote is not { } a || _notePopup != null) return false;
-        var page = _dragPage;
+        var page = _selectedNotePage;
         if (!CommentsOf(page).Any(x => x.Index == a.Index)) return false;
         DeleteComment(page, a);
         return true;
@@ -384,19 +389,19 @@ public sealed partial class PdfViewer : Grid
         var m = PrileLia.App.Services.Menus.Create();
         // Text annotations are notes with their own popup; other subtypes only offer editing when
         // they already hold contents.
-        if (a.Subtype == AnnotInfo.Types.Text)
+        if (a.Subtype == (int)AnnotType.Text)
         {
             PrileLia.App.Services.Menus.Add(m, PrileLia.App.Services.Menus.Item(
                 Loc.T("Note.Open"), () => OpenNotePopup(page, a), SymbolRegular.CommentNote24, null, true, true));
         }
-        if (!string.IsNullOrWhiteSpace(a.Contents) && a.Subtype != AnnotInfo.Types.Text)
+        if (!string.IsNullOrWhiteSpace(a.Contents) && a.Subtype != (int)AnnotType.Text)
         {
             PrileLia.App.Services.Menus.Add(m, PrileLia.App.Services.Menus.Item(
                 Loc.T("Note.EditComment"), () => OpenNotePopup(page, a), SymbolRegular.ChatAdd24));
         }
         var colors = NoteColors.Select(c =>
         {
-            var it = PrileLia.App.Services.Menus.Item(Loc.T(c.Label), () =>
+            var it = PrileLia.App.Services.Menus.Item(Loc.T(c.Key), () =>
             {
                 // The colour change goes through the session with an undo label and the affected
                 // page. The page's annotation cache is then dropped, so the next read sees the new
@@ -459,6 +464,8 @@ public sealed partial class PdfViewer : Grid
 
     private void OnDocumentChanged(DocumentChange change)
     {
+        // The caches are dropped before anything below redraws an overlay from them.
+        if (!change.StampsOnly) InvalidateCaches(change.Pages);
         // Anything affecting layout (page count, page size, structural edits such as
         // delete/insert/rotate) must rebuild the scene first.
         if (change.Layout || (change.Pages is null && !change.StampsOnly))
@@ -900,7 +907,7 @@ public sealed partial class PdfViewer : Grid
         SetZoom(e.Delta > 0 ? NextStep(Zoom, +1) : NextStep(Zoom, -1), p);
     }
 
-    private (int page, Point pagePoint)? HitPage(Point surfacePoint)
+    private (int page, Point pt)? HitPage(Point surfacePoint)
     {
         for (var i = 0; i < _rects.Count; i++)
         {
@@ -923,6 +930,17 @@ public sealed partial class PdfViewer : Grid
     }
 
     internal PageView? ViewOf(int page) => _views.GetValueOrDefault(page);
+
+    /// <summary>Re-reads and redraws one page after its content changed outside the session's notice.</summary>
+    public void Refresh(int page)
+    {
+        InvalidateCaches([page]);
+        if (ViewOf(page) is { } v)
+        {
+            RequestRender(v, true);
+            RefreshOverlay(v);
+        }
+    }
 
     public void RedrawAll()
     {
@@ -1005,6 +1023,9 @@ public sealed partial class PdfViewer : Grid
         _surface.MouseLeftButtonDown += OnDown;
         _surface.MouseMove += OnMove;
         _surface.MouseLeftButtonUp += OnUp;
+        // The middle button pans with any tool.
+        _surface.MouseDown += (s, e) => { if (e.ChangedButton == MouseButton.Middle) OnDown(s, e); };
+        _surface.MouseUp += (s, e) => { if (e.ChangedButton == MouseButton.Middle) OnUp(s, e); };
         _surface.MouseRightButtonUp += OnRightUp;
         KeyDown += OnKey;
     }
@@ -1133,7 +1154,7 @@ public sealed partial class PdfViewer : Grid
         {
             if (SelectedStamp is not null)
             {
-                DeleteStamp(SelectedStamp);
+                DeleteStamp(SelectedStamp, false);
                 e.Handled = true;
             }
             else if (DeleteSelectedItem())
@@ -1249,7 +1270,7 @@ public sealed partial class PdfViewer : Grid
             img.RenderTransform = new RotateTransform(preview.Rotation);
         }
         if (v.Overlay.Children.OfType<Canvas>().LastOrDefault() is { } marquee) v.Overlay.Children.Remove(marquee);
-        AddSelectionChrome(v.Overlay, preview.Rect, preview.Rotation, snap: true, group: preview.Group is not null);
+        AddSelectionChrome(v.Overlay, preview.Rect, preview.Rotation, rotatable: true, linked: preview.Group is not null);
     }
 
     private double ToPdfX(int page, Point pt) => Session.Pages[page].ToPage(pt.X, pt.Y).X;
@@ -1350,7 +1371,7 @@ public sealed partial class PdfViewer : Grid
         int page = _dragPage;
         var color = InkColor;
         double width = InkWidth;
-        Session.Mutate(Loc.T("Undo.Draw"), doc => doc.AddPath(page, ops, color, width), [page]);
+        Session.Mutate(Loc.T("Undo.Draw"), doc => doc.AddPath(page, ops, color, width, null), [page]);
     }
 
     private async Task AddNote(int page, Point pt)
@@ -1556,7 +1577,7 @@ public sealed partial class PdfViewer : Grid
         {
             Text = content, FontFamily = family, Size = size,
             Bold = bold, Italic = italic, Color = color,
-            Align = TextAlign.Left,
+            Align = TextAlign.Start,
             RightToLeft = rtl && TextLayout.ContainsRtl(content) ? true : null,
         };
         var layout = TextLayout.Layout(spec2);
@@ -1854,10 +1875,10 @@ public sealed partial class PdfViewer : Grid
             }
             else
             {
-                // Operator precedence makes this (Kind == Form) XOR Shift: forms keep their aspect
-                // ratio by default and Shift frees them, while other items are free by default and
-                // Shift locks the ratio.
-                bool keepRatio = item.Kind == PageItemKind.Form ^ (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
+                // Operator precedence makes this (Kind == Group) XOR Shift: groups (form objects
+                // holding an image) keep their aspect ratio by default and Shift frees them, while
+                // other items are free by default and Shift locks the ratio.
+                bool keepRatio = item.Kind == PageItemKind.Group ^ (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
                 double fx = _itemHandle!.Contains('w') ? orig.Right : orig.X;
                 double fy = _itemHandle.Contains('n') ? orig.Bottom : orig.Y;
                 // Each side is at least 4 units. With a locked ratio, a 100×50 box dragged to w =
@@ -1918,6 +1939,32 @@ public sealed partial class PdfViewer : Grid
             _guideY = gy;
         }
         return r;
+    }
+
+    /// <summary>Snap state shared by the X and Y passes of one move.</summary>
+    private struct SnapHit
+    {
+        /// <summary>The farthest an edge may sit from a target line and still snap, in page units.</summary>
+        public double reach;
+    }
+
+    /// <summary>
+    /// Snaps whichever edge (start, end or centre) lies nearest a target line within reach: the
+    /// shift that puts it on the line and the line itself for the guide, or (0, null) when none is
+    /// in reach.
+    /// </summary>
+    private static (double delta, double? guide) Snap(double[] edges, List<double> targets, ref SnapHit hit)
+    {
+        double best = hit.reach;
+        (double, double?) found = (0, null);
+        foreach (var e in edges)
+            foreach (var t in targets)
+                if (Math.Abs(t - e) <= best)
+                {
+                    best = Math.Abs(t - e);
+                    found = (t - e, t);
+                }
+        return found;
     }
 
     private ImageSource? Snapshot(int page, DisplayRect box)
@@ -2097,6 +2144,16 @@ public sealed partial class PdfViewer : Grid
         return true;
     }
 
+    /// <summary>Deletes the selected object; for buttons that take an action.</summary>
+    public void DeleteSelectedObject() => DeleteSelectedItem();
+
+    /// <summary>Re-draws the selected text in another font, weight or size.</summary>
+    public void SetSelectedFont(string family, bool bold, double? size = null)
+        => RestyleSelectedText(family, size, null, bold);
+
+    /// <summary>Re-draws the selected text in another colour.</summary>
+    public void SetSelectedTextColor(Rgba color) => RestyleSelectedText(color: color);
+
     /// <summary>
     /// Re-draws the selected text with a new font, size or colour, keeping its place.
     /// </summary>
@@ -2233,7 +2290,7 @@ public sealed partial class PdfViewer : Grid
         var accentColor = accent is SolidColorBrush sb ? sb.Color : Color.FromRgb(0x23, 0x40, 0xF0);
 
         // Outline the text and image items on the page, so what can be picked up is visible.
-        var live = _drag is Drag.MoveObject or Drag.Resize && _dragSnapshot != null && _selectedItem?.Page == page;
+        var live = _drag is Drag.MoveObject or Drag.ResizeObject && _dragSnapshot != null && _selectedItem?.Page == page;
         if (!live)
         {
             var tint = new SolidColorBrush(Color.FromArgb(90, accentColor.R, accentColor.G, accentColor.B));
@@ -2536,7 +2593,7 @@ public sealed partial class PdfViewer : Grid
         Tool = ViewerTool.AddText;
         // The editor box is at least 160 wide, otherwise 14 × the text size, and 1.6 × the size
         // tall. At size 12 that is 168 × 19.2.
-        OpenEditor(page, new DisplayRect(pt.X, pt.Y, Math.Max(160, TextSize * 14), TextSize * 1.6));
+        OpenEditor(page, new DisplayRect(pt.X, pt.Y, Math.Max(160, TextSize * 14), TextSize * 1.6), null);
         if (_editor != null)
         {
             _editor.Text = text;
@@ -2563,6 +2620,25 @@ public sealed partial class PdfViewer : Grid
     }
 
     // ---- text selection state ---------------------------------------------
+
+    /// <summary>
+    /// Development: starts moving the selected object on <paramref name="page"/>, grabbed at its
+    /// centre, through the real pointer path; the object under <paramref name="at"/> is selected
+    /// first when nothing there is.
+    /// </summary>
+    internal void BeginTextDrag(int page, Point at)
+    {
+        if (_selectedItem?.Page != page) EnterEditPdf(page, at);
+        if (_selectedItem is not { } item) return;
+        _dragPage = page;
+        _dragStart = new Point(_rects[page].X + (item.Box.X + item.Box.W / 2) * Scale, _rects[page].Y + (item.Box.Y + item.Box.H / 2) * Scale);
+        BeginItemDrag(Drag.MoveObject);
+        // No real button is held, so the capture that BeginItemDrag takes is released.
+        _surface.ReleaseMouseCapture();
+    }
+
+    /// <summary>Development: moves the drag begun by BeginTextDrag so the object's centre is at a page point.</summary>
+    internal void UpdateTextDrag(Point to) => ObjectsMove(to);
 
     /// <summary>Test hook: drags the selected object by (dx,dy) through the real pointer path.</summary>
     internal void DevDragPreview(double dx, double dy)

@@ -120,7 +120,7 @@ public sealed class LibraryWindow : NorneriaDialog
             }));
             actions.Children.Add(Tool(SymbolRegular.Delete24, "Library.Delete", async () =>
             {
-                if (await Dialogs.Confirm(Loc.T("Library.Delete"), Loc.F("Library.DeleteBody", asset.Name), Loc.T("Library.Delete"), danger: true))
+                if (await Dialogs.Confirm(Loc.T("Library.Delete"), Loc.F("Library.DeleteBody", asset.Name), Loc.T("Library.Delete"), destructive: true))
                 {
                     lib.Remove(asset);
                     Refresh();

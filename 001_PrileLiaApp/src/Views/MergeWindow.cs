@@ -69,7 +69,7 @@ public sealed class MergeWindow : NorneriaDialog
             Height = 34,
             Margin = new Thickness(0, 12, 0, 8)
         };
-        add.Click += (_, _) => AddFiles(Dialogs.OpenFiles(multi: true));
+        add.Click += (_, _) => AddFiles(Dialogs.OpenFiles(multiselect: true));
         panel.Children.Add(add);
 
         panel.Children.Add(_list);
@@ -108,7 +108,7 @@ public sealed class MergeWindow : NorneriaDialog
             // With no current document the dialog has no other purpose, so the picker opens at
             // once. With a current document the list starts empty.
             if (current is null && _entries.Count == 0)
-                AddFiles(Dialogs.OpenFiles(multi: true));
+                AddFiles(Dialogs.OpenFiles(multiselect: true));
         };
 
         Refresh();
@@ -409,7 +409,6 @@ public sealed class ProtectWindow : NorneriaDialog
         _open = Password("Protect.OpenPassword");
         _confirm = Password("Protect.Confirm");
         _owner = Password("Protect.OwnerPassword");
-        panel.Children.Add(Hint(Loc.T("Protect.OwnerHint")));
         panel.Children.Add(Label(Loc.T("Protect.Allow"), true, 14));
         _print = Allow("Protect.Print");
         _copy = Allow("Protect.Copy");

@@ -1,10 +1,15 @@
 using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using PrileLia.App.Documents;
 using PrileLia.App.Services;
 using PrileLia.Core.Pdfium;
 using PrileLia.Core.Stamps;
 using PrileLia.Core.Tools;
 using Wpf.Ui.Controls;
+using Button = Wpf.Ui.Controls.Button;
+using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace PrileLia.App.Views;
 
@@ -227,6 +232,7 @@ public sealed class PagesView : UserControl
         var sizes = _session.Pages.ToList();
         _session.Mutate(Loc.T("Pages.RotateUndo"),
             d => pages.ForEach(p => d.RotatePage(p, quarter)),
+            layout: true,
             stamps: list =>
             {
                 for (var i = 0; i < list.Count; i++)
@@ -272,6 +278,7 @@ public sealed class PagesView : UserControl
             return;
         _session.Mutate(Loc.T("Pages.DeleteUndo"),
             d => { foreach (var p in pages.OrderByDescending(p => p)) d.DeletePage(p); },
+            layout: true,
             stamps: list =>
             {
                 list.RemoveAll(s => pages.Contains(s.Page));
@@ -348,7 +355,7 @@ public sealed class PagesView : UserControl
                     // order.
                     pos += src.PageCount;
                 }
-            }, stamps: list =>
+            }, layout: true, stamps: list =>
             {
                 for (var i = 0; i < list.Count; i++)
                     if (list[i].Page >= at)
@@ -407,6 +414,7 @@ public sealed class PagesView : UserControl
         _session.Mutate(
             Loc.T("Pages.InsertUndo"),
             d => d.InsertBlankPage(at, size.Width, size.Height),
+            layout: true,
             stamps: list =>
             {
                 for (var i = 0; i < list.Count; i++)
@@ -429,7 +437,7 @@ public sealed class PagesView : UserControl
             var bytes = _session.Doc.SaveToBytes(false);
             using var copy = PdfDocument.Open(bytes, _session.Password);
             _session.Mutate(Loc.T("Pages.DuplicateUndo"), d => d.ImportPages(copy, pages, at),
-                stamps: list =>
+                layout: true, stamps: list =>
                 {
                     // Stamps are shifted first and copied after. Every duplicated page is below
                     // `at`, so the shift leaves it alone and the copies still match the originals.
@@ -478,7 +486,7 @@ public sealed class PagesView : UserControl
                 // A false result from MovePages is raised as an exception rather than ignored.
                 if (!d.MovePages(sorted, dest))
                     throw new InvalidOperationException("Move failed.");
-            }, stamps: list =>
+            }, layout: true, stamps: list =>
             {
                 for (var i = 0; i < list.Count; i++)
                     list[i] = list[i] with { Page = newIndex[list[i].Page] };
