@@ -51,19 +51,20 @@ public class TitleBar : System.Windows.Controls.Label
 /// <summary>The icon names the App uses.</summary>
 public enum SymbolRegular
 {
-    Add24, AppsListDetail24, ArrowBottom24, ArrowClockwise24, ArrowCounterclockwise24, ArrowDown24,
-    ArrowMove20, ArrowRotateClockwise24, ArrowRotateCounterclockwise24, ArrowSync24, ArrowTop24,
-    ArrowUp24, ChatAdd24, CheckmarkCircle24, ChevronDown20, ChevronDown24, ChevronUp20, ChevronUp24,
-    Color24, CommentNote24, ContentView24, Copy24, CopyTo24, Delete20, Delete24, DeleteDismiss24,
-    Dismiss16, Dismiss20, Dismiss24, Document24, DocumentAdd20, DocumentArrowLeft20,
-    DocumentArrowRight20, DocumentCopy24, DocumentExtract20, DocumentPageBreak20,
-    DocumentPageBreak24, DocumentPdf24, Drafting16, Drafts24, Draw24, Edit24, EditSettings24,
-    ErrorCircle24, FolderOpen24, FullScreenMaximize24, GridDots24, Highlight24, Home24, Image24,
-    ImageAdd24, Info24, Merge24, Notepad24, PanelLeftExpand24, PanelRightExpand24, Print24,
-    RotateLeft24, RotateRight24, Search24, Search48, SelectAllOn20, SelectAllOn24, Settings24,
-    ShieldKeyhole24, Shrink24, Signature24, Stamp20, Stamp24, StickyNote24, TextBold24,
-    TextEditStyle24, TextListNumberedLtr20, TextNumberFormat24, TextStrikethrough24,
-    TextUnderline24, Warning24, ZoomFit24, ZoomIn24, ZoomOut24,
+    Add24, AppsListDetail24, ArrowBottom24, ArrowDown24, ArrowMove20, ArrowRedo24,
+    ArrowRotateClockwise24, ArrowRotateCounterclockwise24, ArrowSync24, ArrowTop24, ArrowUndo24,
+    ArrowUp24, ArrowUpRight24, ChatAdd24, CheckmarkCircle24, ChevronDown20, ChevronDown24,
+    ChevronUp20, ChevronUp24, Circle24, Color24, CommentNote24, ContentView24, Copy24, CopyTo24,
+    Cursor24, Delete20, Delete24, DeleteDismiss24, Dismiss16, Dismiss20, Dismiss24, Document24,
+    DocumentAdd20, DocumentArrowLeft20, DocumentArrowRight20, DocumentCopy24, DocumentExtract20,
+    DocumentPageBreak20, DocumentPageBreak24, DocumentPdf24, Drafting16, Drafts24, Draw24, Edit24,
+    EditSettings24, ErrorCircle24, FolderOpen24, FullScreenMaximize24, GridDots24, HandLeft24,
+    Highlight24, Home24, Image24, ImageAdd24, Info24, Layer24, Line24, Merge24, MoreHorizontal24,
+    Notepad24, PanelLeftExpand24, PanelRightExpand24, Print24, RectangleLandscape24, RotateLeft24,
+    RotateRight24, Save24, SaveEdit24, ScanText24, Search24, Search48, SelectAllOn20, SelectAllOn24,
+    Settings24, ShieldDismiss24, ShieldKeyhole24, Shrink24, Signature24, Stamp20, Stamp24,
+    StickyNote24, TextBold24, Textbox24, TextEditStyle24, TextListNumberedLtr20, TextNumberFormat24,
+    TextStrikethrough24, TextUnderline24, Warning24, ZoomFit24, ZoomIn24, ZoomOut24,
 }
 
 /// <summary>Shows a plain Unicode glyph picked from the symbol's name.</summary>
@@ -72,6 +73,8 @@ public class SymbolIcon : System.Windows.Controls.TextBlock
     // First name part found wins, so the more specific parts come first.
     private static readonly (string Part, string Glyph)[] Glyphs =
     [
+        ("Undo", "↶"), ("Redo", "↷"), ("Save", "💾"), ("More", "⋯"), ("Rectangle", "▭"), ("Cursor", "↖"),
+        ("Hand", "✋"), ("ArrowUpRight", "↗"), ("Textbox", "T"),
         ("Counterclockwise", "↺"), ("RotateLeft", "↺"), ("Clockwise", "↻"), ("RotateRight", "↻"),
         ("ZoomOut", "−"), ("Add", "+"), ("ZoomIn", "+"), ("ArrowUp", "↑"), ("ArrowDown", "↓"),
         ("ArrowTop", "⤒"), ("ArrowBottom", "⤓"), ("ChevronUp", "˄"), ("ChevronDown", "˅"),
@@ -80,7 +83,7 @@ public class SymbolIcon : System.Windows.Controls.TextBlock
         ("Info", "ℹ"), ("Warning", "⚠"), ("Error", "⊗"), ("Checkmark", "✓"), ("Copy", "⧉"),
         ("Note", "✉"), ("Comment", "✉"), ("Bold", "B"), ("Underline", "U"), ("Strikethrough", "S"),
         ("Highlight", "▬"), ("Image", "▣"), ("Stamp", "◉"), ("Folder", "▭"), ("PanelLeft", "◧"),
-        ("PanelRight", "◨"), ("Document", "▤"),
+        ("PanelRight", "◨"), ("Document", "▤"), ("Circle", "○"), ("Line", "╱"),
     ];
 
     public static readonly DependencyProperty SymbolProperty = DependencyProperty.Register(
