@@ -63,7 +63,7 @@ public enum SymbolRegular
     Notepad24, PanelLeftExpand24, PanelRightExpand24, Print24, RectangleLandscape24, RotateLeft24,
     RotateRight24, Save24, SaveEdit24, ScanText24, Search24, Search48, SelectAllOn20, SelectAllOn24,
     Settings24, ShieldDismiss24, ShieldKeyhole24, Shrink24, Signature24, Stamp20, Stamp24,
-    StickyNote24, TextBold24, Textbox24, TextEditStyle24, TextListNumberedLtr20, TextNumberFormat24,
+    TextBold24, Textbox24, TextEditStyle24, TextListNumberedLtr20, TextNumberFormat24,
     TextStrikethrough24, TextUnderline24, Warning24, ZoomFit24, ZoomIn24, ZoomOut24,
 }
 
