@@ -6,7 +6,6 @@ namespace CSMath;
 public readonly record struct XYZ(double X, double Y, double Z)
 {
     public static readonly XYZ Zero = new(0, 0, 0);
-    public static readonly XYZ AxisZ = new(0, 0, 1);
 }
 
 /// <summary>A 2D point or vector.</summary>

@@ -10,7 +10,7 @@ public sealed class CadDocument
 {
     public CadHeader Header { get; } = new();
     public List<Layout> Layouts { get; } = [];
-    public BlockRecord ModelSpace { get; } = new("*Model_Space");
+    public BlockRecord ModelSpace { get; } = new();
 }
 
 /// <summary>The header variables the renderer uses.</summary>
@@ -38,7 +38,6 @@ public readonly struct Color
     public Color(byte r, byte g, byte b) { Index = -1; _rgb = r << 16 | g << 8 | b; }
 
     public static Color ByLayer => new(256);
-    public static Color ByBlock => new(0);
 
     public short Index { get; }
     public bool IsTrueColor => _rgb >= 0;

@@ -18,7 +18,7 @@ public abstract class Entity
     public double LineTypeScale { get; set; } = 1;
 
     /// <summary>Extrusion direction (210/220/230).</summary>
-    public XYZ Normal { get; set; } = XYZ.AxisZ;
+    public XYZ Normal { get; set; } = new(0, 0, 1);
 }
 
 public class Line : Entity
@@ -69,18 +69,17 @@ public class LwPolyline : Entity
 [Flags]
 public enum VertexFlags : short
 {
-    None = 0,
     SplineFrameControlPoint = 16,
 }
 
-public class Vertex2D : Entity
+public class Vertex2D
 {
     public VertexFlags Flags { get; set; }
     public XYZ Location { get; set; }
     public double Bulge { get; set; }
 }
 
-public class Vertex3D : Entity
+public class Vertex3D
 {
     public XYZ Location { get; set; }
 }
@@ -114,6 +113,7 @@ public class Spline : Entity
     }
 }
 
+/// <summary>A HATCH. DxfReader reads none, so its members only give the renderer's calls their shape.</summary>
 public class Hatch : Entity
 {
     public bool IsSolid { get; set; }
@@ -121,20 +121,13 @@ public class Hatch : Entity
     public List<BoundaryPath> Paths { get; } = [];
     public HatchPattern? Pattern { get; set; }
 
-    /// <summary>The stand-in does not clip pattern lines, so the caller shades the hatch instead.</summary>
     public IEnumerable<Line?> ExplodePattern() => throw new NotSupportedException("Hatch patterns are not exploded.");
 
-    public BoundingBox GetBoundingBox()
-    {
-        var pts = Paths.SelectMany(p => p.Points).ToList();
-        return pts.Count == 0 ? new(XYZ.Zero, XYZ.Zero)
-            : new(new(pts.Min(p => p.X), pts.Min(p => p.Y), 0), new(pts.Max(p => p.X), pts.Max(p => p.Y), 0));
-    }
+    public BoundingBox GetBoundingBox() => default;
 
     public sealed class BoundaryPath
     {
-        public List<XYZ> Points { get; } = [];
-        public IEnumerable<XYZ> GetPoints(int precision) => Points;
+        public IEnumerable<XYZ> GetPoints(int precision) => [];
     }
 }
 
@@ -202,18 +195,15 @@ public class TextEntity : Entity
 [Flags]
 public enum AttributeFlags : short
 {
-    None = 0,
     Hidden = 1,
 }
 
-public abstract class AttributeBase : TextEntity
+public class AttributeDefinition : TextEntity;
+
+public class AttributeEntity : TextEntity
 {
     public AttributeFlags Flags { get; set; }
 }
-
-public class AttributeDefinition : AttributeBase;
-
-public class AttributeEntity : AttributeBase;
 
 public enum AttachmentPointType : short
 {
@@ -336,7 +326,7 @@ public class Viewport : Entity
     public double Width { get; set; }
     public double Height { get; set; }
     public XY ViewCenter { get; set; }
-    public XYZ ViewDirection { get; set; } = XYZ.AxisZ;
+    public XYZ ViewDirection { get; set; } = new(0, 0, 1);
     public XYZ ViewTarget { get; set; }
     public double ViewHeight { get; set; }
     public double TwistAngle { get; set; }

@@ -24,7 +24,7 @@ public sealed class DxfReader(string path) : IDisposable
 
     public CadDocument Read()
     {
-        _blocks[_doc.ModelSpace.Name] = _doc.ModelSpace;
+        _blocks["*Model_Space"] = _doc.ModelSpace;
         var section = "";
         BlockRecord? block = null;
         Insert? lastInsert = null;
@@ -254,7 +254,7 @@ public sealed class DxfReader(string path) : IDisposable
     private Layer Layer(string name) => Get(_layers, name, n => new Layer(n));
     private LineType LineType(string name) => Get(_lineTypes, name, n => new LineType(n));
     private TextStyle Style(string name) => Get(_styles, name, n => new TextStyle(n));
-    private BlockRecord Block(string name) => Get(_blocks, name, n => new BlockRecord(n));
+    private BlockRecord Block(string name) => Get(_blocks, name, _ => new BlockRecord());
 
     // Tables and blocks may be named before they are defined; the definition fills the same object.
     private static T Get<T>(Dictionary<string, T> d, string name, Func<string, T> make)

@@ -11,7 +11,6 @@ public enum PlotPaperUnits
 {
     Inches = 0,
     Millimeters = 1,
-    Pixels = 2,
 }
 
 /// <summary>A paper-space layout.</summary>

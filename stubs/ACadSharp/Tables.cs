@@ -8,7 +8,6 @@ namespace ACadSharp.Tables;
 [Flags]
 public enum LayerFlags : short
 {
-    None = 0,
     Frozen = 1,
 }
 
@@ -52,9 +51,8 @@ public sealed class DimensionStyle
 }
 
 /// <summary>A block (or model/paper space) with its entities.</summary>
-public sealed class BlockRecord(string name)
+public sealed class BlockRecord
 {
-    public string Name { get; } = name;
     public Block? BlockEntity { get; set; }
     public List<Entity> Entities { get; } = [];
 

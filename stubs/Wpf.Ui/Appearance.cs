@@ -23,13 +23,6 @@ public static class WindowBackgroundManager
 
 public static class ApplicationAccentColorManager
 {
-    /// <summary>Publishes the accent colours as application resources.</summary>
-    public static void Apply(Color systemAccent, Color primaryAccent, Color secondaryAccent, Color tertiaryAccent)
-    {
-        var r = Application.Current.Resources;
-        r["SystemAccentColor"] = systemAccent;
-        r["SystemAccentColorPrimary"] = primaryAccent;
-        r["SystemAccentColorSecondary"] = secondaryAccent;
-        r["SystemAccentColorTertiary"] = tertiaryAccent;
-    }
+    /// <summary>No-op here: no stand-in control draws with the accent.</summary>
+    public static void Apply(Color systemAccent, Color primaryAccent, Color secondaryAccent, Color tertiaryAccent) { }
 }

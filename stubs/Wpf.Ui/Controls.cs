@@ -81,7 +81,7 @@ public class SymbolIcon : System.Windows.Controls.TextBlock
         ("Dismiss", "✕"), ("Delete", "✕"), ("Search", "⌕"), ("Zoom", "⤢"), ("Print", "⎙"),
         ("Settings", "⚙"), ("Home", "⌂"), ("Edit", "✎"), ("Draw", "✎"), ("Signature", "✍"),
         ("Info", "ℹ"), ("Warning", "⚠"), ("Error", "⊗"), ("Checkmark", "✓"), ("Copy", "⧉"),
-        ("Note", "✉"), ("Comment", "✉"), ("Bold", "B"), ("Underline", "U"), ("Strikethrough", "S"),
+        ("Note", "✉"), ("Bold", "B"), ("Underline", "U"), ("Strikethrough", "S"),
         ("Highlight", "▬"), ("Image", "▣"), ("Stamp", "◉"), ("Folder", "▭"), ("PanelLeft", "◧"),
         ("PanelRight", "◨"), ("Document", "▤"), ("Circle", "○"), ("Line", "╱"),
     ];
@@ -175,9 +175,8 @@ public class TextBox : System.Windows.Controls.TextBox
 
 public delegate void NumberBoxValueChangedEvent(object sender, NumberBoxValueChangedEventArgs args);
 
-public class NumberBoxValueChangedEventArgs(double? oldValue, double? newValue) : RoutedEventArgs
+public class NumberBoxValueChangedEventArgs(double? newValue) : RoutedEventArgs
 {
-    public double? OldValue { get; } = oldValue;
     public double? NewValue { get; } = newValue;
 }
 
@@ -202,11 +201,12 @@ public class NumberBox : TextBox
         get => _value;
         set
         {
-            var v = value is { } d ? Math.Clamp(d, Minimum, Maximum) : (double?)null;
+            // Rounded as it is shown, so the value read back is the one on screen.
+            var v = value is { } d ? Math.Clamp(Math.Round(d, MaxDecimalPlaces), Minimum, Maximum) : (double?)null;
             var old = _value;
             _value = v;
             Text = v?.ToString("0." + new string('#', MaxDecimalPlaces), CultureInfo.CurrentCulture) ?? "";
-            if (old != v) ValueChanged?.Invoke(this, new NumberBoxValueChangedEventArgs(old, v));
+            if (old != v) ValueChanged?.Invoke(this, new NumberBoxValueChangedEventArgs(v));
         }
     }
 

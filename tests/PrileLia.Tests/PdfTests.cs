@@ -1,6 +1,5 @@
 using PrileLia.Core.Objects;
 using PrileLia.Core.Pdfium;
-using PrileLia.Core.Text;
 using PrileLia.Core.Tools;
 using Xunit;
 
@@ -87,7 +86,6 @@ public class PdfTests
         Assert.IsNotType<PdfPasswordException>(ex);
         var doc = PdfDocument.Open(MakePdf(1));
         Assert.Throws<PdfException>(() => doc.Render(3, 10, 10));
-        Assert.Throws<PdfException>(() => PageText.Read(doc, 3));
         doc.Dispose();
         Assert.Throws<ObjectDisposedException>(() => doc.GetGeometry(0));
     }

@@ -12,13 +12,14 @@ public class SessionTests
 {
     /// <summary>
     /// One page with an empty text field "name" and an unchecked check box "agree" (on state
-    /// "Yes"). The Core writes no form fields, so the file is written as text.
+    /// "Yes"), and <paramref name="xfa"/> in its AcroForm. The Core writes no form fields, so the
+    /// file is written as text.
     /// </summary>
-    private static byte[] FormPdf()
+    private static byte[] FormPdf(string xfa)
     {
         string[] objects =
         [
-            "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [5 0 R 6 0 R] /DA (/Helv 0 Tf 0 g) /DR << /Font << /Helv 4 0 R >> >> >> >>",
+            $"<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [5 0 R 6 0 R] {xfa} /DA (/Helv 0 Tf 0 g) /DR << /Font << /Helv 4 0 R >> >> >> >>",
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Resources << >> /Annots [5 0 R 6 0 R] >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
@@ -41,11 +42,11 @@ public class SessionTests
         return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 
-    private static DocumentSession Open()
+    private static DocumentSession Open(string xfa = "")
     {
         // BuildOutput reads the stamps-editable setting.
         AppServices.Settings = new AppSettings();
-        return DocumentSession.FromBytes(FormPdf(), "form.pdf");
+        return DocumentSession.FromBytes(FormPdf(xfa), "form.pdf");
     }
 
     [Fact]
@@ -84,5 +85,20 @@ public class SessionTests
         Assert.False(session.CanUndo);
         session.Redo();
         Assert.Equal("Ada", FormFields.Read(session.Doc).Single(f => f.Name == "name").Value);
+    }
+
+    [Fact]
+    public void AnXfaFormLosesItsXfaOnceAsOneUndoableStep()
+    {
+        using var session = Open("/XFA (x)");
+        Assert.Equal(3, session.Doc.FormType);
+        var fresh = session.Forms.FixupIfInert();
+        Assert.Same(session.Doc, fresh);
+        Assert.Equal(1, session.Doc.FormType);
+        Assert.Equal(2, FormFields.Read(session.Doc).Count);
+        Assert.Null(session.Forms.FixupIfInert());
+
+        session.Undo();
+        Assert.Equal(3, session.Doc.FormType);
     }
 }

@@ -63,7 +63,7 @@ public class TextTests
         {
             Assert.Equal([path], Exporter.Export(doc.SaveToBytes(), path, ExportFormat.Excel, new ExportOptions()));
             using var book = SpreadsheetDocument.Open(path, false);
-            var cells = book.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Cell>();
+            var cells = book.WorkbookPart!.WorksheetParts.Single().Worksheet!.Descendants<Cell>();
             Assert.Equal(["A1=Name", "B1=Total", "A2=Ann", "B2=42"], cells.Select(c => c.CellReference + "=" + c.InnerText));
         }
         finally { File.Delete(path); }

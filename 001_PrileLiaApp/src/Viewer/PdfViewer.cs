@@ -153,7 +153,8 @@ public sealed partial class PdfViewer : Grid
     private bool NoteDown(int page, MouseButtonEventArgs e)
     {
         var a = (e.OriginalSource as FrameworkElement)?.Tag as AnnotInfo;
-        if (a == null || a.Subtype != (int)AnnotType.Text) return false;
+        // A press anywhere else drops the note selection, so a later Delete cannot remove it.
+        if (a == null || a.Subtype != (int)AnnotType.Text) { _selectedNote = null; return false; }
         _selectedNote = a;
         _selectedNotePage = page;
         _noteBoxBefore = a.Rect;
@@ -342,6 +343,9 @@ public sealed partial class PdfViewer : Grid
         // The whole UI follows the app language; the canvas itself never mirrors.
         FlowDirection = System.Windows.FlowDirection.LeftToRight;
         SetResourceReference(BackgroundProperty, "NorneriaViewerBackgroundBrush");
+        // Focus() here and in the host gives the viewer the keys; no frame is drawn for it.
+        Focusable = true;
+        FocusVisualStyle = null;
 
         _surface = new Canvas { Background = Brushes.Transparent, ClipToBounds = true };
         _scroll = new ScrollViewer
@@ -1027,7 +1031,8 @@ public sealed partial class PdfViewer : Grid
         _surface.MouseDown += (s, e) => { if (e.ChangedButton == MouseButton.Middle) OnDown(s, e); };
         _surface.MouseUp += (s, e) => { if (e.ChangedButton == MouseButton.Middle) OnUp(s, e); };
         _surface.MouseRightButtonUp += OnRightUp;
-        KeyDown += OnKey;
+        // Preview, because the ScrollViewer inside handles the arrow keys before they bubble here.
+        PreviewKeyDown += OnKey;
     }
 
     public void SetSearchResults(IEnumerable<(int page, DisplayRect rect)> hits,
@@ -2619,8 +2624,6 @@ public sealed partial class PdfViewer : Grid
         }
     }
 
-    // ---- text selection state ---------------------------------------------
-
     /// <summary>
     /// Development: starts moving the selected object on <paramref name="page"/>, grabbed at its
     /// centre, through the real pointer path; the object under <paramref name="at"/> is selected
@@ -2629,16 +2632,13 @@ public sealed partial class PdfViewer : Grid
     internal void BeginTextDrag(int page, Point at)
     {
         if (_selectedItem?.Page != page) EnterEditPdf(page, at);
-        if (_selectedItem is not { } item) return;
-        _dragPage = page;
-        _dragStart = new Point(_rects[page].X + (item.Box.X + item.Box.W / 2) * Scale, _rects[page].Y + (item.Box.Y + item.Box.H / 2) * Scale);
-        BeginItemDrag(Drag.MoveObject);
-        // No real button is held, so the capture that BeginItemDrag takes is released.
-        _surface.ReleaseMouseCapture();
+        DevDragPreview(0, 0);
     }
 
     /// <summary>Development: moves the drag begun by BeginTextDrag so the object's centre is at a page point.</summary>
     internal void UpdateTextDrag(Point to) => ObjectsMove(to);
+
+    // ---- text selection state ---------------------------------------------
 
     /// <summary>Test hook: drags the selected object by (dx,dy) through the real pointer path.</summary>
     internal void DevDragPreview(double dx, double dy)

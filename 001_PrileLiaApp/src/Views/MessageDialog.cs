@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using PrileLia.App.Services;
 using WpfUi = Wpf.Ui.Controls;
 
 namespace PrileLia.App.Views;
@@ -24,20 +23,9 @@ public sealed class MessageDialog : WpfUi.FluentWindow
         SizeToContent = SizeToContent.Manual;
         MinHeight = 170; MaxHeight = 640;
         ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
         ExtendsContentIntoTitleBar = true;
-        WindowBackdropType = WpfUi.WindowBackdropType.None;
         WindowCornerPreference = WpfUi.WindowCornerPreference.Round;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        FlowDirection = Loc.Flow;
-        SetResourceReference(BackgroundProperty, "NorneriaWindowBackgroundBrush");
-        SetResourceReference(FontFamilyProperty, "UiFont");
-
-        var owner = Dialogs.Owner;
-        // An owner is used only when it is loaded and is not this window. Otherwise the dialog
-        // centers on the screen, because CenterOwner needs an owner.
-        Owner = owner is not null && !ReferenceEquals(owner, this) && owner.IsLoaded ? owner : null;
-        if (Owner is null) WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        NorneriaDialog.Frame(this);
 
         var root = new DockPanel();
         root.SetResourceReference(Panel.BackgroundProperty, "NorneriaWindowBackgroundBrush");
@@ -51,13 +39,6 @@ public sealed class MessageDialog : WpfUi.FluentWindow
         DockPanel.SetDock(titleBar, Dock.Top);
         root.Children.Add(titleBar);
 
-        var footer = new Border
-        {
-            Padding = new Thickness(20, 12, 20, 16),
-            BorderThickness = new Thickness(0, 1, 0, 0),
-        };
-        footer.SetResourceReference(Border.BorderBrushProperty, "NorneriaDividerBrush");
-        footer.SetResourceReference(Border.BackgroundProperty, "NorneriaSidebarBackgroundBrush");
         var buttonRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -90,9 +71,7 @@ public sealed class MessageDialog : WpfUi.FluentWindow
             // the primary one, so Enter never fires the danger action.
             if (danger && i == buttons.Count - 1) focus = b;
         }
-        footer.Child = buttonRow;
-        DockPanel.SetDock(footer, Dock.Bottom);
-        root.Children.Add(footer);
+        root.Children.Add(NorneriaDialog.Footer(buttonRow));
 
         var body = new Grid { Margin = new Thickness(22, 10, 22, 18) };
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

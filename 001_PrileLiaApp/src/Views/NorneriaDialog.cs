@@ -22,16 +22,7 @@ public abstract class NorneriaDialog : WpfUi.FluentWindow
         Title = title;
         Width = width;
         Height = height;
-        ShowInTaskbar = false;
-        WindowBackdropType = WpfUi.WindowBackdropType.None;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        FlowDirection = Loc.Flow;
-        SetResourceReference(BackgroundProperty, "NorneriaWindowBackgroundBrush");
-        SetResourceReference(FontFamilyProperty, "UiFont");
-        // As in MessageDialog: only a loaded window other than this one can own the dialog.
-        var owner = Dialogs.Owner;
-        Owner = owner is not null && !ReferenceEquals(owner, this) && owner.IsLoaded ? owner : null;
-        if (Owner is null) WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Frame(this);
 
         var root = new DockPanel();
         var titleBar = new WpfUi.TitleBar { Title = title, ShowMinimize = false, ShowMaximize = false };
@@ -68,11 +59,7 @@ public abstract class NorneriaDialog : WpfUi.FluentWindow
         DockPanel.SetDock(buttons, Dock.Right);
         footerRow.Children.Add(buttons);
         footerRow.Children.Add(FooterNote);
-        var footer = new Border { Padding = new Thickness(20, 12, 20, 16), BorderThickness = new Thickness(0, 1, 0, 0), Child = footerRow };
-        footer.SetResourceReference(Border.BorderBrushProperty, "NorneriaDividerBrush");
-        footer.SetResourceReference(Border.BackgroundProperty, "NorneriaSidebarBackgroundBrush");
-        DockPanel.SetDock(footer, Dock.Bottom);
-        root.Children.Add(footer);
+        root.Children.Add(Footer(footerRow));
 
         root.Children.Add(_body);
         Content = root;
@@ -84,9 +71,33 @@ public abstract class NorneriaDialog : WpfUi.FluentWindow
     /// </summary>
     protected UIElement Body
     {
-        get => (UIElement)_body.Content;
         set => _body.Content = value is Grid ? value
             : new ScrollViewer { Content = value, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    }
+
+    /// <summary>What every dialog window sets up, MessageDialog included: palette, font, flow and owner.</summary>
+    internal static void Frame(WpfUi.FluentWindow dialog)
+    {
+        dialog.ShowInTaskbar = false;
+        dialog.WindowBackdropType = WpfUi.WindowBackdropType.None;
+        dialog.FlowDirection = Loc.Flow;
+        dialog.SetResourceReference(BackgroundProperty, "NorneriaWindowBackgroundBrush");
+        dialog.SetResourceReference(FontFamilyProperty, "UiFont");
+        // An owner is used only when it is loaded and is not this window. Otherwise the dialog
+        // centers on the screen, because CenterOwner needs an owner.
+        var owner = Dialogs.Owner;
+        dialog.Owner = owner is not null && !ReferenceEquals(owner, dialog) && owner.IsLoaded ? owner : null;
+        dialog.WindowStartupLocation = dialog.Owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;
+    }
+
+    /// <summary>The divided strip along the bottom that holds a dialog's buttons.</summary>
+    internal static Border Footer(UIElement content)
+    {
+        var footer = new Border { Padding = new Thickness(20, 12, 20, 16), BorderThickness = new Thickness(0, 1, 0, 0), Child = content };
+        footer.SetResourceReference(Border.BorderBrushProperty, "NorneriaDividerBrush");
+        footer.SetResourceReference(Border.BackgroundProperty, "NorneriaSidebarBackgroundBrush");
+        DockPanel.SetDock(footer, Dock.Bottom);
+        return footer;
     }
 
     /// <summary>The primary action; true closes the dialog with DialogResult true.</summary>

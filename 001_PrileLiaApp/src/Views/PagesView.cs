@@ -22,6 +22,7 @@ public sealed class PagesView : UserControl
     private readonly ListBox _list;
     private readonly TextBlock _info;
     private System.Windows.Point _dragFrom;
+    private bool _dragArmed;
     private int _version;
 
     public PagesView(DocumentSession session, DocumentView owner)
@@ -86,7 +87,12 @@ public sealed class PagesView : UserControl
         _list.FlowDirection = FlowDirection.LeftToRight; // drag math below assumes LTR
         _list.SelectionChanged += (_, _) =>
             _info.Text = Loc.F("Pages.Selected", _list.SelectedItems.Count, _session.PageCount);
-        _list.PreviewMouseLeftButtonDown += (_, e) => _dragFrom = e.GetPosition(_list);
+        _list.PreviewMouseLeftButtonDown += (_, e) =>
+        {
+            _dragFrom = e.GetPosition(_list);
+            // A drag can only start from a page, not from the scrollbar or empty space.
+            _dragArmed = ItemsControl.ContainerFromElement(_list, (DependencyObject)e.OriginalSource) is ListBoxItem;
+        };
         _list.PreviewMouseMove += OnDragMove;
         _list.Drop += OnDrop;
         _list.KeyDown += (_, e) => { if (e.Key == Key.Delete) Delete(); };
@@ -510,7 +516,7 @@ public sealed class PagesView : UserControl
 
     private void OnDragMove(object sender, MouseEventArgs e)
     {
-        if (e.LeftButton != MouseButtonState.Pressed)
+        if (!_dragArmed || e.LeftButton != MouseButtonState.Pressed)
             return;
         var pos = e.GetPosition(_list);
         var d = pos - _dragFrom;

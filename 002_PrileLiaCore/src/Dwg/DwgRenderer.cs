@@ -425,15 +425,15 @@ internal sealed class DwgRenderer
         var va = t.HorizontalAlignment == TextHorizontalAlignment.Middle ? 2
                : t.VerticalAlignment switch { TextVerticalAlignmentType.Bottom => 1, TextVerticalAlignmentType.Middle => 2, TextVerticalAlignmentType.Top => 3, _ => 0 };
         double fit = 0;
+        var wf = t.WidthFactor > 0 ? t.WidthFactor : 1;
         if (stretch)
         {
             va = 0;
             var span = Math.Sqrt(Math.Pow(t.AlignmentPoint.X - t.InsertPoint.X, 2) + Math.Pow(t.AlignmentPoint.Y - t.InsertPoint.Y, 2));
             // fit is the stretch length in baseline units (height × width factor): a span of 50 at
             // h 2.5 and width factor 1 gives 20.
-            fit = span / h / (t.WidthFactor > 0 ? t.WidthFactor : 1);
+            fit = span / h / wf;
         }
-        var wf = t.WidthFactor > 0 ? t.WidthFactor : 1;
         AddText(outp, s, Font(t.Style), Ocs(t.Normal).Then(c.M), new Pt(at.X, at.Y),
             t.Rotation, h, wf, ha, va, fit, Col(t, c, layer), layer, c);
     }

@@ -77,7 +77,7 @@ internal sealed class TextPrim : Prim
     /// <summary>Cap-height in output units.</summary>
     public double H;
 
-    /// <summary>0 left, 1 centre, 2 right; 0 baseline, 1 bottom (descender), 2 middle, 3 top.</summary>
+    /// <summary>0 left, 1 centre, 2 right; 0 bottom, 1 middle, 2 top.</summary>
     public int HAlign, VAlign;
 
     /// <summary>Width to fit the run to, output units; 0 when there is none.</summary>
