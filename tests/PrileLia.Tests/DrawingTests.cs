@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using PrileLia.Core.Dwf;
+using PrileLia.Core.Export;
 using PrileLia.Core.Pdfium;
 using Xunit;
 
@@ -139,5 +140,21 @@ public class DrawingTests
         Assert.Equal(420 * 72 / 25.4, pdf.GetGeometry(0).Width, 1);   // sheet b plots first
         Assert.Equal(297 * 72 / 25.4, pdf.GetGeometry(1).Width, 1);
         Assert.NotEmpty(pdf.GetDrawing(1).Paths);
+    }
+
+    [Fact]
+    public void DwfExportConvertsBackToTheSameDrawing()
+    {
+        using var doc = PdfDocument.CreateNew();
+        doc.InsertBlankPage(0, 842, 595);
+        doc.AddPaths(0, [new VectorPath([PathOp.Move(100, 100), PathOp.Line(400, 300)], Red, 2, null)]);
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dwf");
+
+        Exporter.Export(doc.SaveToBytes(), path, ExportFormat.Dwf, new ExportOptions());
+        var conv = DwfConverter.Convert(path);
+
+        using var pdf = PdfDocument.Open(conv.Pdf);
+        Assert.Equal(1, pdf.PageCount);
+        Assert.Contains(pdf.GetDrawing(0).Paths, p => p.Stroke == Red);
     }
 }

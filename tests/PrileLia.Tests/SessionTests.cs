@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PrileLia.Tests;
 
-/// <summary>The document session's WPF-free paths: form filling, undo and the save bytes.</summary>
+/// <summary>The App's WPF-free paths: the session's form filling, undo and save bytes, and the recent files.</summary>
 public class SessionTests
 {
     /// <summary>
@@ -100,5 +100,18 @@ public class SessionTests
 
         session.Undo();
         Assert.Equal(3, session.Doc.FormType);
+    }
+
+    [Fact]
+    public void RecentFilesKeepOneEntryPerPathNewestFirstUpToThirty()
+    {
+        var settings = new AppSettings();
+        for (int i = 0; i < 35; i++) settings.AddRecent($"/docs/{i}.pdf");
+        settings.AddRecent("/DOCS/20.PDF");
+
+        Assert.Equal(30, settings.RecentFiles.Count);
+        Assert.Equal("/DOCS/20.PDF", settings.RecentFiles[0]);
+        Assert.DoesNotContain("/docs/20.pdf", settings.RecentFiles);
+        Assert.Equal("/docs/34.pdf", settings.RecentFiles[1]);
     }
 }
