@@ -161,6 +161,8 @@ public sealed class MergeWindow : NorneriaDialog
             entry.Range.SetResourceReference(TextBox.PlaceholderTextProperty, "Merge.AllPages");
             entry.Range.ToolTip = Loc.T("Merge.RangeTip");
             Grid.SetColumn(entry.Range, 2);
+            // The box outlives the rebuild; it must leave the previous row before joining this one.
+            (entry.Range.Parent as Panel)?.Children.Remove(entry.Range);
             row.Children.Add(entry.Range);
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 0, 0, 0) };
             // Neighbours are swapped and the list rebuilt, so the numbering and the captured
