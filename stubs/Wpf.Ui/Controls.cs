@@ -190,9 +190,14 @@ public class NumberBox : TextBox
 
     public event NumberBoxValueChangedEvent? ValueChanged;
 
-    public double Minimum { get; set; } = double.MinValue;
-    public double Maximum { get; set; } = double.MaxValue;
-    public int MaxDecimalPlaces { get; set; } = 6;
+    private double _minimum = double.MinValue, _maximum = double.MaxValue;
+    private int _maxDecimalPlaces = 6;
+
+    // A new bound or decimal count re-applies the value, so the order an initializer sets them in
+    // does not matter.
+    public double Minimum { get => _minimum; set { _minimum = value; Value = _value; } }
+    public double Maximum { get => _maximum; set { _maximum = value; Value = _value; } }
+    public int MaxDecimalPlaces { get => _maxDecimalPlaces; set { _maxDecimalPlaces = value; Value = _value; } }
     public double SmallChange { get; set; } = 1;
     public double LargeChange { get; set; } = 10;
 
