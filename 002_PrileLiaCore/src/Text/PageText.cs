@@ -87,6 +87,7 @@ public static class PageText
         var sb = new StringBuilder();
         var offsets = new int[cur.Count];
         for (int k = 0; k < cur.Count; k++) { offsets[k] = sb.Length; sb.Append(cur[k].Unit.Text); }
+        var text = sb.ToString();
         // The object carrying most of the line sets its baseline and size, so a superscript moves neither.
         var main = cur.Where(c => c.Run != null).GroupBy(c => c.Run!).MaxBy(g => g.Count())?.Key;
         var inks = cur.Where(c => c.Ink != null).Select(c => c.Ink!.Value).ToList();
@@ -95,11 +96,11 @@ public static class PageText
         {
             Visual = visual.Select(i => cur[i].Unit).ToList(),
             Logical = logical,
-            Text = sb.ToString(),
+            Text = text,
             Offsets = offsets,
             Baseline = main?.Baseline ?? ink.Bottom,
             Size = main?.Size ?? ink.H,
-            RightToLeft = TextLayout.IsRtl(sb.ToString()),
+            RightToLeft = TextLayout.IsRtl(text),
             Objects = cur.Where(c => c.Unit.Object >= 0).Select(c => c.Unit.Object).Distinct().ToList(),
             Invisible = main?.Invisible ?? false,
             Ink = ink,
