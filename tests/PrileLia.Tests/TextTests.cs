@@ -52,6 +52,18 @@ public class TextTests
     }
 
     [Fact]
+    public void RemovingAShapeTakesItOffThePage()
+    {
+        using var doc = PdfDocument.CreateNew();
+        doc.InsertBlankPage(0, 200, 200);
+        doc.AddPath(0, [PathOp.Move(20, 20), PathOp.Line(120, 20), PathOp.Line(120, 90), PathOp.Close()],
+            null, 0, Rgba.FromHex("#0000FF"));
+        var shape = Assert.Single(PageObjects.GetItems(doc, 0));
+        PageObjects.RemoveObjects(doc, 0, shape.Objects);
+        Assert.Empty(PageObjects.GetItems(doc, 0));
+    }
+
+    [Fact]
     public void ExcelExportPutsTextColumnsIntoCells()
     {
         using var doc = PdfDocument.CreateNew();

@@ -269,7 +269,7 @@ public static class PageObjects
             // highest index down, because removing an object shifts the indices of every object
             // after it. Duplicates are dropped first, and an object is destroyed only when the
             // page actually gave it up.
-            foreach (int h in indices.Distinct().OrderByDescending(i => i).Select(i => FPDFPage_GetObject(page, i)).Where(h => h != nint.Zero).ToList())
+            foreach (nint h in indices.Distinct().OrderByDescending(i => i).Select(i => FPDFPage_GetObject(page, i)).Where(h => h != nint.Zero).ToList())
                 if (FPDFPage_RemoveObject(page, h) != 0) FPDFPageObj_Destroy(h);
             FPDFPage_GenerateContent(page);
         });
