@@ -45,11 +45,14 @@ public static class Dialogs
     }
 
     /// <summary>True = save, false = discard, null = cancel (also on Escape or the close button).</summary>
-    public static Task<bool?> AskSaveChanges(string docTitle)
+    public static async Task<bool?> AskSaveChanges(string docTitle)
     {
+        // Yields first, so a caller inside an event (the window's Closing) gets back to WPF
+        // before the question is shown and the answer is acted on.
+        await Task.Yield();
         var picked = MessageDialog.Show(Loc.T("Save.AskTitle"), Loc.F("Save.AskBody", Loc.Ltr(docTitle)),
             MessageKind.Question, [Loc.T("Common.Save"), Loc.T("Save.DontSave"), Loc.T("Common.Cancel")]);
-        return Task.FromResult<bool?>(picked switch { 0 => true, 1 => false, _ => null });
+        return picked switch { 0 => true, 1 => false, _ => null };
     }
 
     /// <summary>The picked files; empty when cancelled.</summary>

@@ -322,12 +322,18 @@ public sealed class ApplyPagesWindow : NorneriaDialog
         // dictionary, so two threads can extract the same page, and the later write wins.
         lock (_text)
             if (_text.TryGetValue(page, out IReadOnlyList<DisplayRect>? cached)) return cached;
-        PageGeometry geometry = doc.GetGeometry(page);
-        // Whitespace and glyphs with no width cover nothing, so they are skipped.
-        IReadOnlyList<DisplayRect> boxes = doc.GetChars(page).Where(c => !char.IsWhiteSpace(c.Ch) && c.R > c.L)
-            .Select(c => geometry.ToDisplay(c.L, c.B, c.R, c.T)).ToList();
+        IReadOnlyList<DisplayRect> boxes = TextBoxesOf(doc, page);
         lock (_text) _text[page] = boxes;
         return boxes;
+    }
+
+    /// <summary>The boxes of a page's glyphs in display space, as the planner avoids them.</summary>
+    internal static IReadOnlyList<DisplayRect> TextBoxesOf(PdfDocument doc, int page)
+    {
+        PageGeometry geometry = doc.GetGeometry(page);
+        // Whitespace and glyphs with no width cover nothing, so they are skipped.
+        return doc.GetChars(page).Where(c => !char.IsWhiteSpace(c.Ch) && c.R > c.L)
+            .Select(c => geometry.ToDisplay(c.L, c.B, c.R, c.T)).ToList();
     }
 
     private async Task DrawPreview(IReadOnlyList<PlannedCopy> plan, int version)

@@ -296,13 +296,38 @@ public static class DefaultApp
     {
         try
         {
+            Register();
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                 "ms-settings:defaultapps?registeredAppUser=Norneria%20PDF") { UseShellExecute = true });
         }
         catch
         {
-            // If launching the deep link throws, this falls back to the general default-apps page.
+            // If registering or launching the deep link throws, this falls back to the general
+            // default-apps page.
             Dialogs.OpenUrl("ms-settings:defaultapps");
         }
+    }
+
+    /// <summary>
+    /// Registers the program for .pdf for the current user, so that the settings page offers it:
+    /// the PrileLia.Document ProgId that opens the running program, .pdf's OpenWithProgids, and
+    /// the Capabilities key named under RegisteredApplications.
+    /// </summary>
+    private static void Register()
+    {
+        var user = Microsoft.Win32.Registry.CurrentUser;
+        using (var command = user.CreateSubKey(@"Software\Classes\PrileLia.Document\shell\open\command"))
+            command.SetValue("", $"\"{Environment.ProcessPath}\" \"%1\"");
+        using (var openWith = user.CreateSubKey(@"Software\Classes\.pdf\OpenWithProgids"))
+            openWith.SetValue("PrileLia.Document", "");
+        using (var capabilities = user.CreateSubKey(@"Software\PrileLia\Capabilities"))
+        {
+            // Windows lists an application only when its Capabilities carry a description.
+            capabilities.SetValue("ApplicationDescription", "PrileLia");
+            using var associations = capabilities.CreateSubKey("FileAssociations");
+            associations.SetValue(".pdf", "PrileLia.Document");
+        }
+        using (var registered = user.CreateSubKey(@"Software\RegisteredApplications"))
+            registered.SetValue("Norneria PDF", @"Software\PrileLia\Capabilities");
     }
 }

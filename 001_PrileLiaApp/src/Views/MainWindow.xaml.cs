@@ -40,6 +40,8 @@ public partial class MainWindow
                 DropHint.Visibility = Visibility.Visible;
         };
         DragLeave += (_, _) => DropHint.Visibility = Visibility.Collapsed;
+        // The thumbnails and the Pages view take file drops themselves and mark them handled.
+        AddHandler(DropEvent, new DragEventHandler((_, _) => DropHint.Visibility = Visibility.Collapsed), true);
         Drop += (_, e) =>
         {
             DropHint.Visibility = Visibility.Collapsed;
@@ -269,6 +271,8 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> CloseTab(Tab tab)
     {
+        // Form text still held in its box counts as a change.
+        tab.Session.Forms.Commit();
         if (tab.Session.IsDirty)
         {
             // Bring the dirty tab forward so the save question visibly refers to it.
@@ -328,6 +332,7 @@ public partial class MainWindow
         // Close() below raises Closing again. The flag lets that second pass through without
         // asking again.
         if (_closing) return;
+        foreach (var tab in _tabs) tab.Session.Forms.Commit();
         if (_tabs.All(t => !t.Session.IsDirty)) return;
 
         // Setting Cancel must happen before the first await. The handler returns to WPF at that
