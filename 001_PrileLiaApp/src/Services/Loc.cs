@@ -22,13 +22,17 @@ public static class Loc
 
     private static ResourceDictionary? _current, _english;
 
+    /// <summary>The system's UI culture, taken before <see cref="Apply"/> first replaces it, so
+    /// "system" still means the system after a switch.</summary>
+    private static readonly CultureInfo SystemUiCulture = CultureInfo.CurrentUICulture;
+
     /// <summary>Resolves a UILanguage setting ("system" / "en" / "ar") to "en" or "ar".</summary>
     public static string Resolve(string setting) => setting switch
     {
         "ar" => "ar",
         "en" => "en",
         _ => CultureInfo.InstalledUICulture.TwoLetterISOLanguageName == "ar"
-             || CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "ar"
+             || SystemUiCulture.TwoLetterISOLanguageName == "ar"
                 ? "ar" : "en",
     };
 

@@ -301,7 +301,11 @@ public sealed partial class PdfViewer
                     // move.
                     if (hover != _hoverBlock)
                     {
+                        var left = _hoverBlock;
                         _hoverBlock = hover;
+                        // The page of the block left behind is redrawn too, so its highlight goes.
+                        if (left is not null && left.Page != hover?.Page && ViewOf(left.Page) is { } lv)
+                            RefreshOverlay(lv);
                         if (hit is { } h2 && ViewOf(h2.page) is { } v)
                             RefreshOverlay(v);
                     }

@@ -1561,7 +1561,8 @@ public sealed partial class PdfViewer : Grid
         // For an existing block, any change replaces it, including emptying it.
         if (block is not null)
         {
-            if (content == block.Text)
+            if (content == block.Text && family == block.FontFamily && Math.Abs(size - block.FontSize) < 0.01
+                && bold == block.Bold && italic == block.Italic && color == block.Color)
                 return;                                          // nothing changed
             var spec = new TextSpec
             {

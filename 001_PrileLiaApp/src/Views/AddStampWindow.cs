@@ -25,6 +25,8 @@ public sealed class AddStampWindow : NorneriaDialog
     private readonly TextBox _name;
     private readonly Wpf.Ui.Controls.NumberBox _width;
     private readonly System.Windows.Threading.DispatcherTimer _debounce;
+    /// <summary>Counts Update runs, so a cleanup that finishes after a newer one is dropped.</summary>
+    private int _version;
 
     public StampAsset? Result { get; private set; }
 
@@ -115,10 +117,13 @@ public sealed class AddStampWindow : NorneriaDialog
         // Strength and ink only affect the cleaned result, so they are disabled while cleaning is
         // off.
         _strength.IsEnabled = _ink.IsEnabled = clean;
+        int version = ++_version;
 
         // Background removal walks several hundred thousand pixels; run it on a
         // worker so the dialog stays fluid while the user drags the slider.
-        _result = await Task.Run(() => clean ? BackgroundRemover.Clean(src, options) : src);
+        var result = await Task.Run(() => clean ? BackgroundRemover.Clean(src, options) : src);
+        if (version != _version) return;
+        _result = result;
         // The await resumes on the dispatcher, so the preview can be assigned here.
         _preview.Source = _result.ToSource(96);
     }

@@ -290,6 +290,9 @@ public sealed class ApplyPagesWindow : NorneriaDialog
         // background work does not read the dialog's fields.
         List<(double w, double h)> sizes = [.. _session.Pages.Select(g => ((double)g.Width, (double)g.Height))];
         StampPlacement src = _source;
+        // The old plan no longer matches the options: the button comes back with the new plan,
+        // and stays off when planning fails.
+        PrimaryButton.IsEnabled = false;
         IReadOnlyList<PlannedCopy> plan = await Task.Run(() =>
         {
             DisplayRect r = src.Rect;

@@ -116,6 +116,15 @@ public partial class MainWindow
                 var pw = password;
                 var session = await Task.Run(() => DocumentSession.Open(path, pw));
                 HideToast();
+                // The same file may have been opened while this one loaded; that tab is kept.
+                var opened = _tabs.FirstOrDefault(t => string.Equals(t.Session.FilePath ?? t.Session.SourceDrawing, path,
+                    StringComparison.OrdinalIgnoreCase));
+                if (opened is not null)
+                {
+                    session.Dispose();
+                    Activate(opened);
+                    return;
+                }
                 AddTab(session);
                 // Drawings stay out of the recent list.
                 if (session.SourceDrawing is null)

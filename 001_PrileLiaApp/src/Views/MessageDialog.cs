@@ -67,9 +67,9 @@ public sealed class MessageDialog : WpfUi.FluentWindow
             b.Click += (_, _) => { _result = index; DialogResult = true; };
             buttonRow.Children.Insert(0, b);
             if (isPrimary && !danger) { b.IsDefault = true; focus = b; }
-            // In danger mode no button is IsDefault, and focus goes to the last button instead of
+            // In danger mode no button is IsDefault, and focus goes to the last button that is not
             // the primary one, so Enter never fires the danger action.
-            if (danger && i == buttons.Count - 1) focus = b;
+            if (danger && !isPrimary && focus is null) focus = b;
         }
         root.Children.Add(NorneriaDialog.Footer(buttonRow));
 

@@ -40,6 +40,8 @@ public sealed partial class PrintWindow : NorneriaDialog
     private int _sheetIndex;
     private (double W, double H, DisplayRect Printable) _paperGeom;
     private readonly Dictionary<(int Page, int Px), ImageSource> _cache = new();
+    /// <summary>Counts DrawSheet calls, so a draw that a newer one has cleared stops adding pages.</summary>
+    private int _drawVersion;
 
     [DllImport("gdi32.dll")]
     private static extern int GetDeviceCaps(nint hdc, int index);
@@ -352,6 +354,7 @@ public sealed partial class PrintWindow : NorneriaDialog
 
     private async Task DrawSheet()
     {
+        int version = ++_drawVersion;
         _sheet.Children.Clear();
         var (w, h, printable) = _paperGeom;
         _sheet.Width = w;
@@ -421,6 +424,8 @@ public sealed partial class PrintWindow : NorneriaDialog
                 // remaining pages.
                 try { return doc!.Render(page, px, py, true, true, gray); } catch { return null; }
             });
+            // A newer draw has cleared the sheet meanwhile; its pages are not mixed with these.
+            if (version != _drawVersion) return;
             if (r != null)
             {
                 ImageSource src = Imaging.ToBitmap(r);

@@ -933,12 +933,12 @@ internal sealed class DwgRenderer
         double[]? dash = null;
         if (segs.Count >= 2 && segs.Sum() > 0)
         {
+            // With an odd count, first and last are the same pen state across the wrap, so they
+            // merge before any rotation: [5, 2, 1] becomes [6, 2].
+            if (segs.Count % 2 == 1) { segs[0] += segs[^1]; segs.RemoveAt(segs.Count - 1); }          // odd counts merge at the wrap
             // A gap-first pattern is rotated so the array starts with a dash: [gap 2, dash 5]
             // becomes [5, 2].
             if (lt.Segments.First().Length < 0) { var f = segs[0]; segs.RemoveAt(0); segs.Add(f); }   // gap-first patterns start on a gap
-            // With an odd count, first and last are the same pen state across the wrap, so they
-            // merge: [5, 2, 1] becomes [6, 2].
-            if (segs.Count % 2 == 1) { segs[0] += segs[^1]; segs.RemoveAt(segs.Count - 1); }          // odd counts merge at the wrap
             if (segs.Count >= 2) dash = [.. segs];
         }
         // A null result is cached too, so a linetype that reduces to continuous is not rebuilt on

@@ -419,8 +419,9 @@ public static class PageObjects
             if (obj == nint.Zero) return;
             var (cl, cb, cr, ct) = geo.ToPage(current);
             var (tl, tb, tr, tt) = geo.ToPage(target);
-            double sx = (tr - tl) / Math.Max(1e-6, cr - cl);
-            double sy = (tt - tb) / Math.Max(1e-6, ct - cb);
+            // An axis with no extent, such as a hairline rule's height, is moved but not scaled.
+            double sx = cr - cl > 1e-6 ? (tr - tl) / (cr - cl) : 1;
+            double sy = ct - cb > 1e-6 ? (tt - tb) / (ct - cb) : 1;
             FPDFPageObj_Transform(obj, sx, 0, 0, sy, tl - cl * sx, tb - cb * sy);
             FPDFPage_GenerateContent(page);
         });

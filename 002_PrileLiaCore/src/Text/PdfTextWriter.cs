@@ -189,8 +189,9 @@ public sealed class PdfTextWriter
             // Baseline origin + horizontal-scale axis + unit y axis mapped to PDF space;
             // scaleX rides the baseline axis.
             var ax = it.X + part[0].X * it.ScaleX;
-            // OffsetY moves the origin off the shared baseline.
-            var ay = it.Y + part[0].Y - part[0].OffsetY;
+            // OffsetY moves the origin off the shared baseline; positive is lower, and display y
+            // grows downwards.
+            var ay = it.Y + part[0].Y + part[0].OffsetY;
             var (ox, oy) = g.ToPage(ax, ay);
             // Matrix columns are differences of mapped points, so any flip or rotation in ToPage
             // carries into the text. With an identity mapping and scaleX 1.5, the matrix is a=1.5,

@@ -139,9 +139,10 @@ public static class SavePipeline
         string temp = Path.Combine(
             Path.GetDirectoryName(full)!,
             "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N")[..6] + ".tmp");
-        File.WriteAllBytes(temp, bytes);
         try
         {
+            // Written inside the try, so a full disk also removes the partial temporary file.
+            File.WriteAllBytes(temp, bytes);
             // File.Replace needs an existing destination, so a new file is moved into place
             // instead.
             if (File.Exists(path))
