@@ -84,9 +84,10 @@ public partial class MainWindow
     public async Task OpenFileAsync(string path)
     {
         // Already open? Focus it instead of duplicating.
-        var existing = _tabs.FirstOrDefault(t =>
+        Tab? OpenTab() => _tabs.FirstOrDefault(t =>
             string.Equals(t.Session.FilePath ?? t.Session.SourceDrawing, path,
                 StringComparison.OrdinalIgnoreCase));
+        var existing = OpenTab();
         // The match uses FilePath, or the source drawing path for converted drawings, ignoring
         // case.
         if (existing is not null)
@@ -117,9 +118,7 @@ public partial class MainWindow
                 var session = await Task.Run(() => DocumentSession.Open(path, pw));
                 HideToast();
                 // The same file may have been opened while this one loaded; that tab is kept.
-                var opened = _tabs.FirstOrDefault(t => string.Equals(t.Session.FilePath ?? t.Session.SourceDrawing, path,
-                    StringComparison.OrdinalIgnoreCase));
-                if (opened is not null)
+                if (OpenTab() is { } opened)
                 {
                     session.Dispose();
                     Activate(opened);
