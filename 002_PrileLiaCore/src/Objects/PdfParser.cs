@@ -27,7 +27,7 @@ public static class PdfParser
         // They are fixed once every object is known.
         var streamLengths = new List<(PdfStream S, int LenObj, int DataAt)>();
         PdfDict? trailer = null;
-        var buggedXrefStreams = new List<PdfDict>();
+        var trailerDicts = new List<PdfDict>();
 
         int p = 0;
         while (p < data.Length)
@@ -42,7 +42,7 @@ public static class PdfParser
                 // 7 is the length of "trailer". The dictionary after it is merged along with the
                 // cross-reference stream dictionaries.
                 lex.Pos = trAt + 7;
-                try { if (lex.ReadObject() is PdfDict td) buggedXrefStreams.Add(td); }
+                try { if (lex.ReadObject() is PdfDict td) trailerDicts.Add(td); }
                 catch (FormatException) { }
                 // Guarantees progress even when the dictionary fails to parse.
                 p = Math.Max(lex.Pos, trAt + 7);
@@ -101,7 +101,7 @@ public static class PdfParser
                 if (!positions.TryGetValue(num, out long prevPos) || prevPos <= objAt)
                 { file.Objects[num] = value; positions[num] = objAt; }
                 // Cross-reference stream dictionaries also feed the trailer.
-                if (value is PdfDict sd && sd.NameOf("Type") == "XRef") buggedXrefStreams.Add(sd);
+                if (value is PdfDict sd && sd.NameOf("Type") == "XRef") trailerDicts.Add(sd);
 
                 lex.SkipWhitespace();
                 if (lex.PeekKeyword("endobj")) lex.Pos += 6;
@@ -126,7 +126,7 @@ public static class PdfParser
         ExpandObjectStreams(file, positions);
 
         // The trailer dictionary, merged from every cross-reference section and trailer seen.
-        foreach (var t in buggedXrefStreams)
+        foreach (var t in trailerDicts)
         {
             // Later sections overwrite earlier ones key by key. Only Root, Info, ID and Encrypt
             // are kept.

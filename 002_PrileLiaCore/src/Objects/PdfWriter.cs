@@ -137,8 +137,8 @@ public static class PdfWriter
         var order = new List<int>();
         var seen = new HashSet<int>();
         var queue = new Queue<PdfObj>();
-        void P(PdfObj? o) { if (o != null) { queue.Enqueue(o); } }
-        P(trailer["Root"]); P(trailer["Info"]);
+        void Enqueue(PdfObj? o) { if (o != null) { queue.Enqueue(o); } }
+        Enqueue(trailer["Root"]); Enqueue(trailer["Info"]);
         while (queue.Count > 0)
         {
             var o = queue.Dequeue();

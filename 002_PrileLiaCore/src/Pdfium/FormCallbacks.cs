@@ -78,7 +78,7 @@ internal static class FormCallbacks
         var n = DateTime.Now;
         return new SystemTime
         {
-            Year = (ushort)n.Year, Month = (ushort)n.Month, DayOfWeek = (ushort)(int)n.DayOfWeek,
+            Year = (ushort)n.Year, Month = (ushort)n.Month, DayOfWeek = (ushort)n.DayOfWeek,
             Day = (ushort)n.Day, Hour = (ushort)n.Hour, Minute = (ushort)n.Minute,
             Second = (ushort)n.Second, Milliseconds = (ushort)n.Millisecond,
         };

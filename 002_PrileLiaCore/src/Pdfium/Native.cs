@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace PrileLia.Core.Pdfium;
 
-/// <summary>PDFium P/Invoke declarations (subset sufficient for viewer + editor V1).</summary>
+/// <summary>PDFium P/Invoke declarations (the subset the viewer and editor use).</summary>
 internal static class Native
 {
     /// <summary>

@@ -58,7 +58,7 @@ public sealed partial class PdfDocument
                 var m = Mul(lm, parent);
                 Native.FPDFPath_GetDrawMode(obj, out int fill, out int stroke);
                 // An object that is neither filled nor stroked draws nothing and is skipped.
-                if (fill == 0 && stroke == 0) return;
+                if (fill == Native.FPDF_FILLMODE_NONE && stroke == 0) return;
                 var ops = new List<PathOp>();
                 int sn = Native.FPDFPath_CountSegments(obj);
                 // Bézier segments arrive as three consecutive points; each triple is one cubic.
@@ -92,8 +92,8 @@ public sealed partial class PdfDocument
                 Rgba? fillC = null, strokeC = null;
                 // Fully transparent colours are dropped, and a path left with neither colour is
                 // skipped.
-                if (fill != 0 && Native.FPDFPageObj_GetFillColor(obj, out uint fr, out uint fg2, out uint fb, out uint fa) != 0 && fa > 0)
-                    fillC = new Rgba((byte)fr, (byte)fg2, (byte)fb, (byte)fa);
+                if (fill != Native.FPDF_FILLMODE_NONE && Native.FPDFPageObj_GetFillColor(obj, out uint fr, out uint fg, out uint fb, out uint fa) != 0 && fa > 0)
+                    fillC = new Rgba((byte)fr, (byte)fg, (byte)fb, (byte)fa);
                 double sw = 0;
                 if (stroke != 0 && Native.FPDFPageObj_GetStrokeColor(obj, out uint sr, out uint sg, out uint sb, out uint sa) != 0 && sa > 0)
                 {
@@ -105,8 +105,8 @@ public sealed partial class PdfDocument
                     sw = Math.Max(0, sww) * Math.Sqrt(Math.Abs(m.a * m.d - m.b * m.c));
                 }
                 if (fillC == null && strokeC == null) return;
-                // Fill mode 1 is the even-odd rule.
-                paths.Add(new VectorPath(ops, strokeC, sw, fillC, fill == 1));
+                // Alternate fill is the even-odd rule.
+                paths.Add(new VectorPath(ops, strokeC, sw, fillC, fill == Native.FPDF_FILLMODE_ALTERNATE));
                 return;
             }
             if (type == Native.FPDF_PAGEOBJ_IMAGE)

@@ -43,7 +43,7 @@ public sealed partial class PdfDocument
                 }
                 finally { Native.FPDFPage_CloseAnnot(a); }
             }
-            return (IReadOnlyList<AnnotInfo>)list;
+            return list;
         });
 
     /// <summary>String value of an annotation key, or null when the key is absent.</summary>
@@ -70,9 +70,7 @@ public sealed partial class PdfDocument
             if (a == IntPtr.Zero) return (null, null, null);
             try
             {
-                // Colour type 0 is the main colour, the same one written with
-                // FPDFANNOT_COLORTYPE_Color.
-                Rgba? c = Native.FPDFAnnot_GetColor(a, 0, out uint r, out uint g, out uint b, out uint al) != 0
+                Rgba? c = Native.FPDFAnnot_GetColor(a, Native.FPDFANNOT_COLORTYPE_Color, out uint r, out uint g, out uint b, out uint al) != 0
                     ? new Rgba((byte)r, (byte)g, (byte)b, (byte)al) : null;
                 return (GetAnnotString(a, "T"),
                         ParsePdfDate(GetAnnotString(a, "M") ?? GetAnnotString(a, "CreationDate")), c);
@@ -93,8 +91,8 @@ public sealed partial class PdfDocument
                 bool isNote = Native.FPDFAnnot_GetSubtype(a) == Native.FPDF_ANNOT_TEXT;
                 // The appearance stream is removed first, because annotation colour calls fail
                 // while one exists. Reading and setting the colour must therefore come after this.
-                Native.FPDFAnnot_SetAP(a, 0, null);
-                Rgba cur = Native.FPDFAnnot_GetColor(a, 0, out uint cr, out uint cg, out uint cb, out uint ca) != 0
+                Native.FPDFAnnot_SetAP(a, Native.FPDF_ANNOT_APPEARANCEMODE_NORMAL, null);
+                Rgba cur = Native.FPDFAnnot_GetColor(a, Native.FPDFANNOT_COLORTYPE_Color, out uint cr, out uint cg, out uint cb, out uint ca) != 0
                     ? new Rgba((byte)cr, (byte)cg, (byte)cb, (byte)ca) : new Rgba(255, 196, 0, 255);
                 if (rect is { } d)
                 {
@@ -103,12 +101,12 @@ public sealed partial class PdfDocument
                     Native.FPDFAnnot_SetRect(a, ref fr);
                 }
                 if (contents != null) Native.FPDFAnnot_SetStringValue(a, "Contents", contents);
-                if (color is { } k) Native.FPDFAnnot_SetColor(a, 0, k.R, k.G, k.B, k.A);
+                if (color is { } k) Native.FPDFAnnot_SetColor(a, Native.FPDFANNOT_COLORTYPE_Color, k.R, k.G, k.B, k.A);
                 Native.FPDFAnnot_SetStringValue(a, "M", PdfDate(DateTime.Now));
                 // The rect is read back so a moved note's icon is built at its new place. Only
                 // Text annotations get a new icon.
                 if (isNote && Native.FPDFAnnot_GetRect(a, out Native.FS_RECTF nr) != 0)
-                    Native.FPDFAnnot_SetAP(a, 0, NoteAppearance(nr, color ?? cur));
+                    Native.FPDFAnnot_SetAP(a, Native.FPDF_ANNOT_APPEARANCEMODE_NORMAL, NoteAppearance(nr, color ?? cur));
             }
             finally { Native.FPDFPage_CloseAnnot(a); }
         });
@@ -163,11 +161,11 @@ public sealed partial class PdfDocument
         if (string.IsNullOrEmpty(s)) return null;
         if (s.StartsWith("D:")) s = s[2..];
         var inv = CultureInfo.InvariantCulture;
-        var ci = DateTimeStyles.AssumeLocal;
+        var styles = DateTimeStyles.AssumeLocal;
         // Only the leading date digits are read. Any time-zone suffix is ignored and the value is
         // taken as local time.
-        if (s.Length >= 14 && DateTime.TryParseExact(s[..14], "yyyyMMddHHmmss", inv, ci, out var d1)) return d1;
-        if (s.Length >= 8 && DateTime.TryParseExact(s[..8], "yyyyMMdd", inv, ci, out var d2)) return d2;
+        if (s.Length >= 14 && DateTime.TryParseExact(s[..14], "yyyyMMddHHmmss", inv, styles, out var d1)) return d1;
+        if (s.Length >= 8 && DateTime.TryParseExact(s[..8], "yyyyMMdd", inv, styles, out var d2)) return d2;
         return null;
     }
 
@@ -277,7 +275,7 @@ public sealed partial class PdfDocument
                 // NoZoom and NoRotate ask viewers to keep the icon at a fixed size and upright.
                 Native.FPDFAnnot_SetFlags(a, Native.FPDF_ANNOT_FLAG_PRINT | Native.FPDF_ANNOT_FLAG_NOZOOM
                     | Native.FPDF_ANNOT_FLAG_NOROTATE);
-                Native.FPDFAnnot_SetAP(a, 0, NoteAppearance(r, color));
+                Native.FPDFAnnot_SetAP(a, Native.FPDF_ANNOT_APPEARANCEMODE_NORMAL, NoteAppearance(r, color));
             }
             finally { Native.FPDFPage_CloseAnnot(a); }
         });

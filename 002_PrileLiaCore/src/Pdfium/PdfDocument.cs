@@ -182,7 +182,7 @@ public sealed partial class PdfDocument : IDisposable
         {
             PdfEngine.Run(() => WithPageUnlocked(index, page =>
             {
-                IntPtr bmp = Native.FPDFBitmap_CreateEx(width, height, 4, pin.AddrOfPinnedObject(), stride);
+                IntPtr bmp = Native.FPDFBitmap_CreateEx(width, height, Native.FPDFBitmap_BGRA, pin.AddrOfPinnedObject(), stride);
                 try
                 {
                     // Rendering paints over whatever is already in the bitmap, so the background
@@ -232,7 +232,7 @@ public sealed partial class PdfDocument : IDisposable
                 int fh = (int)Math.Round(g.Height * scale);
                 int ox = -(int)Math.Round(clip.X * scale);
                 int oy = -(int)Math.Round(clip.Y * scale);
-                IntPtr bmp = Native.FPDFBitmap_CreateEx(w, h, 4, pin.AddrOfPinnedObject(), stride);
+                IntPtr bmp = Native.FPDFBitmap_CreateEx(w, h, Native.FPDFBitmap_BGRA, pin.AddrOfPinnedObject(), stride);
                 try
                 {
                     Native.FPDFBitmap_FillRect(bmp, 0, 0, w, h, 0xFFFFFFFF);
@@ -285,7 +285,7 @@ public sealed partial class PdfDocument : IDisposable
                     l, b, r, t,
                     Native.FPDFText_GetFontSize(tp, i)));
             }
-            return (IReadOnlyList<TextChar>)list;
+            return list;
         }
         finally { Native.FPDFText_ClosePage(tp); }
     });
@@ -319,7 +319,7 @@ public sealed partial class PdfDocument : IDisposable
         finally { Native.FPDFText_ClosePage(tp); }
     });
 
-    public IReadOnlyList<(double X, double Y, double W, double H)> GetTextRects(
+    public IReadOnlyList<(double Left, double Bottom, double Right, double Top)> GetTextRects(
         int index, int start, int count) => WithPage(index, page =>
     {
         IntPtr tp = Native.FPDFText_LoadPage(page);
@@ -336,7 +336,7 @@ public sealed partial class PdfDocument : IDisposable
                 Native.FPDFText_GetRect(tp, i, out double l, out double t, out double r, out double b);
                 list.Add((l, b, r, t));
             }
-            return (IReadOnlyList<(double, double, double, double)>)list;
+            return list;
         }
         finally { Native.FPDFText_ClosePage(tp); }
     });
@@ -368,7 +368,7 @@ public sealed partial class PdfDocument : IDisposable
             finally { Native.FPDFText_FindClose(s); }
         }
         finally { Native.FPDFText_ClosePage(tp); }
-        return (IReadOnlyList<SearchHit>)hits;
+        return hits;
     });
 
     public int CharIndexAt(int index, double x, double y, double tolerance) => WithPage(index, page =>

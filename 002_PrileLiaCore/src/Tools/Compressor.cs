@@ -29,7 +29,7 @@ public static class Compressor
         IProgress<double>? progress = null, CancellationToken ct = default)
     {
         var file = PdfParser.Parse(pdf);
-        var maxDip = MaxDisplaySizes(file);
+        var maxInches = MaxDisplaySizes(file);
         int count = 0, done = 0;
         var images = file.Objects.Where(kv => kv.Value is PdfStream s && s.NameOf("Subtype") == "Image").ToList();
         foreach (var (num, obj) in images)
@@ -38,7 +38,7 @@ public static class Compressor
             // Images fill the progress range 0 to 0.9. Writing the file takes the remainder.
             progress?.Report(images.Count == 0 ? 1 : 0.9 * done++ / images.Count);
             // Images not reachable from any page's resources have no size entry and are skipped.
-            if (obj is not PdfStream s || !maxDip.TryGetValue(num, out var size)) continue;
+            if (obj is not PdfStream s || !maxInches.TryGetValue(num, out var size)) continue;
             // Any failure leaves that image as it was, and the rest are still processed.
             try { if (Recompress(file, s, size, options)) count++; }
             catch { }

@@ -112,7 +112,7 @@ public static class SavePipeline
         {
             // The document was protected: its open password and its permissions are kept,
             // and the permissions password, which the document does not know, is renewed.
-            encryption = new PdfEncryption(doc.Password ?? "", "", (PdfPermissions)(permissions & 0xF3C));
+            encryption = new PdfEncryption(doc.Password ?? "", "", (PdfPermissions)permissions & PdfPermissions.All);
             warnings.Add("Protection kept with the open password; the permissions password was renewed.");
         }
 
