@@ -96,9 +96,9 @@ public static class DwfWriter
 
         foreach (var path in d.Paths)
         {
-            if (path.Fill is { } fc && !White(fc))
+            if (path.Fill is { } fc && !Invisible(fc))
                 s.Fill(path.Ops, fc);
-            if (path.Stroke is { } sc && !White(sc))
+            if (path.Stroke is { } sc && !Invisible(sc))
                 s.Stroke(path.Ops, sc, path.StrokeWidth);
         }
 
@@ -115,7 +115,7 @@ public static class DwfWriter
     /// Colours with alpha below 8, or with every channel above 240, are skipped as invisible on the
     /// white paper.
     /// </summary>
-    private static bool White(Rgba c) => c.A < 8 || (c.R > 240 && c.G > 240 && c.B > 240);
+    private static bool Invisible(Rgba c) => c.A < 8 || (c.R > 240 && c.G > 240 && c.B > 240);
 
     /// <summary>
     /// Emits W2D streaming graphics: indexed colors, line weights, polylines, polygon sets,
@@ -162,10 +162,10 @@ public static class DwfWriter
         private void Weight(double pt)
         {
             // Negative widths are clamped to 0; a 1 pt width becomes 35 units.
-            int tach = (int)Math.Round(Math.Max(0.0, pt) * UnitsPerPt);   // widths are world units
-            if (tach == _weight) return;
-            B(0x17); I32(tach);
-            _weight = tach;
+            int weight = (int)Math.Round(Math.Max(0.0, pt) * UnitsPerPt);   // widths are world units
+            if (weight == _weight) return;
+            B(0x17); I32(weight);
+            _weight = weight;
         }
 
         private List<(List<(long X, long Y)> Pts, bool Closed)> Flatten(IReadOnlyList<PathOp> ops)

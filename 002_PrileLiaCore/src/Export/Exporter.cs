@@ -268,11 +268,11 @@ public static class Exporter
         double f, ref double margin, MainDocumentPart main, ref uint picId, ref double topMargin, ref double bottomMargin)
     {
         var output = new List<Paragraph>();
-        var text = PageText.Read(doc, pi).Where(l => !string.IsNullOrWhiteSpace(l.Text)).ToList();
-        if (text.Count == 0) return null;
+        var lines = PageText.Read(doc, pi).Where(l => !string.IsNullOrWhiteSpace(l.Text)).ToList();
+        if (lines.Count == 0) return null;
         // Each row's top is moved up by a quarter of its font size to approximate the line box
         // above the ink. A 12pt row with its ink top at 100pt starts at 97pt when f = 1.
-        var rows = Rows(text).Select(r => (Top: r.Top * f - r.Size * f * 0.25, r)).OrderBy(r => r.Top).ToList();
+        var rows = Rows(lines).Select(r => (Top: r.Top * f - r.Size * f * 0.25, r)).OrderBy(r => r.Top).ToList();
         if (rows.Count == 0) return null;
         // The top margin may not exceed the first row's top, so the first row is not pushed down.
         topMargin = Math.Clamp(rows[0].Top, 0, margin);
@@ -283,11 +283,11 @@ public static class Exporter
         // The side margin shrinks until the leftmost and rightmost cells fit, with 2pt to spare.
         margin = Math.Clamp(Math.Min(minLeft, pageW - maxRight) - 2, 0, margin);
         double previousTop = topMargin, width = pageW - 2 * margin;
-        foreach (var (gap, row) in rows)
+        foreach (var (top, row) in rows)
         {
             // Space before the row is the distance from where the previous row ended. Overlapping
             // rows get zero and simply stack.
-            double spacing = Math.Max(0, gap - previousTop);
+            double spacing = Math.Max(0, top - previousTop);
             // Font size is rounded to half points and clamped to 4–200, then scaled by 1.22 for an
             // exact line height. An 11pt row gets 13.42pt, or 268 twips.
             double lineHeight = Math.Clamp(Math.Round(row.Size * f * 2) / 2, 4, 200) * 1.22;
@@ -350,21 +350,21 @@ public static class Exporter
             output.Add(paragraph);
             // The next row's spacing is measured from here. Max keeps a row that started above the
             // previous bottom from moving the baseline back up.
-            previousTop = Math.Max(gap, previousTop) + lineHeight; // the rendered row's bottom
+            previousTop = Math.Max(top, previousTop) + lineHeight; // the rendered row's bottom
         }
         // Every visible raster goes onto the first paragraph as a picture floating at its page position.
         var di = doc.GetDrawing(pi);
         // Images wholly off the page, without ink, or 4pt or smaller on either side are left out.
-        var drawings = di.Images.Select(i => VisiblePart(i, di.Width, di.Height)).OfType<PageImageItem>().Where(i => i.Rect.W > 4 && i.Rect.H > 4);
-        foreach (var img in drawings)
+        var images = di.Images.Select(i => VisiblePart(i, di.Width, di.Height)).OfType<PageImageItem>().Where(i => i.Rect.W > 4 && i.Rect.H > 4);
+        foreach (var img in images)
         {
             var im = new PrileLia.Core.Imaging.BgraImage(img.Width, img.Height, img.Bgra).Limit(2400);
             bool alpha = im.HasTransparency(0.0005); // transparent bitmap: keep transparency as PNG
-            byte[] png = alpha ? im.EncodePng() : im.EncodeJpeg(90, false); // opaque images stay JPEG (small)
+            byte[] data = alpha ? im.EncodePng() : im.EncodeJpeg(90, false); // opaque images stay JPEG (small)
             // Pictures are positioned relative to the page, so attaching them all to the first
             // paragraph does not change where they appear. The jpeg flag must match the encoding
             // chosen above.
-            output[0].Append(new Run(FloatingPicture(main, png,
+            output[0].Append(new Run(FloatingPicture(main, data,
                 img.Rect.X * f, img.Rect.Y * f, img.Rect.W * f, img.Rect.H * f, picId++, !alpha)));
         }
         return output;
@@ -405,7 +405,7 @@ public static class Exporter
             // RelativeHeight grows with the id, so later pictures stack above earlier ones.
             // BehindDoc = false keeps them in front of text.
             DistanceFromTop = 0U, DistanceFromBottom = 0U, DistanceFromLeft = 0U, DistanceFromRight = 0U,
-            SimplePos = false, RelativeHeight = (uint)(251658240 + id), BehindDoc = false, Locked = false,
+            SimplePos = false, RelativeHeight = 251658240 + id, BehindDoc = false, Locked = false,
             LayoutInCell = true, AllowOverlap = true
         });
     }
@@ -478,7 +478,7 @@ public static class Exporter
     private static double FitSize(CellText c, double f)
     {
         // The cell's width in output points, (Right − Left) × f.
-        double size = c.Size * f, width = (c.Right - c.Right + (c.Right - c.Left)) * f;
+        double size = c.Size * f, width = (c.Right - c.Left) * f;
         // Zero-width cells and strings of three characters or fewer are not measured.
         if (width > 1 && c.Text.Length > 3)
         {
@@ -697,20 +697,20 @@ public static class Exporter
             var rows = Rows(lines);
             // Right-to-left text aligns on its right edge, so right edges anchor the columns
             // there.
-            var gaps = rows.SelectMany(r => r.Cells.Select(c => rtl ? c.Right : c.Left)).OrderBy(g => g).ToList();
+            var edges = rows.SelectMany(r => r.Cells.Select(c => rtl ? c.Right : c.Left)).OrderBy(g => g).ToList();
             // The tolerance is 1.2 times the average font size, at least 8pt. An average of 10pt
             // gives 12.
             double tol = Math.Max(8, (lines.Count > 0 ? lines.Average(l => l.Size) : 10) * 1.2);
-            var clusters = new List<(double Sum, int M)>();
-            foreach (double gv in gaps)
+            var clusters = new List<(double Sum, int Count)>();
+            foreach (double edge in edges)
             {
                 // Edges are compared with the running mean of the current cluster. With tol 12,
                 // the edges 50, 55 and 62 all join one column with a mean of 55.7.
-                if (clusters.Count > 0 && gv - clusters[^1].Sum / clusters[^1].M <= tol)
-                    clusters[^1] = (clusters[^1].Sum + gv, clusters[^1].M + 1);
-                else clusters.Add((gv, 1));
+                if (clusters.Count > 0 && edge - clusters[^1].Sum / clusters[^1].Count <= tol)
+                    clusters[^1] = (clusters[^1].Sum + edge, clusters[^1].Count + 1);
+                else clusters.Add((edge, 1));
             }
-            var cols = clusters.Select(c => c.Sum / c.M).ToList();
+            var cols = clusters.Select(c => c.Sum / c.Count).ToList();
             // Column 0 becomes the rightmost, which appears first in the right-to-left sheet view.
             if (rtl) cols.Reverse();
 
@@ -769,10 +769,10 @@ public static class Exporter
             {
                 // Width in characters is 1.1 times the longest text plus 2, clamped to 6–80. 20
                 // characters give 24.
-                var cols2 = new Columns();
+                var columns = new Columns();
                 foreach (var (col, ch) in widths.OrderBy(w => w.Key))
-                    cols2.Append(new DocumentFormat.OpenXml.Spreadsheet.Column { Min = (uint)(col + 1), Max = (uint)(col + 1), Width = Math.Clamp(ch * 1.1 + 2, 6, 80), CustomWidth = true });
-                ws.Append(cols2);
+                    columns.Append(new DocumentFormat.OpenXml.Spreadsheet.Column { Min = (uint)(col + 1), Max = (uint)(col + 1), Width = Math.Clamp(ch * 1.1 + 2, 6, 80), CustomWidth = true });
+                ws.Append(columns);
             }
             ws.Append(sheetData);
             var wsPart = workbook.AddNewPart<WorksheetPart>();

@@ -65,8 +65,8 @@ public static class BackgroundRemover
             float p = Math.Max(paper[i], 1f);
             double dl = Math.Clamp((p - lum[i]) / p, 0, 1);
             // Strongly coloured pixels count as ink even when light.
-            int maxC = Math.Max((int)px[o + 2], Math.Max((int)px[o + 1], (int)px[o]));
-            int minC = Math.Min((int)px[o + 2], Math.Min((int)px[o + 1], (int)px[o]));
+            int maxC = Math.Max(px[o + 2], Math.Max(px[o + 1], px[o]));
+            int minC = Math.Min(px[o + 2], Math.Min(px[o + 1], px[o]));
             double sat = (maxC - minC) / 255.0;
             double amt = Math.Max(dl, sat * 0.9);
 

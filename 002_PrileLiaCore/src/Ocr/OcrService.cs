@@ -28,9 +28,8 @@ public static class OcrService
 	{
 		options ??= new OcrOptions();
 		int count = doc.PageCount;
-		var pages = (options.Pages?.ToList()
-				?? Enumerable.Range(0, count).Where(p => !HasText(doc, p)).ToList())
-			.ToList();
+		var pages = options.Pages?.ToList()
+				?? Enumerable.Range(0, count).Where(p => !HasText(doc, p)).ToList();
 		var skipped = Enumerable.Range(0, count).Except(pages).ToList();
 		int words = 0, done = 0;
 		// Returning here means the Tesseract engine is never created, so a run with nothing to
@@ -74,8 +73,8 @@ public static class OcrService
 		byte[] png = new Imaging.BgraImage(bmp.Width, bmp.Height, bmp.Pixels).EncodePng();
 		var words = new List<OcrWord>();
 		using var img = Pix.LoadFromMemory(png);
-		using Page runs = engine.Process(img, PageSegMode.Auto);
-		using ResultIterator it = runs.GetIterator();
+		using Page result = engine.Process(img, PageSegMode.Auto);
+		using ResultIterator it = result.GetIterator();
 		it.Begin();
 		do
 		{

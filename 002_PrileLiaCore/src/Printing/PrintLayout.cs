@@ -41,7 +41,7 @@ public static class PrintLayout
             // shows pages [N-1-k, k] on a front and [k+1, N-2-k] on the back,
             // so folding the stack in half yields reading order. The page
             // list pads with blanks (-1) to a multiple of 4.
-            var src = pages.Select(p => p).ToList();
+            var src = pages.ToList();
             while (src.Count % 4 != 0) src.Add(-1);
             int n = src.Count;
             // Each step adds two sheets, so n padded pages give n/2 sheets. For 6 pages, n=8:
@@ -53,16 +53,16 @@ public static class PrintLayout
                 if (o.RightToLeft)
                 {
                     // Right-to-left is applied here by swapping the two cells of each side. That
-                    // is why Cells skips its own mirroring when landscapeCells is set.
+                    // is why Cells skips its own mirroring when booklet is set.
                     left = (left.back, left.front);
                     right = (right.back, right.front);
                 }
-                // landscapeCells forces fit scaling in Cells. Blank -1 slots are skipped there but
+                // A booklet forces fit scaling in Cells. Blank -1 slots are skipped there but
                 // keep their cell position.
                 sheets.Add(new Sheet(Cells([left.front, left.back], 2, 1, pageSizes, printable, o,
-                    landscapeCells: true), BackSide: false));
+                    booklet: true), BackSide: false));
                 sheets.Add(new Sheet(Cells([right.front, right.back], 2, 1, pageSizes, printable, o,
-                    landscapeCells: true), BackSide: true));
+                    booklet: true), BackSide: true));
             }
             return sheets;
         }
@@ -93,7 +93,7 @@ public static class PrintLayout
     };
 
     private static List<PlacedPage> Cells(IReadOnlyList<int> chunk, int cols, int rows,
-        IReadOnlyList<(double W, double H)> sizes, DisplayRect area, PrintOptions o, bool landscapeCells)
+        IReadOnlyList<(double W, double H)> sizes, DisplayRect area, PrintOptions o, bool booklet)
     {
         var result = new List<PlacedPage>();
         // The 6-unit gutter is used only when there is more than one cell. Two columns over 540
@@ -106,9 +106,9 @@ public static class PrintLayout
             int page = chunk[i];
             if (page < 0) continue;
             // Cells fill row by row: with 3 columns, index 4 lands in row 1, column 1.
-            int cell = i / cols, inRow = i % cols;
-            if (o.RightToLeft && !landscapeCells) inRow = cols - 1 - inRow;
-            var cellBox = new DisplayRect(area.X + inRow * (cellW + gap), area.Y + cell * (cellH + gap), cellW, cellH);
+            int row = i / cols, inRow = i % cols;
+            if (o.RightToLeft && !booklet) inRow = cols - 1 - inRow;
+            var cellBox = new DisplayRect(area.X + inRow * (cellW + gap), area.Y + row * (cellH + gap), cellW, cellH);
             var (w, h) = sizes[page];
             // Pages with sides within 1 unit of each other never rotate, so near-square pages are
             // not turned sideways over rounding noise.
@@ -117,7 +117,7 @@ public static class PrintLayout
             double scale;
             // The scaling option only affects one page per sheet. N-up and booklet cells always
             // fit.
-            if (cols * rows > 1 || landscapeCells)
+            if (cols * rows > 1 || booklet)
                 scale = Math.Min(cellBox.W / nw, cellBox.H / nh);
             else
                 scale = o.Scaling switch

@@ -256,9 +256,9 @@ public static class PageObjects
         // baseline of 112, a new top of 200 puts the baseline at 212, minus the layout's own
         // baseline offset.
         double y0 = block.FirstBaseline - block.Box.Y + box.Y - res.Baseline;
-        var page = new PdfTextWriter(doc, block.Page);
-        page.Add(res, x0, y0, 1, false, id: boxId);
-        page.Commit();
+        var writer = new PdfTextWriter(doc, block.Page);
+        writer.Add(res, x0, y0, 1, false, id: boxId);
+        writer.Commit();
     }
 
     /// <summary>Deletes page objects by index, highest index first.</summary>
@@ -406,7 +406,7 @@ public static class PageObjects
             }
             int count = FPDFPage_CountObjects(page);
             for (int i = 0; i < count; i++) Walk(FPDFPage_GetObject(page, i), i);
-            return (IReadOnlyList<PageImage>)list;
+            return list;
         });
 
     /// <summary>Moves and stretches one object from its current display rect to

@@ -49,7 +49,7 @@ public static class PageText
             Flush(lines, cur);
         }
         finally { FPDFText_ClosePage(tp); }
-        return (IReadOnlyList<TextLine>)lines.OrderBy(l => l.Baseline).ThenBy(l => l.Left).ToList();
+        return lines.OrderBy(l => l.Baseline).ThenBy(l => l.Left).ToList();
     });
 
     /// <summary>Bounding box of the rectangles; an empty rectangle when there are none.</summary>

@@ -183,7 +183,7 @@ public sealed class PdfTextWriter
                 Native.FPDFText_SetPositions(obj, tail, (nuint)tail.Length);
             }
             if (it.Invisible)
-                Native.FPDFTextObj_SetTextRenderMode(obj, 3); // invisible: OCR/selection layer
+                Native.FPDFTextObj_SetTextRenderMode(obj, Native.FPDF_TEXTRENDERMODE_INVISIBLE); // OCR/selection layer
             Native.FPDFPageObj_SetFillColor(obj, run.Color.R, run.Color.G, run.Color.B, run.Color.A);
 
             // Baseline origin + horizontal-scale axis + unit y axis mapped to PDF space;

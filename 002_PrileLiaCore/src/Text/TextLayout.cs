@@ -76,11 +76,11 @@ public static class TextLayout
         double shift = 0;
         if (spec.MaxWidth is null)
         {
-            double runFit = format.WidthIncludingTrailingWhitespace;
+            double width = format.WidthIncludingTrailingWhitespace;
             shift = shaped.SelectMany(r => r.Glyphs).Select(g => g.X).DefaultIfEmpty(0).Min();
             // Only a leftward start is corrected; a minimum below -(width + 1), e.g. -250 for
             // 200-wide text, is ignored.
-            if (shift > 0 || shift < -runFit - 1)
+            if (shift > 0 || shift < -width - 1)
                 shift = 0;
         }
         if (Math.Abs(shift) > 0.001)
