@@ -83,7 +83,7 @@ public sealed partial class DocumentSession : ObservableObject, IDisposable
         // multi-page PDF that then flows through every existing viewer/tool/undo/save
         // code path unchanged. The result is not born "clean" — it was never saved as
         // a PDF, so it carries unsaved changes until the user saves it.
-        if (DwfConverter.IsDwfFile(path))
+        if (DwfConverter.IsDrawingFile(path))
         {
             var conversion = DwfConverter.Convert(path);
             var imported = PdfDocument.Open(conversion.Pdf, null);

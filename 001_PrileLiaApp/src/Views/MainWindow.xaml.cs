@@ -58,7 +58,7 @@ public partial class MainWindow
 
     /// <summary>Extensions the viewer can open: PDF and DWF/DWFx drawings.</summary>
     public static bool IsSupported(string path) =>
-        Path.GetExtension(path).ToLowerInvariant() == ".pdf" || DwfConverter.IsDwfFile(path);
+        Path.GetExtension(path).ToLowerInvariant() == ".pdf" || DwfConverter.IsDrawingFile(path);
 
     /// <summary>
     /// Session, view and header are added and removed together.
@@ -111,7 +111,7 @@ public partial class MainWindow
             {
                 // The long duration keeps the notice up through a slow conversion. It is hidden
                 // explicitly once the open finishes or fails.
-                ShowToast(Loc.F(DwfConverter.IsDwfFile(path) ? "Open.ConvertingDrawing" : "Open.Opening",
+                ShowToast(Loc.F(DwfConverter.IsDrawingFile(path) ? "Open.ConvertingDrawing" : "Open.Opening",
                     Path.GetFileName(path)), seconds: 20);
                 // Snapshot the password so the background call uses this attempt's value.
                 var pw = password;

@@ -120,7 +120,7 @@ public sealed class MergeWindow : NorneriaDialog
         {
             try
             {
-                PdfDocument? doc = DwfConverter.IsDwfFile(path)
+                PdfDocument? doc = DwfConverter.IsDrawingFile(path)
                     ? PdfDocument.Open(DwfConverter.Convert(path).Pdf)
                     : PagesView.OpenWithPassword(path);
                 // A null document means the password prompt was dismissed, so the file is skipped

@@ -344,7 +344,7 @@ public sealed class PagesView : UserControl
             foreach (var f in files)
             {
                 // DWF/DWFX imports converted to PDF in memory first
-                if (PrileLia.Core.Dwf.DwfConverter.IsDwfFile(f))
+                if (PrileLia.Core.Dwf.DwfConverter.IsDrawingFile(f))
                     docs.Add(PdfDocument.Open(
                         PrileLia.Core.Dwf.DwfConverter.Convert(f).Pdf, null));
                 else
@@ -545,7 +545,7 @@ public sealed class PagesView : UserControl
             // Only .pdf and DWF files are inserted; others are ignored. The drop is marked handled
             // even when none remain.
             var pdfs = files.Where(f => Path.GetExtension(f).ToLowerInvariant() == ".pdf" ||
-                PrileLia.Core.Dwf.DwfConverter.IsDwfFile(f)).ToList();
+                PrileLia.Core.Dwf.DwfConverter.IsDrawingFile(f)).ToList();
             if (pdfs.Count > 0)
                 Insert(pdfs, target);
             e.Handled = true;

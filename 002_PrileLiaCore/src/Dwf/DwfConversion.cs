@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-#pragma warning disable
 namespace PrileLia.Core.Dwf
 {
     /// <summary>

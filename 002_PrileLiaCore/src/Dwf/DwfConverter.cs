@@ -17,7 +17,7 @@ namespace PrileLia.Core.Dwf;
 public static class DwfConverter
 {
     /// <summary>Reports whether the path names a design drawing file.</summary>
-    public static bool IsDwfFile(string path)
+    public static bool IsDrawingFile(string path)
     {
         var ext = Path.GetExtension(path).ToLowerInvariant();
         return ext is ".dwf" or ".dwfx" or ".dwg" or ".dxf";
@@ -65,7 +65,7 @@ public static class DwfConverter
                 xml = XDocument.Load(xr);
             var root = xml.Root;
             if (root is null) continue;
-            int? order = int.TryParse(Attr(root, "plotOrder"), out var n) ? n : (int?)null;
+            int? order = int.TryParse(Attr(root, "plotOrder"), out var n) ? n : null;
             (double, double)? paperPt = null;
             // paper-space size in user units converted to points via the declared unit.
             double unitPt = 72.0;
@@ -171,23 +171,23 @@ public static class DwfConverter
         if (sheet.PaperPt is { } paper)
         {
             if (sheet.Transform is { } t)
-                foreach (var s in new[] { (A: t[0], B: t[12], C: t[13]), (A: t[0], B: t[3], C: t[7]) })
+                foreach (var s in new[] { (S: t[0], Ox: t[12], Oy: t[13]), (S: t[0], Ox: t[3], Oy: t[7]) })
                 {
                     // Two matrix layouts are tried: translation in t[12]/t[13], then in t[3]/t[7].
                     // Only t[0] is read as the scale, so a non-positive scale rules out that
                     // layout.
-                    if (s.A <= 0) continue;
-                    double SU = sheet.UnitPt;
+                    if (s.S <= 0) continue;
+                    double unitPt = sheet.UnitPt;
                     // Transform values are in declared paper units, so UnitPt turns them into
                     // points.
-                    var m0 = new Map(paper.Item1, paper.Item2, s.A * SU, s.B * SU, s.C * SU);
+                    var m0 = new Map(paper.Item1, paper.Item2, s.S * unitPt, s.Ox * unitPt, s.Oy * unitPt);
                     var a = m0.P(geo.X1, geo.Y1); var b = m0.P(geo.X2, geo.Y2);
                     // The tolerance is 5% of the longer paper side, e.g. 0.05 × 1191 ≈ 59.6 pt on
                     // A3. The drawing must also span more than 5% of the paper width, so a
                     // declared transform that shrinks it to a speck falls back to fitting.
-                    double m = Math.Max(paper.Item1, paper.Item2) * 0.05;
-                    if (Math.Min(a.X, b.X) > -m && Math.Max(a.X, b.X) < paper.Item1 + m &&
-                        Math.Min(a.Y, b.Y) > -m && Math.Max(a.Y, b.Y) < paper.Item2 + m &&
+                    double tol = Math.Max(paper.Item1, paper.Item2) * 0.05;
+                    if (Math.Min(a.X, b.X) > -tol && Math.Max(a.X, b.X) < paper.Item1 + tol &&
+                        Math.Min(a.Y, b.Y) > -tol && Math.Max(a.Y, b.Y) < paper.Item2 + tol &&
                         Math.Abs(b.X - a.X) > paper.Item1 * 0.05)
                         return m0; // the declared transform plots the drawing on this sheet
                 }
@@ -199,9 +199,8 @@ public static class DwfConverter
         }
         else
         {
-            double pw = 1191, ph = 842;
             // A square drawing gets landscape.
-            pw = w >= h ? 1191 : 842; ph = w >= h ? 842 : 1191; // pick the A3 orientation the drawing fits
+            double pw = w >= h ? 1191 : 842, ph = w >= h ? 842 : 1191; // pick the A3 orientation the drawing fits
             double margin = 24.0;
             // Example: a 1000 × 500 drawing gets s = min(1143/1000, 794/500) = 1.143. It is
             // centred with Ox = 24 − X1 × 1.143.

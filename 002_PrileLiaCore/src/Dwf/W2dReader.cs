@@ -502,8 +502,8 @@ public sealed class W2dReader
 
     private void FontV6()
     {
-        const int L3_Height = 1 << 5;
-        const int L3_Rotation = 1 << 6;
+        const int HeightBit = 1 << 5;
+        const int RotationBit = 1 << 6;
         ushort mask = (ushort)U16();
         if ((mask & 1) != 0)
         {
@@ -514,8 +514,8 @@ public sealed class W2dReader
         if ((mask & 0x04) != 0) _p += 1; // upright bit
         if ((mask & 0x08) != 0) _p += 1; // sans-serif bit
         if ((mask & 0x10) != 0) _p += 1; // normal bit
-        if ((mask & L3_Height) != 0) _fontHeight = Math.Abs(I32());
-        if ((mask & L3_Rotation) != 0) _fontRotation = U16();
+        if ((mask & HeightBit) != 0) _fontHeight = Math.Abs(I32());
+        if ((mask & RotationBit) != 0) _fontRotation = U16();
         if ((mask & 0x80) != 0) _p += 2; // width factor
         if ((mask & 0x100) != 0) _p += 2; // oblique
         if ((mask & 0x200) != 0) _p += 2; // track
@@ -569,7 +569,7 @@ public sealed class W2dReader
             if (_p < _d.Length && _d[_p] == 0x7D) _p++;
             return s;
         }
-        if (first == (byte)'\'' || first == (byte)'"')
+        if (first == '\'' || first == '"')
         {
             _p++;
             var sb = new System.Text.StringBuilder();
@@ -882,7 +882,7 @@ public sealed class W2dReader
     /// </summary>
     public static Pdfium.Rgba[] DefaultColorMap()
     {
-        var names = (
+        var rgb = (
             "0,0,0 255,0,0 255,255,0 0,255,0 0,255,255 0,0,255 255,0,255 0,0,0 " +
             "128,128,128 220,220,220 255,0,0 255,127,127 221,0,0 221,110,110 184,0,0 184,92,92 149,0,0 149,74,74 114,0,0 114,57,57 " +
             "255,63,0 255,159,127 221,55,0 221,138,110 184,46,0 184,115,92 149,37,0 149,93,74 114,28,0 114,71,57 " +
@@ -913,7 +913,7 @@ public sealed class W2dReader
         var map = new Pdfium.Rgba[256];
         for (int i = 0; i < 256; i++)
         {
-            var p = names[i].Split(',');
+            var p = rgb[i].Split(',');
             map[i] = new Pdfium.Rgba(byte.Parse(p[0]), byte.Parse(p[1]), byte.Parse(p[2]), 255);
         }
         return map;

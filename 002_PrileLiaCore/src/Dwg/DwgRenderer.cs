@@ -39,7 +39,7 @@ internal sealed record Ctx(
     int Depth)
 {
     /// <summary>The root context: no transform, no override, no layer.</summary>
-    public static readonly Ctx Top = new(Aff.I, null, new Rgba(0, 0, 0, 255), 0.25, null, null, 0);
+    public static readonly Ctx Top = new(Aff.I, null, Rgba.Black, 0.25, null, null, 0);
 }
 
 /// <summary>Renders a DWG — each layout's paper space — to a vector PDF by walking
@@ -588,9 +588,9 @@ internal sealed class DwgRenderer
         // Elevating before mapping is exact only because Map is affine, so control points map the
         // same way curve points do.
         var k = 2.0 / 3;
-        var p1 = new Point(p0.X + k * (c.X - p0.X), p0.Y + k * (c.Y - p0.Y));
-        var p3 = new Point(p2.X + k * (c.X - p2.X), p2.Y + k * (c.Y - p2.Y));
-        Cubic(ops, P, map, p1, p3, p2);
+        var c1 = new Point(p0.X + k * (c.X - p0.X), p0.Y + k * (c.Y - p0.Y));
+        var c2 = new Point(p2.X + k * (c.X - p2.X), p2.Y + k * (c.Y - p2.Y));
+        Cubic(ops, P, map, c1, c2, p2);
     }
 
     private static void Cubic(List<PathOp> ops, Func<char, Pt, PathOp> P, Func<Point, Pt> map, Point a, Point b, Point c)
@@ -779,7 +779,7 @@ internal sealed class DwgRenderer
         var ratio = el.RadiusRatio > 0 ? el.RadiusRatio : 1;
         // The minor axis is N × major, scaled by the ratio; only its X and Y are used, so a tilted
         // ellipse is projected.
-        var minX = (ny * m.Z - nz * m.Y) * ratio; var minY = (nz * m.X - nx * m.Z) * ratio;   // N×M minor direction
+        var minorX = (ny * m.Z - nz * m.Y) * ratio; var minorY = (nz * m.X - nx * m.Z) * ratio;   // N×M minor direction
         var param0 = el.IsFullEllipse ? 0 : el.StartParameter;
         var span = (el.IsFullEllipse ? Math.PI * 2 : el.EndParameter) - param0;
         while (span <= 1e-12) span += Math.PI * 2;
@@ -790,8 +790,8 @@ internal sealed class DwgRenderer
         for (var k = 0; k <= steps; k++)
         {
             var t = param0 + span * k / steps;
-            pts.Add(new(el.Center.X + Math.Cos(t) * m.X + Math.Sin(t) * minX,
-                        el.Center.Y + Math.Cos(t) * m.Y + Math.Sin(t) * minY));
+            pts.Add(new(el.Center.X + Math.Cos(t) * m.X + Math.Sin(t) * minorX,
+                        el.Center.Y + Math.Cos(t) * m.Y + Math.Sin(t) * minorY));
         }
         if (el.IsFullEllipse) pts.RemoveAt(pts.Count - 1);
         return pts;
@@ -872,7 +872,7 @@ internal sealed class DwgRenderer
         var col = e?.Color ?? Color.ByLayer;
         if (col.IsByBlock) return c.BlockColor;
         // BYLAYER with no layer falls back to black.
-        if (col.IsByLayer && layer is null) return new(0, 0, 0, 255);
+        if (col.IsByLayer && layer is null) return Rgba.Black;
         if (col.IsByLayer) col = layer!.Color;
         return ToRgba(col);
     }
@@ -1062,10 +1062,9 @@ internal sealed class DwgRenderer
         if (Math.Abs(vp.ViewDirection.X) > 1e-9 || Math.Abs(vp.ViewDirection.Y) > 1e-9)
             _warnings.Add("3D views are shown from above.");
         var tw = vp.TwistAngle;
-        var k = Aff.Rotate(tw);
         // The view centre is stored in the twisted view frame; rotating it by the twist and adding
         // the target gives the model point that lands on the viewport centre.
-        var vcd = k.Vec(vp.ViewCenter.X, vp.ViewCenter.Y);
+        var vcd = Aff.Rotate(tw).Vec(vp.ViewCenter.X, vp.ViewCenter.Y);
         var tx = vp.ViewTarget.X + vcd.X;
         var ty = vp.ViewTarget.Y + vcd.Y;
         // Model point to origin, undo the twist, zoom, then move to the viewport centre on the

@@ -6,7 +6,7 @@ namespace PrileLia.Core.Stamps;
 /// إسقاط موقع المصدر على صفحة أخرى مختلفة المقاس/الاتجاه + حلّ تعارض مع نص
 /// موجود. نقي بالكامل ويُختبر بلا واجهة.
 /// </summary>
-public readonly record struct Anchor(HAnchor H, VAnchor V, double Dx, double Dy, double W, double H2)
+public readonly record struct Anchor(HAnchor H, VAnchor V, double Dx, double Dy, double W, double Height)
 {
     /// <summary>
     /// On each axis this picks the nearer edge, or the centre when the stamp's centre is within 6%
@@ -38,7 +38,7 @@ public readonly record struct Anchor(HAnchor H, VAnchor V, double Dx, double Dy,
     public DisplayRect Place(double pageW, double pageH, double scale = 1)
     {
         var w = W * scale;
-        var h = H2 * scale;
+        var h = Height * scale;
         var dx = Dx * scale;
         var dy = Dy * scale;
         var x = H == HAnchor.Left ? dx
