@@ -19,10 +19,10 @@ public static class Menus
 
     /// <param name="icon">A <see cref="SymbolRegular"/> or a ready UI element.</param>
     /// <param name="shortcut">Shown beside the header; the key itself is handled elsewhere.</param>
-    /// <param name="flag">Marks the item the click would do anyway, shown in bold.</param>
+    /// <param name="primary">Marks the item the click would do anyway, shown in bold.</param>
     /// <param name="destructive">Shows the item in the danger colour.</param>
     public static MenuItem Item(string header, Action click, object? icon = null, string? shortcut = null,
-        bool enabled = true, bool flag = false, bool destructive = false)
+        bool enabled = true, bool primary = false, bool destructive = false)
     {
         var item = new MenuItem
         {
@@ -30,7 +30,7 @@ public static class Menus
             Icon = Icon(icon),
             InputGestureText = shortcut ?? "",
             IsEnabled = enabled,
-            FontWeight = flag ? FontWeights.SemiBold : FontWeights.Normal,
+            FontWeight = primary ? FontWeights.SemiBold : FontWeights.Normal,
         };
         if (destructive) item.SetResourceReference(Control.ForegroundProperty, "NorneriaDangerBrush");
         item.Click += (_, _) => click();

@@ -301,10 +301,10 @@ public sealed partial class PdfViewer
                     // move.
                     if (hover != _hoverBlock)
                     {
-                        var left = _hoverBlock;
+                        var previous = _hoverBlock;
                         _hoverBlock = hover;
                         // The page of the block left behind is redrawn too, so its highlight goes.
-                        if (left is not null && left.Page != hover?.Page && ViewOf(left.Page) is { } lv)
+                        if (previous is not null && previous.Page != hover?.Page && ViewOf(previous.Page) is { } lv)
                             RefreshOverlay(lv);
                         if (hit is { } h2 && ViewOf(h2.page) is { } v)
                             RefreshOverlay(v);
@@ -323,15 +323,13 @@ public sealed partial class PdfViewer
                 }
                 else if (Tool == ViewerTool.EditObjects)
                 {
-                    var hit = HitPage(surface);
-                    if (hit is { } h)
+                    if (HitPage(surface) is { } h)
                         ObjectsHover(h.page, h.pt);
                 }
                 else if (Tool is ViewerTool.Stamp or ViewerTool.Image)
                 {
                     // Track the cursor while a stamp or image placement is armed.
-                    var hit = HitPage(surface);
-                    if (hit is { } h)
+                    if (HitPage(surface) is { } h)
                         UpdateGhost(h.page, h.pt);
                     else
                         HideGhost();
@@ -428,9 +426,8 @@ public sealed partial class PdfViewer
         if (Session is null)
             return;
         Point surface = e.GetPosition(_surface);
-        var hit = HitPage(surface);
         // A right-click off every page is neither handled nor given a menu.
-        if (hit is not { } h)
+        if (HitPage(surface) is not { } h)
             return;
         var (page, pt) = h;
         e.Handled = true;
@@ -477,7 +474,7 @@ public sealed partial class PdfViewer
                     // The object selection is cleared before the text editor opens on the block.
                     SelectItem(null);
                     OpenEditor(page, ob.Box, ob);
-                }, SymbolRegular.Edit24, "Enter", enabled: true, flag: true));
+                }, SymbolRegular.Edit24, "Enter", enabled: true, primary: true));
             Services.Menus.Add(m,
                 Services.Menus.Item(Loc.T("Menu.DeleteObject"), () => DeleteSelectedItem(),
                                     SymbolRegular.Delete24, "Del", true, false, true),
@@ -501,7 +498,7 @@ public sealed partial class PdfViewer
         {
             Services.Menus.Add(m,
                 Services.Menus.Item(Loc.T("Menu.Copy"), CopySelection, SymbolRegular.Copy24, "Ctrl+C",
-                                    enabled: true, flag: true),
+                                    enabled: true, primary: true),
                 Services.Menus.Item(Loc.T("Tool.Highlight"), () => ApplyMarkup(ViewerTool.Highlight),
                                     SymbolRegular.Highlight24),
                 Services.Menus.Item(Loc.T("Tool.Underline"), () => ApplyMarkup(ViewerTool.Underline),
@@ -514,7 +511,7 @@ public sealed partial class PdfViewer
         {
             Services.Menus.Add(m,
                 Services.Menus.Item(Loc.T("Menu.EditPdf"), () => EnterEditPdf(page, pt),
-                                    SymbolRegular.EditSettings24, "E", enabled: true, flag: true),
+                                    SymbolRegular.EditSettings24, "E", enabled: true, primary: true),
                 new Separator());
             Services.Menus.Add(m,
                 Services.Menus.Item(Loc.T("Menu.AddTextHere"), () =>

@@ -102,10 +102,9 @@ public sealed partial class PdfViewer : Grid
     {
         var img = Session!.StampImage(s.AssetId);
         if (img is null) return;
-        var source = img.ToSource(96);
         var image = new Image
         {
-            Source = source, Width = s.Rect.W, Height = s.Rect.H, Stretch = Stretch.Fill,
+            Source = img.ToSource(96), Width = s.Rect.W, Height = s.Rect.H, Stretch = Stretch.Fill,
             Opacity = s.Opacity, RenderTransformOrigin = new Point(0.5, 0.5),
             RenderTransform = new RotateTransform(s.Rotation),
             Tag = s, Cursor = Tool == ViewerTool.Select ? Cursors.SizeAll : null,

@@ -285,7 +285,7 @@ public sealed partial class PdfViewer : Grid
 
     private void CommitNotePopup()
     {
-        if ((_notePopup as FrameworkElement)?.Tag is TextBox tb && _notePopupFor is { } target && Session != null && _selectedNote is { } sel)
+        if (_notePopup?.Tag is TextBox tb && _notePopupFor is { } target && Session != null && _selectedNote is { } sel)
         {
             // Unchanged text adds no undo entry.
             if (tb.Text != (sel.Contents ?? ""))
@@ -304,7 +304,7 @@ public sealed partial class PdfViewer : Grid
         // after creation.
         var created = _newNote; _newNote = null;
         bool empty = false;
-        if (created is { } cn && _notePopupFor is { } pn && cn == pn && (_notePopup as FrameworkElement)?.Tag is TextBox etb)
+        if (created is { } cn && _notePopupFor is { } pn && cn == pn && _notePopup?.Tag is TextBox etb)
             empty = string.IsNullOrWhiteSpace(etb.Text);
         if (_notePopup?.Parent is Canvas c) c.Children.Remove(_notePopup);
         var pg = _notePopupFor?.Item1;
@@ -1274,7 +1274,7 @@ public sealed partial class PdfViewer : Grid
             img.Height = preview.Rect.H;
             img.RenderTransform = new RotateTransform(preview.Rotation);
         }
-        if (v.Overlay.Children.OfType<Canvas>().LastOrDefault() is { } marquee) v.Overlay.Children.Remove(marquee);
+        if (v.Overlay.Children.OfType<Canvas>().LastOrDefault() is { } chrome) v.Overlay.Children.Remove(chrome);
         AddSelectionChrome(v.Overlay, preview.Rect, preview.Rotation, rotatable: true, linked: preview.Group is not null);
     }
 
@@ -1286,9 +1286,9 @@ public sealed partial class PdfViewer : Grid
         // Needs both a selection and at least one rectangle; otherwise nothing happens.
         if (_selection is not { } sel || _selectionRects.Count == 0)
             return;
-        // Any tool other than Underline and StrikeOut gets subtype 9. For the colour, anything
+        // Any tool other than Underline and StrikeOut gets Highlight. For the colour, anything
         // other than Underline and Highlight gets the red-brown.
-        int subtype = kind switch { ViewerTool.Underline => 10, ViewerTool.StrikeOut => 12, _ => 9 };
+        int subtype = kind switch { ViewerTool.Underline => (int)AnnotType.Underline, ViewerTool.StrikeOut => (int)AnnotType.StrikeOut, _ => (int)AnnotType.Highlight };
         // Copied because _selectionRects is cleared just below, while the mutation still needs the
         // rectangles.
         var rects = _selectionRects.ToList();
@@ -1385,12 +1385,12 @@ public sealed partial class PdfViewer : Grid
         await Task.Yield();
         // Counting before and after means the popup opens only when a note was really added. The
         // newest note of that subtype is taken as the new one.
-        int before = CommentsOf(page).Count(a => a.Subtype == 1);
+        int before = CommentsOf(page).Count(a => a.Subtype == (int)AnnotType.Text);
         Session.Mutate(Loc.T("Undo.Note"), d => d.AddNote(page, pt.X - 10, pt.Y - 10, "", NoteColors[0].Color), [page]);
         _annotsCache.Remove(page);
         Tool = ViewerTool.Select;
-        var added = CommentsOf(page).Where(a => a.Subtype == 1).LastOrDefault();
-        if (added is not null && CommentsOf(page).Count(a => a.Subtype == 1) > before)
+        var added = CommentsOf(page).Where(a => a.Subtype == (int)AnnotType.Text).LastOrDefault();
+        if (added is not null && CommentsOf(page).Count(a => a.Subtype == (int)AnnotType.Text) > before)
         {
             _newNote = (page, added.Index);
             OpenNotePopup(page, added);
@@ -1444,7 +1444,7 @@ public sealed partial class PdfViewer : Grid
         double fontSize = block?.FontSize ?? TextSize;
         string fontName = block?.FontFamily ?? TextFont;
         var foreground = block?.Color ?? TextColor;
-        var editor = new TextBox
+        _editor = new TextBox
         {
             Text = block?.Text ?? "",
             FontFamily = new FontFamily(fontName),
@@ -1464,7 +1464,6 @@ public sealed partial class PdfViewer : Grid
                 || (block is null && Loc.IsArabic) ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
             CaretBrush = Brushes.Black,
         };
-        _editor = editor;
         // the digits you type are the digits the page shows, whatever the locale says
         NumberSubstitution.SetSubstitution(_editor, NumberSubstitutionMethod.European);
         _editor.Language = System.Windows.Markup.XmlLanguage.GetLanguage("en-US");
@@ -1578,20 +1577,18 @@ public sealed partial class PdfViewer : Grid
         if (content.Length == 0)
             return;
 
-        bool rtl = rtlEditor;                                    // Arabic editor → shaped
-        var spec2 = new TextSpec
+        var newSpec = new TextSpec
         {
             Text = content, FontFamily = family, Size = size,
             Bold = bold, Italic = italic, Color = color,
             Align = TextAlign.Start,
-            RightToLeft = rtl && TextLayout.ContainsRtl(content) ? true : null,
+            RightToLeft = rtlEditor && TextLayout.ContainsRtl(content) ? true : null, // Arabic editor → shaped
         };
-        var layout = TextLayout.Layout(spec2);
+        var layout = TextLayout.Layout(newSpec);
 
         // The box was a click point: anchor at its left edge going down (RTL → at its right edge).
-        var p = box;
-        double x = layout.RightToLeft ? p.Right - layout.Width : p.X;
-        double y = p.Y;
+        double x = layout.RightToLeft ? box.Right - layout.Width : box.X;
+        double y = box.Y;
 
         // This uses the first 12 of the GUID's 32 hex digits ("N" format has no dashes).
         var id = System.Guid.NewGuid().ToString("N")[..12];
@@ -1632,7 +1629,7 @@ public sealed partial class PdfViewer : Grid
     #region Edit objects
 
     public PageItem? SelectedItem => _multi.Count > 0 ? null : _selectedItem;
-    public IReadOnlyList<PageItem> SelectedItems => _multi.Count > 0 ? (IReadOnlyList<PageItem>)_multi
+    public IReadOnlyList<PageItem> SelectedItems => _multi.Count > 0 ? _multi
         : _selectedItem is { } s ? new[] { s } : Array.Empty<PageItem>();
 
     /// <summary>
@@ -2438,7 +2435,7 @@ public sealed partial class PdfViewer : Grid
     private void AddTextChrome(Canvas o, DisplayRect r)
     {
         var thin = 1.0 / Scale;
-        var r9 = 9.0 / Scale;
+        var handle = 9.0 / Scale;
         var accent = (Brush)FindResource("NorneriaAccentBrush");
 
         Add(o, new System.Windows.Shapes.Rectangle
@@ -2453,13 +2450,13 @@ public sealed partial class PdfViewer : Grid
             // The tag names which edge the grip resizes.
             var h = new System.Windows.Shapes.Rectangle
             {
-                Width = r9 * 0.8, Height = r9 * 1.6, RadiusX = 2 / Scale, RadiusY = 2 / Scale,
+                Width = handle * 0.8, Height = handle * 1.6, RadiusX = 2 / Scale, RadiusY = 2 / Scale,
                 Fill = Brushes.White, Stroke = accent, StrokeThickness = 1.5 * thin,
                 Tag = "resize:" + tag, Cursor = Cursors.SizeWE,
             };
-            // The grip is centred on the edge. It is r9×0.8 wide, so it is shifted by half of
-            // that, and r9×1.6 tall, so its top sits r9×0.8 above the middle of the box.
-            Add(o, h, hx - r9 * 0.4, r.Y + (r.H / 2) - (r9 * 0.8));
+            // The grip is centred on the edge. It is handle×0.8 wide, so it is shifted by half of
+            // that, and handle×1.6 tall, so its top sits handle×0.8 above the middle of the box.
+            Add(o, h, hx - handle * 0.4, r.Y + (r.H / 2) - (handle * 0.8));
         }
     }
 
@@ -2630,14 +2627,14 @@ public sealed partial class PdfViewer : Grid
     /// centre, through the real pointer path; the object under <paramref name="at"/> is selected
     /// first when nothing there is.
     /// </summary>
-    internal void BeginTextDrag(int page, Point at)
+    internal void BeginObjectDrag(int page, Point at)
     {
         if (_selectedItem?.Page != page) EnterEditPdf(page, at);
         DevDragPreview(0, 0);
     }
 
-    /// <summary>Development: moves the drag begun by BeginTextDrag so the object's centre is at a page point.</summary>
-    internal void UpdateTextDrag(Point to) => ObjectsMove(to);
+    /// <summary>Development: moves the drag begun by BeginObjectDrag so the object's centre is at a page point.</summary>
+    internal void UpdateObjectDrag(Point to) => ObjectsMove(to);
 
     // ---- text selection state ---------------------------------------------
 
@@ -2663,11 +2660,11 @@ public sealed partial class PdfViewer : Grid
         if (firstLine >= all.Count) return;
         var last = Math.Min(all.Count - 1, firstLine + lines - 1);
         var first = all[firstLine];
-        int left = first.RightToLeft ? first.Visual.Count - 1 : 0;
+        int lineStart = first.RightToLeft ? first.Visual.Count - 1 : 0;
         int mid = first.Visual.Count / 2;
         // One line selects from its middle back to its visual start; more lines end two-thirds
         // along the last line, or one-third for right-to-left.
-        _selection = new TextSelection(page, firstLine, lines == 1 ? mid : left, last, lines == 1 ? (first.RightToLeft ? first.Visual.Count - 1 : 0) : (all[last].RightToLeft ? all[last].Visual.Count / 3 : all[last].Visual.Count * 2 / 3));
+        _selection = new TextSelection(page, firstLine, lines == 1 ? mid : lineStart, last, lines == 1 ? (first.RightToLeft ? first.Visual.Count - 1 : 0) : (all[last].RightToLeft ? all[last].Visual.Count / 3 : all[last].Visual.Count * 2 / 3));
         UpdateSelectionRects();
         ApplyMarkup(kind);
     }
@@ -2678,13 +2675,13 @@ public sealed partial class PdfViewer : Grid
     {
         if (Session is null) return [];
         // Failed reads are cached as empty too, so a page whose text throws is read only once.
-        if (!_linesCache.TryGetValue(page, out var hit))
+        if (!_linesCache.TryGetValue(page, out var lines))
         {
-            try { hit = Core.Text.PageText.Read(Session.Doc, page); }
-            catch { hit = []; }
-            _linesCache[page] = hit;
+            try { lines = Core.Text.PageText.Read(Session.Doc, page); }
+            catch { lines = []; }
+            _linesCache[page] = lines;
         }
-        return hit;
+        return lines;
     }
 
     public bool HasTextSelection => _selection is not null;

@@ -27,7 +27,7 @@ public sealed class PagesView : UserControl
 
     public PagesView(DocumentSession session, DocumentView owner)
     {
-        Button B(SymbolRegular icon, string key, Action a)
+        Button ToolbarButton(SymbolRegular icon, string key, Action a)
         {
             var b = new Button
             {
@@ -60,13 +60,13 @@ public sealed class PagesView : UserControl
 
         var root = new DockPanel();
         var bar = new WrapPanel { Margin = new Thickness(14, 10, 14, 6) };
-        bar.Children.Add(B(SymbolRegular.ArrowRotateCounterclockwise24, "Pages.RotateLeft", () => Rotate(-1)));
-        bar.Children.Add(B(SymbolRegular.ArrowRotateClockwise24, "Pages.RotateRight", () => Rotate(1)));
-        bar.Children.Add(B(SymbolRegular.Delete20, "Pages.Delete", () => Delete()));
-        bar.Children.Add(B(SymbolRegular.DocumentExtract20, "Pages.Extract", () => Extract()));
-        bar.Children.Add(B(SymbolRegular.DocumentAdd20, "Pages.InsertFile", () => InsertFromFile()));
-        bar.Children.Add(B(SymbolRegular.DocumentPageBreak20, "Pages.InsertBlank", () => InsertBlank()));
-        bar.Children.Add(B(SymbolRegular.SelectAllOn20, "Pages.SelectAll", () => _list.SelectAll()));
+        bar.Children.Add(ToolbarButton(SymbolRegular.ArrowRotateCounterclockwise24, "Pages.RotateLeft", () => Rotate(-1)));
+        bar.Children.Add(ToolbarButton(SymbolRegular.ArrowRotateClockwise24, "Pages.RotateRight", () => Rotate(1)));
+        bar.Children.Add(ToolbarButton(SymbolRegular.Delete20, "Pages.Delete", () => Delete()));
+        bar.Children.Add(ToolbarButton(SymbolRegular.DocumentExtract20, "Pages.Extract", () => Extract()));
+        bar.Children.Add(ToolbarButton(SymbolRegular.DocumentAdd20, "Pages.InsertFile", () => InsertFromFile()));
+        bar.Children.Add(ToolbarButton(SymbolRegular.DocumentPageBreak20, "Pages.InsertBlank", () => InsertBlank()));
+        bar.Children.Add(ToolbarButton(SymbolRegular.SelectAllOn20, "Pages.SelectAll", () => _list.SelectAll()));
         _info.SetResourceReference(TextBlock.ForegroundProperty, "NorneriaTextSecondaryBrush");
         bar.Children.Add(_info);
         DockPanel.SetDock(bar, Dock.Top);
@@ -302,19 +302,19 @@ public sealed class PagesView : UserControl
     {
         if (pages.Count == 0)
             return;
-        var dlg = Dialogs.SaveFile(
+        var path = Dialogs.SaveFile(
             Path.GetFileNameWithoutExtension(_session.Title) +
                 " (" + Loc.Ltr(PageSelector.Format(pages)) + ").pdf", "PDF|*.pdf",
             _session.FilePath is null ? null : Path.GetDirectoryName(_session.FilePath));
-        if (dlg is null)
+        if (path is null)
             return;
         try
         {
-            var disk = _session.BuildOutput(null, null, default);
-            using var src = PdfDocument.Open(disk.Bytes, _session.Password);
+            var output = _session.BuildOutput(null, null, default);
+            using var src = PdfDocument.Open(output.Bytes, _session.Password);
             using var part = src.Extract(pages);
-            SavePipeline.WriteFile(dlg, part.SaveToBytes(false));
-            _owner.SetStatus(Loc.F("Pages.Extracted", pages.Count, Loc.Ltr(Path.GetFileName(dlg))));
+            SavePipeline.WriteFile(path, part.SaveToBytes(false));
+            _owner.SetStatus(Loc.F("Pages.Extracted", pages.Count, Loc.Ltr(Path.GetFileName(path))));
         }
         catch (Exception ex)
         {
@@ -518,8 +518,7 @@ public sealed class PagesView : UserControl
     {
         if (!_dragArmed || e.LeftButton != MouseButtonState.Pressed)
             return;
-        var pos = e.GetPosition(_list);
-        var d = pos - _dragFrom;
+        var d = e.GetPosition(_list) - _dragFrom;
         // The pointer must move 8 px from the press before a drag starts, so plain clicks still
         // select.
         if (Math.Abs(d.X) < 8 && Math.Abs(d.Y) < 8)
