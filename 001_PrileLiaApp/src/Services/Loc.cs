@@ -26,7 +26,7 @@ public static class Loc
     /// "system" still means the system after a switch.</summary>
     private static readonly CultureInfo SystemUiCulture = CultureInfo.CurrentUICulture;
 
-    /// <summary>Resolves a UILanguage setting ("system" / "en" / "ar") to "en" or "ar".</summary>
+    /// <summary>Resolves the Language setting ("system" / "en" / "ar") to "en" or "ar".</summary>
     public static string Resolve(string setting) => setting switch
     {
         "ar" => "ar",

@@ -6,7 +6,6 @@ using PrileLia.Core.Stamps;
 using PrileLia.Core.Text;
 using PrileLia.App.Services;
 using Media = System.Windows.Media;
-using WpfNumBox = Wpf.Ui.Controls.NumberBox;
 using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace PrileLia.App.Views;
@@ -25,7 +24,7 @@ public sealed class ApplyPagesWindow : NorneriaDialog
     private readonly TextBlock _summary;
     private readonly System.Windows.Threading.DispatcherTimer _debounce;
     private readonly Dictionary<int, Media.ImageSource> _thumbs = [];
-    private readonly Dictionary<int, IReadOnlyList<DisplayRect>> _text = [];
+    private readonly Dictionary<int, IReadOnlyList<DisplayRect>> _textBoxes = [];
     private int _version;
 
     public IReadOnlyList<PlannedCopy>? Plan { get; private set; }
@@ -120,7 +119,7 @@ public sealed class ApplyPagesWindow : NorneriaDialog
         PrimaryButton.Content = Loc.T("Apply.Do");
         _debounce = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         _debounce.Tick += Ticked;
-        Loaded += ApplyStarts;
+        Loaded += OnLoaded;
     }
 
     // ---------------------------------------------------------------- cards
@@ -295,9 +294,7 @@ public sealed class ApplyPagesWindow : NorneriaDialog
         PrimaryButton.IsEnabled = false;
         IReadOnlyList<PlannedCopy> plan = await Task.Run(() =>
         {
-            DisplayRect r = src.Rect;
-            int sp = src.Page;
-            return PlacementPlanner.Plan(r, sp, sizes, options,
+            return PlacementPlanner.Plan(src.Rect, src.Page, sizes, options,
                 options.AvoidText ? p => TextBoxes(doc, p) : null,
                 options.SkipBlankPages ? p => PageObjects.IsBlank(doc, p) : null);
         });
@@ -323,10 +320,10 @@ public sealed class ApplyPagesWindow : NorneriaDialog
     {
         // TextBoxes runs on the thread pool, so the cache is locked. The lock covers only the
         // dictionary, so two threads can extract the same page, and the later write wins.
-        lock (_text)
-            if (_text.TryGetValue(page, out IReadOnlyList<DisplayRect>? cached)) return cached;
+        lock (_textBoxes)
+            if (_textBoxes.TryGetValue(page, out IReadOnlyList<DisplayRect>? cached)) return cached;
         IReadOnlyList<DisplayRect> boxes = TextBoxesOf(doc, page);
-        lock (_text) _text[page] = boxes;
+        lock (_textBoxes) _textBoxes[page] = boxes;
         return boxes;
     }
 
@@ -362,11 +359,11 @@ public sealed class ApplyPagesWindow : NorneriaDialog
             // and fits. A 400 × 800 page would be 236 tall, so it is rescaled to 84 × 168.
             if (pageH > 168) {scale = 168 / g.Height; pageW = g.Width * scale; pageH = 168;}
 
-            var templateImg = new System.Windows.Controls.Image {Width = pageW, Height = pageH};
+            var pageImg = new System.Windows.Controls.Image {Width = pageW, Height = pageH};
             var pageBox = new Canvas {Width = pageW, Height = pageH, Background = Media.Brushes.White, ClipToBounds = true};
             // The thumbnails keep the document's reading direction.
             pageBox.FlowDirection = System.Windows.FlowDirection.LeftToRight;
-            pageBox.Children.Add(templateImg);
+            pageBox.Children.Add(pageImg);
             if (img is not null)
             {
                 // Show the stamp where the plan puts it, with the source's rotation and opacity.
@@ -402,7 +399,7 @@ public sealed class ApplyPagesWindow : NorneriaDialog
             _preview.Children.Add(stack);
 
             if (_thumbs.TryGetValue(page, out Media.ImageSource? cachedImg))
-                templateImg.Source = cachedImg;
+                pageImg.Source = cachedImg;
             else
             {
                 PdfDocument doc = _session.Doc;
@@ -421,7 +418,7 @@ public sealed class ApplyPagesWindow : NorneriaDialog
                     // Thumbnails are cached by page index for the life of the window, since
                     // changing options never changes the page image.
                     _thumbs[page] = src;
-                    templateImg.Source = src;
+                    pageImg.Source = src;
                 }
             }
         }
@@ -474,5 +471,5 @@ public sealed class ApplyPagesWindow : NorneriaDialog
     /// Computes at once, with no delay, so the first summary and preview appear without waiting for
     /// the timer.
     /// </summary>
-    private void ApplyStarts(object s, RoutedEventArgs e) => _ = Recompute();
+    private void OnLoaded(object s, RoutedEventArgs e) => _ = Recompute();
 }

@@ -120,18 +120,18 @@ public sealed class HomeView : UserControl
         // ---- Action tiles ----
         var tiles = new UniformGrid { Columns = 3, Margin = new Thickness(-6, 0, -6, 0) };
         // File actions
-        tiles.Children.Add(Action(SymbolRegular.FolderOpen24, "Home.Open", "Home.OpenHint", () => _main.OpenWithDialog()));
-        tiles.Children.Add(Action(SymbolRegular.Merge24, "Home.Combine", "Home.CombineHint", () => MergeWindow.Run(_main, null)));
-        tiles.Children.Add(Action(SymbolRegular.Stamp24, "Home.Stamps", "Home.StampsHint", () => new LibraryWindow().ShowDialog()));
-        tiles.Children.Add(Action(SymbolRegular.Drafts24, "Home.Drawing", "Home.DrawingHint", () =>
+        tiles.Children.Add(ActionTile(SymbolRegular.FolderOpen24, "Home.Open", "Home.OpenHint", () => _main.OpenWithDialog()));
+        tiles.Children.Add(ActionTile(SymbolRegular.Merge24, "Home.Combine", "Home.CombineHint", () => MergeWindow.Run(_main, null)));
+        tiles.Children.Add(ActionTile(SymbolRegular.Stamp24, "Home.Stamps", "Home.StampsHint", () => new LibraryWindow().ShowDialog()));
+        tiles.Children.Add(ActionTile(SymbolRegular.Drafts24, "Home.Drawing", "Home.DrawingHint", () =>
         {
             // Several drawings may be picked. Each open starts without awaiting the previous one.
             foreach (var f in Dialogs.OpenFiles(true, "DWG / DXF / DWF|*.dwg;*.dxf;*.dwf;*.dwfx"))
                 _ = _main.OpenFileAsync(f);
         }));
         // PDF tools
-        tiles.Children.Add(Action(SymbolRegular.Shrink24, "Home.Compress", "Home.CompressHint", () => OpenThen(v => v.Compress())));
-        tiles.Children.Add(Action(SymbolRegular.ShieldKeyhole24, "Home.Protect", "Home.ProtectHint", () => OpenThen(v => v.Protect())));
+        tiles.Children.Add(ActionTile(SymbolRegular.Shrink24, "Home.Compress", "Home.CompressHint", () => OpenThen(v => v.Compress())));
+        tiles.Children.Add(ActionTile(SymbolRegular.ShieldKeyhole24, "Home.Protect", "Home.ProtectHint", () => OpenThen(v => v.Protect())));
         page.Children.Add(tiles);
 
         // ---- Recent ----
@@ -165,7 +165,7 @@ public sealed class HomeView : UserControl
         if (_main.ActiveView is { } v) then(v);
     }
 
-    private Button Action(SymbolRegular icon, string titleKey, string hintKey, Action click)
+    private Button ActionTile(SymbolRegular icon, string titleKey, string hintKey, Action click)
     {
         var b = new Button { Style = (Style)FindResource("ActionCard"), Margin = new Thickness(6), MinHeight = 122 };
         var panel = new StackPanel();

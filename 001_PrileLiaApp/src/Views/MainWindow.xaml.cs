@@ -84,10 +84,10 @@ public partial class MainWindow
     public async Task OpenFileAsync(string path)
     {
         // Already open? Focus it instead of duplicating.
-        Tab? OpenTab() => _tabs.FirstOrDefault(t =>
+        Tab? FindOpenTab() => _tabs.FirstOrDefault(t =>
             string.Equals(t.Session.FilePath ?? t.Session.SourceDrawing, path,
                 StringComparison.OrdinalIgnoreCase));
-        var existing = OpenTab();
+        var existing = FindOpenTab();
         // The match uses FilePath, or the source drawing path for converted drawings, ignoring
         // case.
         if (existing is not null)
@@ -118,7 +118,7 @@ public partial class MainWindow
                 var session = await Task.Run(() => DocumentSession.Open(path, pw));
                 HideToast();
                 // The same file may have been opened while this one loaded; that tab is kept.
-                if (OpenTab() is { } opened)
+                if (FindOpenTab() is { } opened)
                 {
                     session.Dispose();
                     Activate(opened);

@@ -127,7 +127,7 @@ public sealed class MergeWindow : NorneriaDialog
                 // without an error.
                 if (doc is null) continue; // cancelled password
                 // Ranges are typed left to right even when the interface flows right to left.
-                _entries.Add(new Entry { Path = path, Doc = doc, Pages = doc.PageCount, Range = new TextBox { Height = 32, Width = 150, FlowDirection = FlowDirection.LeftToRight } });
+                _entries.Add(new Entry { Path = path, Doc = doc, PageCount = doc.PageCount, Range = new TextBox { Height = 32, Width = 150, FlowDirection = FlowDirection.LeftToRight } });
             }
             catch (Exception ex)
             {
@@ -155,7 +155,7 @@ public sealed class MergeWindow : NorneriaDialog
             row.Children.Add(new TextBlock { Text = (index + 1) + ".", VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeights.SemiBold });
             var info = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             info.Children.Add(new TextBlock { Text = Path.GetFileName(entry.Path), FontSize = 13.5, FontWeight = FontWeights.Medium, TextTrimming = TextTrimming.CharacterEllipsis });
-            info.Children.Add(new TextBlock { Text = Loc.F("Merge.PagesN", entry.Pages), FontSize = 12, Opacity = 0.7 });
+            info.Children.Add(new TextBlock { Text = Loc.F("Merge.PagesN", entry.PageCount), FontSize = 12, Opacity = 0.7 });
             Grid.SetColumn(info, 1);
             row.Children.Add(info);
             entry.Range.SetResourceReference(TextBox.PlaceholderTextProperty, "Merge.AllPages");
@@ -191,12 +191,12 @@ public sealed class MergeWindow : NorneriaDialog
             // A blank range box means every page, which is passed as null indices.
             if (!string.IsNullOrWhiteSpace(entry.Range.Text))
             {
-                indices = PageSelector.ParseRange(entry.Range.Text, entry.Pages);
+                indices = PageSelector.ParseRange(entry.Range.Text, entry.PageCount);
                 // One invalid range aborts the whole merge. The partial output is disposed and the
                 // dialog stays open.
                 if (indices is null)
                 {
-                    FooterNote.Text = Loc.F("Merge.BadRange", Path.GetFileName(entry.Path), entry.Pages);
+                    FooterNote.Text = Loc.F("Merge.BadRange", Path.GetFileName(entry.Path), entry.PageCount);
                     output.Dispose();
                     return Task.FromResult(false);
                 }
@@ -204,7 +204,7 @@ public sealed class MergeWindow : NorneriaDialog
             output.ImportPages(entry.Doc, indices, inserted);
             // The insertion point advances by the pages just imported. With 3 whole pages and then
             // "1-2" of the next file, the second import starts at 3 and the count becomes 5.
-            inserted += indices?.Count ?? entry.Pages;
+            inserted += indices?.Count ?? entry.PageCount;
         }
         Result = output;
         return Task.FromResult(true);
@@ -230,7 +230,7 @@ public sealed class MergeWindow : NorneriaDialog
         public required string Path;
         public PdfDocument? Doc;
         public required System.Windows.Controls.TextBox Range;
-        public int Pages;
+        public int PageCount;
     }
 }
 
@@ -261,7 +261,7 @@ public sealed class SplitWindow : NorneriaDialog
         panel.Children.Add(_ranges);
         // Ranges are typed left to right even when the interface flows right to left.
         _rangeBox = new TextBox { Height = 32, Margin = new Thickness(28, 4, 0, 8), FlowDirection = FlowDirection.LeftToRight, ToolTip = Loc.T("Merge.RangeTip") };
-        _rangeBox.GotFocus += Custom;
+        _rangeBox.GotFocus += RangeFocused;
         panel.Children.Add(_rangeBox);
         _single = Radio(Loc.T("Split.Single"), "split");
         panel.Children.Add(_single);
@@ -338,7 +338,7 @@ public sealed class SplitWindow : NorneriaDialog
         }
     }
 
-    private void Custom(object s, RoutedEventArgs e) => _ranges.IsChecked = true;
+    private void RangeFocused(object s, RoutedEventArgs e) => _ranges.IsChecked = true;
 }
 
 /// <summary>Compression level.</summary>

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using ColorShape = System.Windows.Shapes.Rectangle;
 using Wpf.Ui.Controls;
 using PrileLia.App.Documents;
 using PrileLia.App.Services;
@@ -14,7 +13,7 @@ using PrileLia.Core.Pdfium;
 using PrileLia.Core.Printing;
 using PrileLia.Core.Stamps;
 using PrileLia.Core.Tools;
-using MediaImage = System.Windows.Controls.Image;
+using Image = System.Windows.Controls.Image;
 
 namespace PrileLia.App.Views;
 
@@ -52,7 +51,7 @@ public sealed partial class PrintWindow : NorneriaDialog
         _currentPage = currentPage;
         // Created first: the handlers wired below schedule through it.
         _debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
-        _debounce.Tick += Printer_Changed;
+        _debounce.Tick += OnDebounceTick;
         var options = new StackPanel { Margin = new Thickness(0, 0, 20, 0) };
 
         ComboBox Combo(string label, params string[] keys)
@@ -67,15 +66,15 @@ public sealed partial class PrintWindow : NorneriaDialog
         System.Windows.Controls.CheckBox Check(string key, bool isChecked = false)
         {
             var box = new System.Windows.Controls.CheckBox { Content = Loc.T(key), IsChecked = isChecked, Margin = new Thickness(0, 4, 0, 4) };
-            box.Checked += Printer_Checked;
-            box.Unchecked += Printer_Unchecked;
+            box.Checked += OptionChecked;
+            box.Unchecked += OptionUnchecked;
             options.Children.Add(box);
             return box;
         }
         System.Windows.Controls.RadioButton Pages(string key, bool isChecked = false)
         {
             var radio = Radio(Loc.T(key), "pages", isChecked);
-            radio.Checked += Printer_Checked;
+            radio.Checked += OptionChecked;
             options.Children.Add(radio);
             return radio;
         }
@@ -95,25 +94,25 @@ public sealed partial class PrintWindow : NorneriaDialog
         _range = Pages("Rule.Range");
         // Ranges are typed left to right even when the interface flows right to left.
         _rangeBox = new System.Windows.Controls.TextBox { Height = 32, Margin = new Thickness(28, 2, 0, 10), FlowDirection = FlowDirection.LeftToRight, ToolTip = Loc.T("Merge.RangeTip") };
-        _rangeBox.TextChanged += Printer_TextChanged;
-        _rangeBox.GotFocus += _range_Checked;
+        _rangeBox.TextChanged += RangeTextChanged;
+        _rangeBox.GotFocus += RangeFocused;
         options.Children.Add(_rangeBox);
 
         _paper = Combo("Print.Paper");
-        _paper.SelectionChanged += Printer_Sel;
+        _paper.SelectionChanged += OptionSelected;
         _orientation = Combo("Print.Orientation", "Print.Auto", "Print.Portrait", "Print.Landscape");
-        _orientation.SelectionChanged += Printer_Sel;
+        _orientation.SelectionChanged += OptionSelected;
         _scaling = Combo("Print.Scaling", "Print.Fit", "Print.ActualSize", "Print.Shrink", "Print.Custom");
-        _scaling.SelectionChanged += Printer_PercentChanged;
-        _scaling.SelectionChanged += Printer_Sel;
+        _scaling.SelectionChanged += ScalingChanged;
+        _scaling.SelectionChanged += OptionSelected;
         _percent = new NumberBox { Value = 100, Minimum = 10, Maximum = 400, MaxDecimalPlaces = 0, Height = 34, Margin = new Thickness(0, 0, 0, 10), Visibility = Visibility.Collapsed };
-        _percent.ValueChanged += Printer_ValueChanged;
-        _percent.LostFocus += Printer_Percent;
+        _percent.ValueChanged += PercentValueChanged;
+        _percent.LostFocus += PercentLostFocus;
         options.Children.Add(_percent);
         _perSheet = Combo("Print.PerSheet");
         foreach (var n in new[] { "1", "2", "4", "6", "9", "16" }) _perSheet.Items.Add(n);
         _perSheet.SelectedIndex = 0;
-        _perSheet.SelectionChanged += Printer_Sel;
+        _perSheet.SelectionChanged += OptionSelected;
         _booklet = Check("Print.Booklet");
         _rtl = Check("Print.RightToLeft");
         _gray = Check("Print.Gray");
@@ -245,8 +244,7 @@ public sealed partial class PrintWindow : NorneriaDialog
         {
             return true;
         }
-        bool booklet = _booklet.IsChecked == true || int.Parse((string)_perSheet.SelectedItem!) is 2 or 6;
-        if (booklet)
+        if (_booklet.IsChecked == true || int.Parse((string)_perSheet.SelectedItem!) is 2 or 6)
         {
             return true;
         }
@@ -360,7 +358,7 @@ public sealed partial class PrintWindow : NorneriaDialog
         _sheet.Width = w;
         _sheet.Height = h;
         // Printable area of the paper (shows where the printer can actually print).
-        var area = new ColorShape
+        var area = new Rectangle
         {
             Width = printable.W,
             Height = printable.H,
@@ -385,7 +383,7 @@ public sealed partial class PrintWindow : NorneriaDialog
             // Rotating swaps a paper box, so the page scale follows the rotated geometry.
             double s = pp.Box.W / (pp.Rotated ? g.Height : g.Width);
             double iw = g.Width * s, ih = g.Height * s;
-            var img = new MediaImage { Width = iw, Height = ih, Stretch = Stretch.Fill };
+            var img = new Image { Width = iw, Height = ih, Stretch = Stretch.Fill };
             var paperBox = new System.Windows.Controls.Border { Width = pp.Box.W, Height = pp.Box.H, ClipToBounds = false };
             if (pp.Rotated)
             {
@@ -490,7 +488,7 @@ public sealed partial class PrintWindow : NorneriaDialog
                 // LOGPIXELS gives device dots per inch, so a point converts as pt / 72 * dpi.
                 // PHYSICALOFFSET is where the printable area starts on the physical page, in
                 // device units.
-                int devX = GetDeviceCaps(hdc, 88), devY = GetDeviceCaps(hdc, 90);   // LOGPIXELS
+                int dpiX = GetDeviceCaps(hdc, 88), dpiY = GetDeviceCaps(hdc, 90);   // LOGPIXELS
                 int offX = GetDeviceCaps(hdc, 112), offY = GetDeviceCaps(hdc, 113); // PHYSICALOFFSET
                 foreach (PlacedPage pp in sheet.Pages)
                 {
@@ -498,10 +496,10 @@ public sealed partial class PrintWindow : NorneriaDialog
                     // context's origin is the printable-area corner, so the physical offset is
                     // subtracted. For example, 72pt at 600 dpi is 600 dots, and with a 100-dot
                     // offset it is drawn at 500.
-                    int x = (int)Math.Round(pp.Box.X / 72.0 * devX) - offX;
-                    int y = (int)Math.Round(pp.Box.Y / 72.0 * devY) - offY;
-                    int wsz = (int)Math.Round(pp.Box.W / 72.0 * devX);
-                    int hsz = (int)Math.Round(pp.Box.H / 72.0 * devY);
+                    int x = (int)Math.Round(pp.Box.X / 72.0 * dpiX) - offX;
+                    int y = (int)Math.Round(pp.Box.Y / 72.0 * dpiY) - offY;
+                    int wsz = (int)Math.Round(pp.Box.W / 72.0 * dpiX);
+                    int hsz = (int)Math.Round(pp.Box.H / 72.0 * dpiY);
                     printDoc.RenderToDC(pp.PageIndex, hdc, x, y, wsz, hsz, pp.Rotated ? 1 : 0, gray);
                 }
             }
@@ -525,7 +523,7 @@ public sealed partial class PrintWindow : NorneriaDialog
         }
     }
 
-    private void _range_Checked(object s, RoutedEventArgs e) => _range.IsChecked = true;
+    private void RangeFocused(object s, RoutedEventArgs e) => _range.IsChecked = true;
 
     private System.Windows.Controls.Button NavButton(SymbolRegular icon, int d)
     {
@@ -539,14 +537,14 @@ public sealed partial class PrintWindow : NorneriaDialog
         return b;
     }
 
-    private void Printer_Changed(object s, EventArgs e)
+    private void OnDebounceTick(object s, EventArgs e)
     {
         // Cancels any pending tick and recomputes at once.
         _debounce.Stop();
         Recompute();
     }
 
-    private void Printer_Sel(object s, SelectionChangedEventArgs e) => Schedule();
+    private void OptionSelected(object s, SelectionChangedEventArgs e) => Schedule();
 
     private void Printer_SelectionChanged(object s, SelectionChangedEventArgs e)
     {
@@ -554,20 +552,20 @@ public sealed partial class PrintWindow : NorneriaDialog
         Schedule();
     }
 
-    private void Printer_Checked(object s, RoutedEventArgs e) => Schedule();
+    private void OptionChecked(object s, RoutedEventArgs e) => Schedule();
 
-    private void Printer_TextChanged(object s, TextChangedEventArgs e) => Schedule();
+    private void RangeTextChanged(object s, TextChangedEventArgs e) => Schedule();
 
-    private void Printer_ValueChanged(object s, NumberBoxValueChangedEventArgs e) => Schedule();
+    private void PercentValueChanged(object s, NumberBoxValueChangedEventArgs e) => Schedule();
 
-    private void Printer_Percent(object s, RoutedEventArgs e) => Schedule();
+    private void PercentLostFocus(object s, RoutedEventArgs e) => Schedule();
 
-    private void Printer_Unchecked(object s, RoutedEventArgs e) => Schedule();
+    private void OptionUnchecked(object s, RoutedEventArgs e) => Schedule();
 
     /// <summary>
     /// The percent box is shown only for Custom scaling (index 3).
     /// </summary>
-    private void Printer_PercentChanged(object s, SelectionChangedEventArgs e) =>
+    private void ScalingChanged(object s, SelectionChangedEventArgs e) =>
         _percent.Visibility = _scaling.SelectedIndex == 3 ? Visibility.Visible : Visibility.Collapsed;
 
     private async void PrintWindow_Loaded(object sender, RoutedEventArgs e)

@@ -174,7 +174,7 @@ public sealed class SignatureWindow : NorneriaDialog
         var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(
             w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         bmp.Render(visual);
-        return Unpremultiply(BgraImage.FromSource(bmp));
+        return TrimMargins(BgraImage.FromSource(bmp));
     }
 
     private BgraImage? RenderTyped()
@@ -205,16 +205,16 @@ public sealed class SignatureWindow : NorneriaDialog
         var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(
             w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         bmp.Render(visual);
-        return Unpremultiply(BgraImage.FromSource(bmp));
+        return TrimMargins(BgraImage.FromSource(bmp));
     }
 
     /// <summary>Trim empty margins of a render, keeping a 4 px border.</summary>
-    private static BgraImage Unpremultiply(BgraImage img)
+    private static BgraImage TrimMargins(BgraImage img)
     {
         // The box grows by 4 px on each side: the corner moves back 4 and both sizes grow by 8. If
         // OpaqueBounds returns null, the render is returned uncropped.
         if (img.OpaqueBounds(24) is { } ob)
-            return img.Crop(ob.Item1 - 4, ob.Item2 - 4, ob.Item3 + 8, ob.Item4 + 8);
+            return img.Crop(ob.X - 4, ob.Y - 4, ob.W + 8, ob.H + 8);
         return img;
     }
 
